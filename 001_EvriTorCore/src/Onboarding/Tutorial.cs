@@ -1,17 +1,5 @@
 namespace EvriTor.Core.Onboarding;
 
-public enum TutorialWorkflow { LiveCapture, Recording }
-
-public enum TutorialStep
-{
-    ChooseWorkflow,
-    ConnectCapture,
-    CheckAudio,
-    SaveMoment,
-    UseRecording,
-    Feedback
-}
-
 public readonly record struct TutorialReadiness(bool Connected, bool RecordingAudioReady, bool FeedbackVisible);
 
 public sealed class TutorialSession
