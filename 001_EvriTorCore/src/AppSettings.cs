@@ -11,7 +11,7 @@ public sealed record AppSettings
     public CaptureAppKind CaptureApp { get; init; } = CaptureAppKind.Obs;
     public string? StreamlabsExecutable { get; init; }
     public StreamlabsOutputOrientation StreamlabsOutput { get; init; } =
-        StreamlabsOutputOrientation.Landscape;
+        StreamlabsOutputOrientation.Horizontal;
     public int? ReplayLengthSeconds { get; init; }
     public string? MicrophoneName { get; init; }
     public bool CueSoundEnabled { get; init; } = true;

@@ -39,11 +39,11 @@ public sealed class TutorialStore
             }
 
             // A profile root that already has entries is treated as an existing install, so its
-            // tutorial starts as NotNow rather than Pending.
+            // tutorial starts as ExistingUser rather than Pending.
             var existing = Directory.Exists(root) && Directory.EnumerateFileSystemEntries(root).Any();
             // overwrite false makes the move fail if the file appeared in the meantime, rather
             // than replacing it.
-            await WriteAsync(existing ? TutorialStatus.NotNow : TutorialStatus.Pending, overwrite: false, cancellationToken);
+            await WriteAsync(existing ? TutorialStatus.ExistingUser : TutorialStatus.Pending, overwrite: false, cancellationToken);
         }
         finally
         {

@@ -63,7 +63,7 @@ public sealed class StreamlabsCaptureBackend : ICaptureBackend
         ReplayLength.Validate(seconds); await commands.WaitAsync(cancellationToken);
         // The route is checked both before and after the length change, so a switch during
         // preparation is not reported as Applied.
-        try { if (!IsConnected || configuredRoute is null) return ReplayLengthSyncResult.Unavailable; await RequireRouteAsync(cancellationToken); var result = await StreamlabsSetup.PrepareLengthAsync(connection, backupDirectory, orientation, configuredRoute, seconds, cancellationToken); if (result == ObsPreparation.OutputsActive) return ReplayLengthSyncResult.OutputsActive; if (result != ObsPreparation.Prepared) throw new ObsException("Check Streamlabs replay settings, then reconnect before changing clip length."); await RequireRouteAsync(cancellationToken); return ReplayLengthSyncResult.Applied; }
+        try { if (!IsConnected || configuredRoute is null) return ReplayLengthSyncResult.Unavailable; await RequireRouteAsync(cancellationToken); var result = await StreamlabsSetup.PrepareLengthAsync(connection, backupDirectory, orientation, configuredRoute, seconds, cancellationToken); if (result == ObsPreparation.OutputsActive) return ReplayLengthSyncResult.OutputsActive; if (result != ObsPreparation.Ready) throw new ObsException("Check Streamlabs replay settings, then reconnect before changing clip length."); await RequireRouteAsync(cancellationToken); return ReplayLengthSyncResult.Applied; }
         finally { commands.Release(); }
     }
     /// <summary>

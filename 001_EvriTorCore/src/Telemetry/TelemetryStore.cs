@@ -111,10 +111,10 @@ SELECT event_key,id,name,account,payload,
         using var cmd = c.CreateCommand();
         cmd.CommandText = "SELECT state FROM telemetry_receipts WHERE account=$account AND name='pro_interest_expressed'";
         cmd.Parameters.AddWithValue("$account", account);
-        // A matching row that is not 'delivered', whatever its state, reports RecordedLocally. A
-        // NULL state is not a string and reports None.
+        // A matching row that is not 'delivered', whatever its state, reports Pending. A
+        // NULL state is not a string and reports Unavailable.
         return cmd.ExecuteScalar() is string state
-            ? (state == "delivered" ? ProInterestState.SharedRemotely : ProInterestState.RecordedLocally)
-            : ProInterestState.None;
+            ? (state == "delivered" ? ProInterestState.Delivered : ProInterestState.Pending)
+            : ProInterestState.Unavailable;
     }
 }
