@@ -82,6 +82,30 @@ public sealed partial class FirebaseAuthClient(
         }
     }
 
+    /// <summary>
+    /// Sign-in replies name their fields localId, idToken, refreshToken and expiresIn; token
+    /// refresh replies use user_id, id_token, refresh_token and expires_in. The lifetime arrives
+    /// as a string of seconds and is counted from now.
+    /// </summary>
+    private FirebaseCredential ReadCredential(JsonElement root, bool refresh)
+    {
+        try
+        {
+            var uid = root.GetProperty(refresh ? "user_id" : "localId").GetString();
+            var idToken = root.GetProperty(refresh ? "id_token" : "idToken").GetString();
+            var refreshToken = root.GetProperty(refresh ? "refresh_token" : "refreshToken").GetString();
+            if (string.IsNullOrEmpty(uid) || string.IsNullOrEmpty(idToken) || string.IsNullOrEmpty(refreshToken) ||
+                !int.TryParse(root.GetProperty(refresh ? "expires_in" : "expiresIn").GetString(), out var seconds) ||
+                seconds <= 0)
+                throw InvalidResponse();
+            return new FirebaseCredential(uid, idToken, refreshToken, time.GetUtcNow().AddSeconds(seconds));
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or KeyNotFoundException)
+        {
+            throw InvalidResponse();
+        }
+    }
+
     private static AccountException InvalidResponse() => new(
         "response", "Firebase returned an unexpected account response. Please sign in again.");
 

@@ -204,7 +204,7 @@ public sealed class AdminWorkClient : IAdminWorkService
             // The linked source adds a 30 second limit while still honouring the caller's token.
             cts.CancelAfter(TimeSpan.FromSeconds(30));
             using var request = new HttpRequestMessage(method, target.Api("admin-work/" + path));
-            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + target.AccessToken);
+            request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + target.IdToken);
             if (body is not null) request.Content = JsonContent.Create(body, options: Json);
             response = await http.SendAsync(request, cts.Token);
         }
@@ -272,3 +272,6 @@ public sealed class AdminWorkClient : IAdminWorkService
     static AdminWorkException Unavailable() => new("unavailable",
         "Couldn't reach Tickets and Work. Check your connection and try again.");
 }
+
+/// <summary>Error body of the admin service; either field may be missing.</summary>
+sealed record RemoteProblem(string? Code, string? Message);

@@ -79,7 +79,7 @@ public sealed class HostedAnalysisClient : IHostedAnalysisClient
         timeout.CancelAfter(TimeSpan.FromSeconds(75));
         using HttpRequestMessage message = new(method, new Uri(Service, path));
         Accounts.BackendAccess auth = await access(timeout.Token);
-        message.Headers.TryAddWithoutValidation("Authorization", "Bearer " + auth.Token);
+        message.Headers.TryAddWithoutValidation("Authorization", "Bearer " + auth.IdToken);
         message.Headers.TryAddWithoutValidation("X-EvriTor-Installation", owner);
         if (body is not null) message.Content = JsonContent.Create(body, options: Json);
         using HttpResponseMessage response = await http.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
@@ -112,4 +112,17 @@ public sealed class HostedAnalysisClient : IHostedAnalysisClient
         // response.
         throw Invalid();
     }
+}
+
+/// <summary>
+/// Error body of the hosted service. It counts only on an error status, with a short code, a
+/// message to show and, when given, a positive Retry-After in seconds.
+/// </summary>
+public sealed record ErrorEnvelope(string Code, string Message, int? RetryAfterSeconds = null)
+{
+    public static bool IsValid(ErrorEnvelope? value, HttpStatusCode status) =>
+        value is not null && (int)status >= 400 &&
+        !string.IsNullOrWhiteSpace(value.Code) && value.Code.Length <= 64 &&
+        !string.IsNullOrWhiteSpace(value.Message) && value.Message.Length <= 1000 &&
+        value.RetryAfterSeconds is null or > 0;
 }
