@@ -25,7 +25,7 @@ public sealed class AdminReportingClient : IAdminReportingClient
     /// <summary>Marks admin notifications read through the deliberate snapshot observed by the UI.</summary>
     public async Task MarkRead(string owner, DateTimeOffset through, CancellationToken token) =>
         await inbox.SendAsync<MarkAdminNotificationsRead>(
-            owner, HttpMethod.Post, "v1/admin/notifications/read", new(through), token);
+            owner, HttpMethod.Post, "v1/admin/notifications/read", new MarkAdminNotificationsRead(through), token);
 
     /// <summary>Loads the editor funnel report for the last seven days.</summary>
     public Task<EditorFunnelReport> Funnel(string owner, CancellationToken token) =>
