@@ -42,7 +42,7 @@ internal sealed class CodexAppServer : IAsyncDisposable
         Directory.CreateDirectory(Path.Combine(home, "tmp"));
         await File.WriteAllTextAsync(
             Path.Combine(profile, "config.toml"), Profile(export), token);
-        var start = WorkerProcess.StartInfo(executable, export, home, "app-server");
+        var start = WorkerProcess.StartInfo(executable, export, home, ["app-server"]);
         // Points the child at the freshly written profile instead of any profile under the user's
         // own home.
         start.Environment["CODEX_HOME"] = profile;
