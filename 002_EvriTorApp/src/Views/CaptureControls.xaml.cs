@@ -90,12 +90,12 @@ public sealed partial class CaptureControls : UserControl
 
     private void ReloadInstallations(bool restore = false)
     {
-        var saved = window.Settings.CaptureApp == CaptureAppKind.OBS ? window.Settings.ObsExecutable : window.Settings.StreamlabsExecutable;
+        var saved = window.Settings.CaptureApp == CaptureAppKind.Obs ? window.Settings.ObsExecutable : window.Settings.StreamlabsExecutable;
         var remembered = restore ? window.SelectedCapture?.Executable ?? saved : (InstallationPicker.SelectedItem as CaptureAppInstallation)?.Executable ?? window.SelectedCapture?.Executable ?? saved;
         // A remembered executable that still exists but was not detected is added, so the user's
         // earlier choice stays selectable.
         if (remembered is not null && File.Exists(remembered) && installations.All(item => item.Executable != remembered))
-            installations = [.. installations, new(window.Settings.CaptureApp, remembered, window.Settings.CaptureApp == CaptureAppKind.OBS ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio") : "")];
+            installations = [.. installations, new(window.Settings.CaptureApp, remembered, window.Settings.CaptureApp == CaptureAppKind.Obs ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "obs-studio") : "")];
         InstallationPicker.ItemsSource = installations;
         InstallationPicker.SelectedIndex = installations.ToList().FindIndex(item => item.Executable == remembered);
         // A single installation is selected even if it does not match the remembered one. The
@@ -109,7 +109,7 @@ public sealed partial class CaptureControls : UserControl
     /// Falls back to the window's current capture when the picker has no selection.
     /// </summary>
     private CaptureAppInstallation? Selected => InstallationPicker.SelectedItem as CaptureAppInstallation ?? window.SelectedCapture;
-    private string? SavedCaptureExecutable => window.Settings.CaptureApp == CaptureAppKind.OBS ? window.Settings.ObsExecutable : window.Settings.StreamlabsExecutable;
+    private string? SavedCaptureExecutable => window.Settings.CaptureApp == CaptureAppKind.Obs ? window.Settings.ObsExecutable : window.Settings.StreamlabsExecutable;
     private bool ObsRunning => Selected is { } installation && window.CaptureSetupHost(installation).Running;
     private async void OnLoaded(object sender, RoutedEventArgs args) => await InitializeAsync();
 
@@ -144,7 +144,7 @@ public sealed partial class CaptureControls : UserControl
         var workflow = window.ObsWorkflow;
         var setupPending = workflow?.Pending == true;
         var restartPending = workflow?.RestartIdentity is not null;
-        var showObsAction = workflow?.Phase is ObsSetupPhase.OpeningObs or ObsSetupPhase.WaitingForOutput or ObsSetupPhase.WaitingForRestart or ObsSetupPhase.WaitingForReconnect;
+        var showObsAction = workflow?.Phase is ObsSetupPhase.Opening or ObsSetupPhase.WaitingForOutputs or ObsSetupPhase.WaitingForClose or ObsSetupPhase.Closing or ObsSetupPhase.Connecting;
         var busy = working || window.CaptureConfigurationBusy || window.VoiceTesting || window.VoiceChanging || capture.Busy || workflow?.Busy == true || !window.SettingsReady.IsCompleted;
         var voiceOn = window.Settings.VoiceTriggerEnabled;
         var microphone = window.SpeechTools.Available && MicrophonePicker.SelectedIndex >= 0;
@@ -170,7 +170,7 @@ public sealed partial class CaptureControls : UserControl
         VoiceReadiness.Text = !voiceOn ? "○ Voice trigger · Off · Button and shortcut capture" : microphone ? $"✓ Voice trigger · {MicrophonePicker.SelectedItem}" : "○ Voice trigger · Optional · Setup needed";
         BlockerPanel.Visibility = !capture.IsLive && (!voiceReady || setupPending) ? Visibility.Visible : Visibility.Collapsed;
         BlockerTitle.Text = !capture.IsConnected || setupPending ? "Connect OBS to start capturing" : !acknowledged ? "Check recording audio before you start" : "Set up voice, or continue without it";
-        SetupButton.Content = download is not null ? "Cancel download" : working ? "Please wait…" : restartPending ? workflow?.Phase == ObsSetupPhase.WaitingForRestart ? "Try closing OBS again" : "Restart OBS & finish setup" : showObsAction ? "Show OBS" : setupPending ? workflow?.Phase == ObsSetupPhase.OpeningObs ? "Waiting for OBS outputs…" : workflow?.StartupSlow == true ? "Waiting for OBS…" : "Opening OBS…" : !capture.IsConnected ? workflow?.Phase == ObsSetupPhase.Failed ? "Retry setup" : SavedCaptureExecutable is null ? "Set up OBS" : ObsRunning ? "Reconnect OBS" : "Open OBS" : !acknowledged ? "Set up audio in OBS" : !window.SpeechTools.Available ? "Restore voice support" : MicrophonePicker.SelectedIndex < 0 ? MicrophonePicker.Items.Count == 0 ? "Refresh microphones" : "Choose microphone" : "Capture options";
+        SetupButton.Content = download is not null ? "Cancel download" : working ? "Please wait…" : restartPending ? workflow?.Phase == ObsSetupPhase.Closing ? "Try closing OBS again" : "Restart OBS & finish setup" : showObsAction ? "Show OBS" : setupPending ? workflow?.Phase == ObsSetupPhase.Opening ? "Waiting for OBS outputs…" : workflow?.StartupSlow == true ? "Waiting for OBS…" : "Opening OBS…" : !capture.IsConnected ? workflow?.Phase == ObsSetupPhase.Failed ? "Retry setup" : SavedCaptureExecutable is null ? "Set up OBS" : ObsRunning ? "Reconnect OBS" : "Open OBS" : !acknowledged ? "Set up audio in OBS" : !window.SpeechTools.Available ? "Restore voice support" : MicrophonePicker.SelectedIndex < 0 ? MicrophonePicker.Items.Count == 0 ? "Refresh microphones" : "Choose microphone" : "Capture options";
         // With a saved executable and no connection, this overrides the label chosen above with
         // Open or Reconnect.
         if (!working && download is null && !capture.IsConnected && !setupPending && workflow?.Phase != ObsSetupPhase.Failed && SavedCaptureExecutable is not null) SetupButton.Content = ObsRunning ? "Reconnect OBS" : "Open OBS";
@@ -228,12 +228,12 @@ public sealed partial class CaptureControls : UserControl
         StreamlabsOutputOptions.Visibility = window.Settings.CaptureApp == CaptureAppKind.Streamlabs ? Visibility.Visible : Visibility.Collapsed;
         StreamlabsOutputPicker.SelectedIndex = (int)window.Settings.StreamlabsOutput;
         StreamlabsOutputPicker.IsEnabled = !busy && !setupPending && !capture.IsLive;
-        ManualObsConnection.Visibility = window.Settings.CaptureApp == CaptureAppKind.OBS ? Visibility.Visible : Visibility.Collapsed;
+        ManualObsConnection.Visibility = window.Settings.CaptureApp == CaptureAppKind.Obs ? Visibility.Visible : Visibility.Collapsed;
         ShowObsButton.Content = $"Show {window.CaptureAppName}";
         ChooseObsButton.Content = $"Choose {window.CaptureAppName} application";
         InstallationPicker.Header = $"{window.CaptureAppName} installation";
         DownloadObs.Content = $"Download {window.CaptureAppName}";
-        DownloadObs.NavigateUri = new(window.Settings.CaptureApp == CaptureAppKind.OBS ? "https://obsproject.com/download" : "https://streamlabs.com/desktop-app");
+        DownloadObs.NavigateUri = new(window.Settings.CaptureApp == CaptureAppKind.Obs ? "https://obsproject.com/download" : "https://streamlabs.com/desktop-app");
         RecordingAudioHint.Text = $"Your selected microphone listens for commands. Audio in saved clips comes from {window.CaptureAppName}.";
         // Runs after every text above has been set. It replaces each ordinal "OBS" with the
         // selected app's name, so "Open OBS" reads "Open Streamlabs Desktop" when that app is
@@ -461,7 +461,7 @@ public sealed partial class CaptureControls : UserControl
         var file = await picker.PickSingleFileAsync();
         // A cancelled picker returns null and does nothing.
         if (file is null) return;
-        var obs = window.Settings.CaptureApp == CaptureAppKind.OBS;
+        var obs = window.Settings.CaptureApp == CaptureAppKind.Obs;
         // Only the expected executable names are accepted, compared case-insensitively: obs64.exe
         // for OBS, or either Streamlabs name.
         if (obs ? !string.Equals(file.Name, "obs64.exe", StringComparison.OrdinalIgnoreCase) : new[] { "Streamlabs OBS.exe", "Streamlabs Desktop.exe" }.Contains(file.Name, StringComparer.OrdinalIgnoreCase) == false)
@@ -483,7 +483,7 @@ public sealed partial class CaptureControls : UserControl
         working = true; RefreshStatus();
         try
         {
-            if (window.Settings.CaptureApp != CaptureAppKind.OBS) throw new ObsException("Manual OBS connection is available only when OBS Studio is selected.");
+            if (window.Settings.CaptureApp != CaptureAppKind.Obs) throw new ObsException("Manual OBS connection is available only when OBS Studio is selected.");
             // An empty NumberBox gives NaN, and typed fractions pass its range limits. Both are
             // rejected before the cast to int.
             if (!double.IsFinite(PortBox.Value) || PortBox.Value % 1 != 0) throw new ObsException("Enter a whole-number port between 1 and 65535.");

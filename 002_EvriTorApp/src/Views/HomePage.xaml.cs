@@ -64,7 +64,7 @@ public sealed partial class HomePage : Page
     /// instead of starting capture.
     /// </summary>
     private bool ReviewingTutorialSetup =>
-        window.Tutorial.IsActive && window.Tutorial.Step is TutorialStep.ChooseWorkflow or TutorialStep.BrowseRecordings or TutorialStep.ChooseSource;
+        window.Tutorial.IsActive && window.Tutorial.Step is TutorialStep.ChooseWorkflow or TutorialStep.UseRecording or TutorialStep.ConnectCapture;
 
     private async void OnCaptureEntry(object sender, RoutedEventArgs args)
     {
@@ -167,7 +167,7 @@ public sealed partial class HomePage : Page
 
     private async void OnRecordings(object sender, RoutedEventArgs args)
     {
-        window.TutorialWorkflowChosen(TutorialWorkflow.ClipRecordings);
+        window.TutorialWorkflowChosen(TutorialWorkflow.Recording);
         await window.ChooseRecordingAsync();
     }
 

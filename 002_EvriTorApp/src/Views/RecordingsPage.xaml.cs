@@ -97,7 +97,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
         // to the source aspect with no crop.
         if (activeTrimRecording?.Id != recording.Id)
         {
-            savedAspect = OutputAspectRatio.Source;
+            savedAspect = OutputAspectRatio.Original;
             savedCrop = null;
         }
         // ReleasePreview sets framingNeedsRestore, so the saved framing is reapplied after each
@@ -251,7 +251,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
         InitializeComponent();
         viewer = new(window, Preview, ViewerCard, DetailViewport, CropOverlay, CropControls, CenterCropButton, CropHint,
             FullScreenButton, PlaybackTime, () => (StartBox.Value, EndBox.Value, Selected?.Duration ?? 0), ShowPlaybackError);
-        editorTelemetry = new EditorTelemetrySession(window.Telemetry, EditorSurface.Trim);
+        editorTelemetry = new EditorTelemetrySession(window.Telemetry, EditorSurface.Recording);
         SetupTimeline();
     }
 
@@ -721,7 +721,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
                 + InterestMessage(state),
             PrimaryButtonText = state == ProInterestState.Pending ? "Retry sending interest" : "Interested in Pro",
             CloseButtonText = "Close",
-            IsPrimaryButtonEnabled = state != ProInterestState.Submitted
+            IsPrimaryButtonEnabled = state != ProInterestState.Delivered
         };
         dialog.PrimaryButtonClick += async (dialogSender, args) =>
         {
@@ -734,12 +734,12 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
             try
             {
                 var resulting = await window.Telemetry.ExpressProInterestAsync();
-                dialog.Content = resulting == ProInterestState.None
+                dialog.Content = resulting == ProInterestState.Unavailable
                     ? "We couldn't save your interest. Please try again later."
                     : $"Thanks for your interest in a possible Pro tier.{InterestMessage(resulting)}";
                 dialog.PrimaryButtonText = resulting == ProInterestState.Pending
                     ? "Retry sending interest" : "Interested in Pro";
-                dialog.IsPrimaryButtonEnabled = resulting != ProInterestState.Submitted;
+                dialog.IsPrimaryButtonEnabled = resulting != ProInterestState.Delivered;
             }
             finally { deferral.Complete(); }
         };
@@ -758,7 +758,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
     private static string InterestMessage(ProInterestState state) => state switch
     {
         ProInterestState.Pending => " Your interest is saved on this PC but has not been delivered. You can retry sending it.",
-        ProInterestState.Submitted => " Your interest has been recorded.",
+        ProInterestState.Delivered => " Your interest has been recorded.",
         _ => ""
     };
 

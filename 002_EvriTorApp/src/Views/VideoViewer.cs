@@ -50,7 +50,7 @@ internal sealed class VideoViewer
     /// Starts at 16:9 until real frame dimensions arrive; Reset restores this default.
     /// </summary>
     private double sourceRatio = 16.0 / 9.0;
-    private OutputAspectRatio aspectRatio = OutputAspectRatio.Auto;
+    private OutputAspectRatio aspectRatio = OutputAspectRatio.Original;
     /// <summary>
     /// Crop position and fit choice are remembered per output shape, so switching shapes and back
     /// keeps each shape's own framing.
@@ -552,7 +552,7 @@ internal sealed class VideoViewer
 
     private void OnWindowClosed(object sender, WindowEventArgs args) => Stop();
 
-    private bool Fit => aspectRatio != OutputAspectRatio.Auto &&
+    private bool Fit => aspectRatio != OutputAspectRatio.Original &&
         fitModes.GetValueOrDefault(aspectRatio);
 
     /// <summary>
@@ -566,7 +566,7 @@ internal sealed class VideoViewer
     /// <summary>
     /// Null means no crop to export: the shape is Auto, or fit mode keeps the whole picture.
     /// </summary>
-    internal VideoCropPosition? ExportCrop => aspectRatio != OutputAspectRatio.Auto && !Fit ? CropPosition : null;
+    internal VideoCropPosition? ExportCrop => aspectRatio != OutputAspectRatio.Original && !Fit ? CropPosition : null;
     /// <summary>
     /// An unset shape defaults to a centred crop (.5, .5).
     /// </summary>
@@ -679,13 +679,13 @@ internal sealed class VideoViewer
         cropPositions.Clear();
         fitModes.Clear();
         if (position is { } requestedPosition) { cropPositions[aspect] = requestedPosition; }
-        else if (aspect != OutputAspectRatio.Auto) { fitModes[aspect] = true; }
+        else if (aspect != OutputAspectRatio.Original) { fitModes[aspect] = true; }
         SetAspectRatio(aspect);
     }
 
     internal void SetFit(bool fit)
     {
-        if (!framingEnabled || aspectRatio == OutputAspectRatio.Auto) { ApplyCrop(); return; }
+        if (!framingEnabled || aspectRatio == OutputAspectRatio.Original) { ApplyCrop(); return; }
         cropOverlay.CancelGesture();
         fitModes[aspectRatio] = fit;
         ApplyCrop();
@@ -693,7 +693,7 @@ internal sealed class VideoViewer
 
     internal void SetCropPosition(VideoCropPosition position)
     {
-        if (!framingEnabled || aspectRatio == OutputAspectRatio.Auto || Fit) { return; }
+        if (!framingEnabled || aspectRatio == OutputAspectRatio.Original || Fit) { return; }
         var session = preview.MediaPlayer?.PlaybackSession;
         if (session is not null && session.NaturalVideoWidth > 0 && session.NaturalVideoHeight > 0)
         {
@@ -716,7 +716,7 @@ internal sealed class VideoViewer
     private void MoveCrop(VideoCropPosition initial, double deltaX, double deltaY)
     {
         var session = preview.MediaPlayer?.PlaybackSession;
-        if (!framingEnabled || aspectRatio == OutputAspectRatio.Auto || Fit || session is null ||
+        if (!framingEnabled || aspectRatio == OutputAspectRatio.Original || Fit || session is null ||
             session.NaturalVideoWidth == 0 || session.NaturalVideoHeight == 0) { return; }
         SetCropPosition(VideoFraming.Pan(FrameSourceWidth, FrameSourceHeight,
             aspectRatio, initial, deltaX, deltaY, preview.ActualWidth, preview.ActualHeight));
@@ -727,7 +727,7 @@ internal sealed class VideoViewer
         var session = preview.MediaPlayer?.PlaybackSession;
         var loaded = session is not null && session.NaturalVideoWidth > 0 &&
             session.NaturalVideoHeight != 0;
-        var reframing = aspectRatio != OutputAspectRatio.Auto;
+        var reframing = aspectRatio != OutputAspectRatio.Original;
         cropControls.Visibility = reframing ? Visibility.Visible : Visibility.Collapsed;
         var moving = false;
         try
@@ -809,7 +809,7 @@ internal sealed class VideoViewer
             }
             // Posters are hidden while reframing because they would show uncropped; the poster is
             // kept so it can come back later.
-            if (aspectRatio != OutputAspectRatio.Auto)
+            if (aspectRatio != OutputAspectRatio.Original)
             {
                 if (preview.PosterSource is not null) { originalPoster = preview.PosterSource; }
                 preview.PosterSource = null;
@@ -829,7 +829,7 @@ internal sealed class VideoViewer
         cropOverlay.CancelGesture();
         cropPositions.Clear();
         fitModes.Clear();
-        aspectRatio = OutputAspectRatio.Auto;
+        aspectRatio = OutputAspectRatio.Original;
         originalPoster = null;
         cropFailureReported = false;
         displayWidth = displayHeight = 0;
