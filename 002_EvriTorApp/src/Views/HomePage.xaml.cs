@@ -34,7 +34,7 @@ public sealed partial class HomePage : Page
         InitializeComponent();
         // Controls are built in code and hosted in CaptureHost, so they must exist before
         // RefreshStatus runs below.
-        CaptureControls = new CaptureControls(window, multiSelect: false, verticalAudio: true);
+        CaptureControls = new CaptureControls(window, settingsMode: false, entryMode: true);
         CaptureControls.StatusChanged += UpdateCaptureEntry;
         CaptureHost.Content = CaptureControls;
         // Release notice is claimed only when no capture is live, so a live session does not use

@@ -63,7 +63,7 @@ public sealed partial class SettingsPage : Page
     {
         this.window = window;
         InitializeComponent();
-        captureControls = new CaptureControls(window, centered: true);
+        captureControls = new CaptureControls(window, settingsMode: true);
         CaptureHost.Content = captureControls;
         ThemePicker.SelectedIndex = (int)window.Settings.Theme;
         LibraryPath.Text = App.Paths.Library;
