@@ -1,4 +1,3 @@
-using EvriTor.App.Services;
 using EvriTor.Contracts;
 using Microsoft.UI.Xaml.Navigation;
 

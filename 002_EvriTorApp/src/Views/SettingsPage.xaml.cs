@@ -1,4 +1,3 @@
-using EvriTor.App.Behavior;
 using EvriTor.Core;
 using EvriTor.Core.Accounts;
 using Microsoft.UI.Xaml;
