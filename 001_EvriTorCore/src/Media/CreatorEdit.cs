@@ -17,6 +17,8 @@ public sealed record CreatorEditProject
     public const int SchemaVersion = 1;
     public const int MaximumSegments = 128;
     public const int MaxJsonLength = 1_000_000;
+    /// <summary>A project with no edits: every value at its default.</summary>
+    public static CreatorEditProject Empty { get; } = new();
 
     public ImmutableArray<EditSegment> Segments { get; init; } = ImmutableArray<EditSegment>.Empty;
     public ImmutableArray<ZoomPunch> Zooms { get; init; } = ImmutableArray<ZoomPunch>.Empty;
@@ -148,6 +150,7 @@ public sealed class CreatorEditHistory
     private const int Limit = 100;
     private readonly LinkedList<CreatorEditProject> past = [];
     private readonly Stack<CreatorEditProject> future = [];
+    public CreatorEditHistory(CreatorEditProject current) => Current = current;
     public CreatorEditProject Current { get; private set; }
     public bool CanUndo => past.Count > 0;
     public bool CanRedo => future.Count > 0;
