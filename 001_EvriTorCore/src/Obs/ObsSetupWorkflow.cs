@@ -221,7 +221,7 @@ public sealed class ObsSetupWorkflow(IObsSetupHost host, TimeProvider? clock = n
             return;
         }
         telemetryAttempt = null;
-        await telemetry!.ObsSetupFinishedAsync(attempt, Phase == ObsSetupPhase.Ready ? ObsSetupOutcome.Ready : Phase == ObsSetupPhase.Failed ? ObsSetupOutcome.Failed : ObsSetupOutcome.Cancelled, failureCategory);
+        await telemetry!.ObsSetupFinishedAsync(attempt, Phase == ObsSetupPhase.Ready ? ObsSetupOutcome.Success : Phase == ObsSetupPhase.Failed ? ObsSetupOutcome.Failed : ObsSetupOutcome.Cancelled, failureCategory);
     }
 
     private void OpenStopped()
