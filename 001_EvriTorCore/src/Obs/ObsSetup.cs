@@ -6,9 +6,18 @@ using System.Text.Json.Nodes;
 
 namespace EvriTor.Core.Obs;
 
+/// <summary>An OBS executable and the config folder it uses; a portable one is opened with --portable.</summary>
+public sealed record ObsInstallation(string Executable, string ConfigDirectory, bool Portable);
+
+/// <summary>Where the OBS WebSocket server listens and the password it expects.</summary>
+public sealed record ObsCredentials(int Port, string Password);
+
 /// <summary>Small mechanical client for an OBS installation's own user or global setup folder.</summary>
 public sealed class ObsSetup(string backupDirectory, Func<bool>? isRunning = null)
 {
+    /// <summary>Replay length and memory limit set while preparing a running OBS.</summary>
+    public const int ActiveLoopSeconds = 30;
+    public const int ActiveLoopMegabytes = 512;
     private readonly string backup = backupDirectory;
     /// <summary>
     /// The default check looks only for a process named obs64, so an installation launched under
