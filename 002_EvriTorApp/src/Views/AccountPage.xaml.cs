@@ -156,7 +156,7 @@ public sealed partial class AccountPage : Page
                     ? "Check your inbox and spam folder for the verification link. After verifying, enter your password and sign in."
                     : "Verify your email before signing in. To request another verification email, enter your password and choose Resend verification email.", InfoBarSeverity.Informational);
             }
-            else await window.CompleteSignInAsync(signedIn: true);
+            else await window.CompleteSignInAsync(explicitSignIn: true);
         });
     }
 
