@@ -142,14 +142,14 @@ public sealed class CaptureSession : IAsyncDisposable
             if (replayState is ReplayState.Starting or ReplayState.Stopping) throw new ObsException("Check the replay state in " + AppName + " before starting capture.");
             // The replay is stopped on failure or stop only when this session started it; a buffer
             // that was already running is left alone.
-            if (replayState == ReplayState.Inactive) { ownsReplay = true; await connection.StartReplayAsync(); }
+            if (replayState == ReplayState.Offline) { ownsReplay = true; await connection.StartReplayAsync(); }
             bool active = false;
             // Polls up to 25 times, 200 ms apart, about 5 seconds, for the buffer to become Active
             // or Saving.
             for (var attempt = 0; attempt < 25 && !active; attempt++)
             {
                 var state = await connection.ReadReplayStateAsync();
-                active = state is ReplayState.Active or ReplayState.Saving;
+                active = state is ReplayState.Running or ReplayState.Saving;
                 if (!active) await Task.Delay(200);
             }
             if (!active) throw new ObsException(AppName + " has not started its replay buffer. Check the " + AppName + " output settings.");
@@ -180,7 +180,7 @@ public sealed class CaptureSession : IAsyncDisposable
                 await connection!.StopReplayAsync();
                 for (var attempt = 0; attempt < 25; attempt++)
                 {
-                    if (await connection.ReadReplayStateAsync() == ReplayState.Inactive) break;
+                    if (await connection.ReadReplayStateAsync() == ReplayState.Offline) break;
                     // After 25 checks, about 5 seconds, the state is left live and an error thrown
                     // so the user checks the capture app.
                     if (attempt == 24) throw new ObsException(AppName + " is still stopping replay capture. Check " + AppName + " before retrying.");
@@ -220,7 +220,7 @@ public sealed class CaptureSession : IAsyncDisposable
             }
             var replayState = await connection!.ReadReplayStateAsync();
             // Notices a buffer stopped in the capture app itself and ends capture to match.
-            if (IsLive && replayState == ReplayState.Inactive)
+            if (IsLive && replayState == ReplayState.Offline)
             {
                 IsLive = false;
                 ownsReplay = false;

@@ -44,7 +44,7 @@ internal static class EditRenderLayout
         }
         // Plain, unanimated cropping is handled elsewhere. This path only builds a crop when the
         // focus moves with reframe keys.
-        if (crop is null || clock is null || aspect == OutputAspectRatio.Source) return null;
+        if (crop is null || clock is null || aspect == OutputAspectRatio.Original) return null;
         var visual = VideoFraming.SourceCrop(source.Width, source.Height, aspect, crop);
         var focusY = Focus(clock, keys, key => key.FocusY);
         return $"[picture]{Crop(source.Width, source.Height, visual.Width, visual.Height, focusX, focusY)}," +

@@ -181,7 +181,7 @@ internal sealed record StreamlabsOutputRoute(
     /// since that output does not exist.
     /// </summary>
     public bool OtherReplayIdle(JsonElement model)
-        => State(model, Other) == ReplayState.Inactive
+        => State(model, Other) == ReplayState.Offline
             || (!DualOutput && !HasDisplay(model, Other));
 
     /// <summary>
