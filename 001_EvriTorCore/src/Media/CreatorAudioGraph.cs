@@ -136,3 +136,6 @@ public static class CreatorAudioGraph
         double.IsFinite(gain) ? Math.Clamp(gain, 0.0, 2.0) : 1.0;
     private static ArgumentException Invalid() => new("Invalid source audio mix or segment.");
 }
+
+/// <summary>One source audio stream kept in the mix, with its combined linear gain.</summary>
+public sealed record CreatorAudioLane(int Index, double Gain);
