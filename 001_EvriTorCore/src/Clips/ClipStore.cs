@@ -45,7 +45,7 @@ CREATE TABLE IF NOT EXISTS recordings (id TEXT PRIMARY KEY, path TEXT NOT NULL, 
     /// <summary>
     /// Every column is overwritten, so a null argument clears that column.
     /// </summary>
-    public void Update(string id, string status, string? source, string? path, double duration = 0, string? error = null)
+    public void Update(string id, string status, string? source, string? path = null, double duration = 0, string? error = null)
     {
         using var connection = Open(); using var command = connection.CreateCommand();
         command.CommandText = "UPDATE clips SET status=$status,source_path=$source,file_path=$path,duration=$duration,error=$error WHERE id=$id";
@@ -391,3 +391,6 @@ CREATE TABLE IF NOT EXISTS recordings (id TEXT PRIMARY KEY, path TEXT NOT NULL, 
         return result;
     }
 }
+
+/// <summary>One export attempt of a clip range; Status is exporting, ready, failed or cancelled.</summary>
+public sealed record ExportJob(string Id, string ClipId, string Status, string OutputPath, double Start, double End, string? Error = null);
