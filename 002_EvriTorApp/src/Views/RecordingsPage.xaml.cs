@@ -173,7 +173,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
         Timeline.CancelGesture();
         Timeline.ResetTrim();
         // Makes the reset range the new draft baseline, so HasUnsavedRange reads false afterwards.
-        Timeline.MarkSaved(Timeline.Session.Range, isDraft: true);
+        Timeline.MarkSaved(Timeline.Session.Range, updateResetTarget: false);
         viewer.LoadFraming(savedAspect, savedCrop);
         AspectBox.SelectedIndex = (int)savedAspect;
     }
@@ -841,7 +841,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
             if (trimLoaded && Selected?.Id == recording.Id)
             {
                 Timeline.SetRange(range.Start, range.End);
-                Timeline.MarkSaved(range, isDraft: false);
+                Timeline.MarkSaved(range, updateResetTarget: true);
                 savedAspect = aspect;
                 // These become the baseline that HasUnsavedTrim and DiscardTrim compare against.
                 savedCrop = crop;

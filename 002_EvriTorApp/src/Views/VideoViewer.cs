@@ -192,8 +192,8 @@ internal sealed class VideoViewer
     {
         get
         {
-            var (start, end, _) = selection();
-            return VideoReview.Duration(start, end, preview.MediaPlayer?.PlaybackSession
+            var (_, _, stored) = selection();
+            return VideoReview.Duration(stored, preview.MediaPlayer?.PlaybackSession
                 .NaturalDuration.TotalSeconds ?? 0);
         }
     }
