@@ -78,7 +78,7 @@ public sealed partial class CreatorLookInspector : UserControl
         presets = (state.Filters ?? Array.Empty<LookFilter>())
             .Where(item => Enum.IsDefined(item)).Distinct().ToArray();
         LookPreset.ItemsSource = presets.Select(value =>
-            value == LookFilter.Monochrome ? "Black and white" : value.ToString()).ToArray();
+            value == LookFilter.Mono ? "Black and white" : value.ToString()).ToArray();
         // This is -1 when the current filter is not among the presets. TryRead then falls back to
         // state.Color.Filter.
         LookPreset.SelectedIndex = Array.IndexOf(presets, state.Color.Filter);

@@ -1,4 +1,4 @@
-using System.Collections.Immutable; using System.Linq; using Microsoft.UI.Input; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml.Automation; using Microsoft.UI.Xaml.Controls; using Microsoft.UI.Xaml.Controls.Primitives; using Microsoft.UI.Xaml.Input; using Microsoft.UI.Xaml.Media; using EvriTor.Contracts.Creator; namespace EvriTor.App.Views;
+using System.Collections.Immutable; using System.Linq; using Microsoft.UI.Input; using Microsoft.UI.Xaml; using Microsoft.UI.Xaml.Automation; using Microsoft.UI.Xaml.Controls; using Microsoft.UI.Xaml.Controls.Primitives; using Microsoft.UI.Xaml.Input; using Microsoft.UI.Xaml.Media; namespace EvriTor.App.Views;
 public sealed partial class CreatorWorkspace : UserControl
 {
     private static readonly double[] Speeds=[.25,.5,.75,1,1.25,1.5,2,3,4];
@@ -17,7 +17,7 @@ public sealed partial class CreatorWorkspace : UserControl
         // Only the first registration counts. From then on the Hosted* properties return the
         // host's controls, and the built-in ones are no longer updated.
         if(hostRegistered)return;hostRegistered=true;hostTools=toolSlot;hostUndo=undo;hostRedo=redo;hostSave=save;hostInspector=inspector;
-        undo.Click+=OnUndo;redo.Click+=OnRedo;save.Click+=OnSave;HostedToolRow.Visibility=Visibility.Visible;HostedTools.Orientation=Orientation.Horizontal;RebuildTools();Apply(state);
+        undo.Click+=OnUndo;redo.Click+=OnRedo;save.Click+=OnSave;HostedToolRow.Visibility=Visibility.Visible;HostedTools.Orientation=Orientation.Vertical;RebuildTools();Apply(state);
     }
     /// <summary>
     /// Walks up the visual tree. Parts placed in a host window count as owned.
@@ -163,7 +163,7 @@ public sealed partial class CreatorWorkspace : UserControl
 				if(item.SourceStart is double sourceStart&&item.SourceEnd is double sourceEnd&&double.IsFinite(sourceStart)&&double.IsFinite(sourceEnd)&&sourceStart>=0&&sourceStart<=2_592_000&&sourceEnd>=0&&sourceEnd<=2_592_000)description+=$", source {Clock(sourceStart)} to {Clock(sourceEnd)}";
 				var tile=new ToggleButton{BorderThickness=new(1),Content=new TextBlock{Text=text,TextTrimming=TextTrimming.CharacterEllipsis},IsChecked=IsSelected(item),IsEnabled=!state.Busy,Tag=(item.Id,item.Lane),Padding=new(3),MinWidth=1,Height=32,MinHeight=0,Width=Math.Max(1,Position(end)-Position(start)-2)};
 				AutomationProperties.SetName(tile,description);ToolTipService.SetToolTip(tile,description);
-				tile.Click+=(_,_)=>{tile.IsChecked=IsSelected(item);Request(new(CreatorCommandKind.Select,item.Id,Lane:item.Lane));};
+				tile.Click+=(_,_)=>{tile.IsChecked=IsSelected(item);Request(new(CreatorCommandKind.SelectItem,item.Id,Lane:item.Lane));};
 				Canvas.SetLeft(tile,Position(start));Canvas.SetTop(tile,top+3);TimelineCanvas.Children.Add(tile);
 				if(restoreTarget is ({} id,var currentItemLane)&&id==item.Id&&currentItemLane==item.Lane)tile.Focus(FocusState.Programmatic);
 			}
@@ -176,19 +176,19 @@ public sealed partial class CreatorWorkspace : UserControl
     /// </summary>
     private void OnViewportSizeChanged(object sender,SizeChangedEventArgs args){if(Math.Abs(args.NewSize.Width-args.PreviousSize.Width)<1)return;RebuildTimeline();SetPlayhead(playhead);}
     private void OnTimelinePointerPressed(object sender,PointerRoutedEventArgs args)
-		{ if(ReferenceEquals(args.OriginalSource,TimelineCanvas)==false||duration<=0||state.Busy)return; var point=args.GetCurrentPoint(TimelineCanvas); if(!point.Properties.IsLeftButtonPressed&&point.PointerDeviceType==Microsoft.UI.Input.PointerDeviceType.Mouse)return; if(point.Position.X<HeaderWidth)return; Request(new(CreatorCommandKind.Seek,Position:Math.Clamp((point.Position.X-HeaderWidth)/(width-HeaderWidth-8),0,1)*duration));}
-    private void OnPlayheadChanged(object sender,RangeBaseValueChangedEventArgs args){if(!updating&&duration>0)Request(new(CreatorCommandKind.Seek,Position:Math.Clamp(args.NewValue,0,duration)));}
+		{ if(ReferenceEquals(args.OriginalSource,TimelineCanvas)==false||duration<=0||state.Busy)return; var point=args.GetCurrentPoint(TimelineCanvas); if(!point.Properties.IsLeftButtonPressed&&point.PointerDeviceType==Microsoft.UI.Input.PointerDeviceType.Mouse)return; if(point.Position.X<HeaderWidth)return; Request(new(CreatorCommandKind.Seek,Value:Math.Clamp((point.Position.X-HeaderWidth)/(width-HeaderWidth-8),0,1)*duration));}
+    private void OnPlayheadChanged(object sender,RangeBaseValueChangedEventArgs args){if(!updating&&duration>0)Request(new(CreatorCommandKind.Seek,Value:Math.Clamp(args.NewValue,0,duration)));}
     private void OnUndo(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Undo));private void OnRedo(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Redo));
-    private void OnSave(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Save));private void OnSplit(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Split,Position:playhead));
-    private void OnDelete(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.DeleteSelected,state.SelectedId,Lane:state.SelectedLane));
-    private void OnAddText(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.AddTextAtPlayhead,Position:playhead));
-    private void OnAddZoom(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.AddZoomAtPlayhead,Position:playhead));
+    private void OnSave(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Save));private void OnSplit(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Split,Value:playhead));
+    private void OnDelete(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.Delete,state.SelectedId,Lane:state.SelectedLane));
+    private void OnAddText(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.AddText,Value:playhead));
+    private void OnAddZoom(object sender,RoutedEventArgs args)=>Request(new(CreatorCommandKind.AddZoom,Value:playhead));
     private void OnSnap(object sender,RoutedEventArgs args)
     {
         SnapButton.IsChecked=state.Snap;
         Request(new(
             CreatorCommandKind.SetSnap,
-            Position: state.Snap ? 0 : 1));
+            Value: state.Snap ? 0 : 1));
     }
     private void OnSpeedChanged(object sender,SelectionChangedEventArgs args)
 		{ if(!updating&&SpeedBox.SelectedIndex>=0&&SpeedBox.SelectedIndex<Speeds.Length&&state.SelectedLane==CreatorLane.Video)Request(new(CreatorCommandKind.SetSpeed,state.SelectedId,Speeds[SpeedBox.SelectedIndex],Lane:CreatorLane.Video)); }

@@ -1,5 +1,3 @@
-using EvriTor.Tools.Creator;
-
 namespace EvriTor.App.Views;
 
 /// <summary>Explicit commands emitted from the workspace.</summary>
