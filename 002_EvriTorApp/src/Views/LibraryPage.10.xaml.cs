@@ -5,7 +5,7 @@ namespace EvriTor.App.Views;
 
 public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrimDraftPage
 {
-    private async void OpenFolder(object? sender, RoutedEventArgs e)
+    private async void OnReveal(object? sender, RoutedEventArgs e)
     {
         try
         {
@@ -21,7 +21,7 @@ public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrim
         catch (Exception error) { ShowError(error.Message); }
     }
 
-    private async void SaveCopy(object? sender, RoutedEventArgs e)
+    private async void OnSaveCopy(object? sender, RoutedEventArgs e)
     {
         // The selection is captured once so that the whole save uses one clip even if the user
         // selects another while the picker is open.
@@ -33,7 +33,7 @@ public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrim
             var extension = Path.GetExtension(clip.FilePath);
             var picker = new Windows.Storage.Pickers.FileSavePicker
             {
-                SuggestedFileName = Path.GetFileNameWithoutExtension(Core.Clips.ExportNaming.FileName(clip)),
+                SuggestedFileName = Path.GetFileNameWithoutExtension(Core.Clips.ExportNaming.FileName(clip, Core.Media.OutputAspectRatio.Original)),
                 DefaultFileExtension = extension
             };
             // The only offered file type is the clip's own extension, so the copy keeps its
@@ -50,7 +50,7 @@ public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrim
         finally { SaveCopyButton.IsEnabled = File.Exists(Selected?.FilePath); }
     }
 
-    private async void OpenExported(object? sender, RoutedEventArgs e)
+    private async void OnShowExport(object? sender, RoutedEventArgs e)
     {
         try
         {
@@ -63,7 +63,7 @@ public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrim
         catch (Exception error) { ShowError(error.Message); }
     }
 
-    private async Task RateAsync(int? stars)
+    private async Task SaveRatingAsync(int? stars)
     {
         var clip = Selected;
         var user = window.AccountOwner();
@@ -81,33 +81,34 @@ public sealed partial class LibraryPage : Microsoft.UI.Xaml.Controls.Page, ITrim
         catch (Exception error) { ShowError("Couldn't save the rating: " + error.Message); }
     }
 
-    private async Task VerifyCreatorPersistenceAsync(string clipId)
+    internal async Task VerifyCreatorEditsAsync(string clipId)
     {
         // The check needs the synthetic clip to be selected with its editor history and trim
         // loaded, or the commands below would act on some other state.
         if (Selected?.Id != clipId || creatorHistory is null || !trimLoaded)
             throw new IOException("The creator editor didn't load the synthetic clip.");
-        OnCreatorCommand(new(CreatorCommandKind.Mode, editorTool: CreatorTool.CutAndSpeed));
-        OnCreatorCommand(new(CreatorCommandKind.Split, timelineTime: 2));
-        OnCreatorCommand(new(CreatorCommandKind.Split, timelineTime: 3));
+        OnCreatorCommand(new(CreatorCommandKind.SelectTool, Tool: CreatorTool.CutAndSpeed));
+        OnCreatorCommand(new(CreatorCommandKind.Split, Value: 2));
+        OnCreatorCommand(new(CreatorCommandKind.Split, Value: 3));
         // Splits at 2 and 3 seconds are expected to leave three kept pieces.
         var parts = CurrentCreatorSegments();
         if (parts.Count != 3)
             throw new IOException("Splitting the real editor timeline didn't make three kept pieces.");
 
-        OnCreatorCommand(new(CreatorCommandKind.Select, segmentId: parts[1].Id, lane: CreatorLane.Video));
+        // Deleting the middle piece leaves two kept pieces 4 seconds long.
+        OnCreatorCommand(new(CreatorCommandKind.Delete, ItemId: parts[1].Id, Lane: CreatorLane.Video));
         var ripple = CurrentCreatorSegments().Last().Id;
-        // Adding a 2-second gap on the last piece shrinks the checked length to 3; undo must bring
-        // it back to 4 and redo must make it 3 again.
-        OnCreatorCommand(new(CreatorCommandKind.AddGap, segmentId: ripple, timelineTime: 2));
+        // Playing the last piece at 2× shrinks the checked length to 3; undo must bring it back to
+        // 4 and redo must make it 3 again.
+        OnCreatorCommand(new(CreatorCommandKind.SetSpeed, ItemId: ripple, Value: 2));
         VerifyCreatorLength(3);
         OnCreatorCommand(new(CreatorCommandKind.Undo));
         VerifyCreatorLength(4);
         OnCreatorCommand(new(CreatorCommandKind.Redo));
         VerifyCreatorLength(3);
-        OnCreatorCommand(new(CreatorCommandKind.Cancel));
+        OnCreatorCommand(new(CreatorCommandKind.Save));
 
-        // Cancel begins a save, so the preview is checked only after the page is no longer
+        // Save runs asynchronously, so the preview is checked only after the page is no longer
         // working.
         await WaitForCreatorVerificationAsync(() => !Working, "Save didn't finish.");
         await VerifySavedCreatorPreviewAsync(clipId, 3);

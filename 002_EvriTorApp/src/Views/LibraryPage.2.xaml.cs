@@ -6,10 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
-using EvriTor.App.Services;
 using EvriTor.Core.Clips;
 using EvriTor.Core.Media;
-using EvriTor.Core.Sharing;
 using EvriTor.Core.Speech;
 using Microsoft.Data.Sqlite;
 using Microsoft.UI.Dispatching;
@@ -552,12 +550,12 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
         bool canSplit = withCuts
             && cuts.Count < MaximumCreatorPieces
             && EvriTor.Core.Media.EditTimeline.Locate(cuts, creatorPlayhead) is { } locatedSplit
-            && locatedSplit.Position - cuts[locatedSplit.Index].Start >= .1
-            && cuts[locatedSplit.Index].End - locatedSplit.Position >= .1;
+            && locatedSplit.Source - cuts[locatedSplit.Index].Start >= .1
+            && cuts[locatedSplit.Index].End - locatedSplit.Source >= .1;
         CreatorCapabilities capabilities = withCuts
-            ? CreatorCapabilities.SplitAtPlayhead | CreatorCapabilities.DeleteSelection | CreatorCapabilities.ChangeSpeed
+            ? CreatorCapabilities.Split | CreatorCapabilities.Delete | CreatorCapabilities.Speed
             : textTool
-                ? CreatorCapabilities.DeleteSelection | CreatorCapabilities.AddText | CreatorCapabilities.EditText
+                ? CreatorCapabilities.Delete | CreatorCapabilities.AddText | CreatorCapabilities.AddZoom
                 : 0;
         CreatorPanel.Apply(new CreatorWorkspaceState(
             creatorTool,
@@ -596,7 +594,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             // Without a rendered preview, the output time is mapped back to a source position in
             // the original video.
             viewer.PauseForGesture();
-            viewer.SeekTo(clip.Position);
+            viewer.SeekTo(clip.Source);
         }
         RefreshCreatorWorkspace();
     }

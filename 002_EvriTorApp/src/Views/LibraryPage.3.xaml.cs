@@ -1,14 +1,6 @@
 using System.Collections.Immutable;
-using EvriTor.App.Services;
-using EvriTor.Core.Clipping;
 using EvriTor.Core.Clips;
-using EvriTor.Core.Database;
-using EvriTor.Core.Durations;
-using EvriTor.Core.History;
 using EvriTor.Core.Media;
-using EvriTor.Core.Metadata;
-using EvriTor.Core.Moments;
-using EvriTor.Core.Settings;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -16,7 +8,6 @@ using Windows.Media.Core;
 using Windows.Media.Playback;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
-using EvriTor.Contracts.Common;
 
 namespace EvriTor.App.Views;
 
@@ -39,7 +30,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
                 or CreatorTool.Look
                 or CreatorTool.Captions
                 or CreatorTool.Sound
-                or CreatorTool.Export:
+                or CreatorTool.Trim:
                 creatorTool = command.Tool.Value;
                 // Any tool other than Look drops the edited preview.
                 if (creatorTool != CreatorTool.Look) ReleaseCreatorPreview();
@@ -158,7 +149,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             };
             creatorLayoutInspector.ClearFollowRequested += ClearCreatorFollow;
         }
-        var portrait = SelectedAspect == OutputAspectRatio.Vertical;
+        var portrait = SelectedAspect == OutputAspectRatio.Portrait;
         var project = creatorHistory.Current;
         CreatorPanel.SetInspector(creatorLayoutInspector);
         creatorLayoutInspector.Apply(new(
@@ -182,15 +173,15 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
         // && binds tighter than ||: follow needs either a portrait or square crop, or portrait
         // with the facecam layout on, and in both cases the file and media tools.
         return mediaAvailable && (SelectedAspect is
-            OutputAspectRatio.Vertical or OutputAspectRatio.Square &&
+            OutputAspectRatio.Portrait or OutputAspectRatio.Square &&
             viewer.ExportCrop is not null ||
-            SelectedAspect == OutputAspectRatio.Vertical && project.Facecam.Enabled);
+            SelectedAspect == OutputAspectRatio.Portrait && project.Facecam.Enabled);
     }
 
     private void ApplyCreatorFacecam(FacecamLayout layout)
     {
         // Facecam layouts apply only in portrait, and picking the current layout records nothing.
-        if (Working || SelectedAspect != OutputAspectRatio.Vertical || creatorHistory is not { } history ||
+        if (Working || SelectedAspect != OutputAspectRatio.Portrait || creatorHistory is not { } history ||
             layout == history.Current.Facecam) return;
         ReleaseCreatorPreview();
         history.Apply(history.Current with {Facecam = layout});

@@ -98,7 +98,7 @@ public sealed partial class LibraryPage
         if (Down(VirtualKey.Menu)) return;
         if (control)
         {
-            if (!Working && creatorTool != CreatorTool.None && CreatorPanel.OwnsElement(focused))
+            if (!Working && creatorTool != CreatorTool.Trim && CreatorPanel.OwnsElement(focused))
             {
                 if (args.Key == VirtualKey.B && creatorTool == CreatorTool.CutAndSpeed)
                 {
@@ -133,7 +133,7 @@ public sealed partial class LibraryPage
         var targets = SelectedClipItems;
         // While the editor has focus, Delete edits the selected range/keyframe/
         // marker instead of deleting the clip. The browser keeps clip Delete.
-        if (!Working && args.Key == VirtualKey.Delete && creatorTool != CreatorTool.None
+        if (!Working && args.Key == VirtualKey.Delete && creatorTool != CreatorTool.Trim
             && CreatorPanel.OwnsElement(focused)
             && creatorSelection is { } selectedId && creatorSelectedLane is { } selectedLane)
         {

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using EvriTor.Core.Billing;
-using EvriTor.Core.Domain;
 using EvriTor.Core.Media;
 using Microsoft.UI;
 using Microsoft.UI.Input;
@@ -11,12 +9,9 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.System;
-using EvriTor.App.Services;
 using EvriTor.Core.Clips;
-using EvriTor.Core.Editing;
 using EvriTor.Core.Telemetry;
 using EvriTor.Core.Speech;
-using EvriTor.Core.Storage;
 
 namespace EvriTor.App.Views;
 
@@ -151,7 +146,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             }
         }
         // Sorting by stars or filtering to a tier both depend on ratings.
-        if (Sort == ClipSort.Rating || Filter == ClipFilter.Favorites) ApplyView();
+        if (Sort == ClipSort.HighestRated || Filter == ClipFilter.Rated) ApplyView();
     }
 
     private void OnBulkExport(object? sender, RoutedEventArgs args) =>
@@ -300,7 +295,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
                 }
                 catch (Exception exception) { failures.Add(exception.Message); }
             }
-            Reload(selectFirstWhenMissing: true);
+            Reload();
             if (failures.Count > 0)
                 ShowError(string.Join(" ", failures.Distinct().Take(3)));
             else if (clips.Count > 1)

@@ -1,5 +1,3 @@
-using EvriTor.App.Services;
-
 using EvriTor.Contracts;
 
 using Microsoft.UI.Xaml;
@@ -22,11 +20,7 @@ using Windows.Media.Playback;
 
 using EvriTor.Core;
 
-using EvriTor.Core.Capture;
-
 using EvriTor.Core.Clips;
-
-using EvriTor.Core.Library;
 
 using EvriTor.Core.Telemetry;
 
@@ -40,8 +34,6 @@ using System;
 using System.IO;
 
 using System.Linq;
-
-using EvriTor.Telemetry;
 
 using System.Threading;
 
@@ -268,50 +260,6 @@ public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
 
 
 
-    private async void OnReveal(object sender, RoutedEventArgs args)
-
-    {
-
-        try { window.Clips.Reveal(Selected ?? throw new FileNotFoundException("Select a clip first.")); }
-
-        catch (Exception error) { ShowError(error.Message); }
-
-        await Task.CompletedTask;
-
-    }
-
-
-
-    private async void OnSaveCopy(object sender, RoutedEventArgs args)
-
-    {
-
-        var clip = Selected;
-
-        if (clip?.Status != "ready") return;
-
-        try
-
-        {
-
-            SaveCopyButton.IsEnabled = false;
-
-            ExportStatus.Text = "Preparing export…";
-
-            var destination = await window.ExportClipAsync(clip, Preview.XamlRoot);
-
-            if (destination != null) ExportStatus.Text = $"Saved {Path.GetFileName(destination)}";
-
-        }
-
-        catch (Exception error) { ShowError(error.Message); }
-
-        finally { SaveCopyButton.IsEnabled = true; }
-
-    }
-
-
-
     private async void OnRetry(object sender, RoutedEventArgs args)
 
     {
@@ -446,7 +394,7 @@ public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
 
             "pending" => "Saved on this PC · will sync to your account when online.",
 
-            "conflict" => $"This clip was rated {Stars(state.AccountStars)} on another device. Your choice here is {Stars(state.Stars)}.",
+            "conflict" => $"This clip was rated {Stars(state.ConflictStars)} on another device. Your choice here is {Stars(state.Stars)}.",
 
             "local" => state.Stars == null ? "Unrated." : "Saved on this PC.",
 
@@ -456,7 +404,7 @@ public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
 
         RatingConflict.Visibility = state.Status == "conflict" ? Visibility.Visible : Visibility.Collapsed;
 
-        UseAccountRatingButton.Content = $"Use {Stars(state.AccountStars)}";
+        UseAccountRatingButton.Content = $"Use {Stars(state.ConflictStars)}";
 
         KeepLocalRatingButton.Content = $"Keep {Stars(state.Stars)}";
 
@@ -481,36 +429,6 @@ public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
         if (Selected?.Id == clipId) ShowRating(state);
 
         else Item(clipId)?.SetStars(state.Stars);
-
-    }
-
-
-
-    private async Task SaveRatingAsync(int? stars)
-
-    {
-
-        var clip = Selected;
-
-        if (clip == null) return;
-
-        var owner = window.AccountOwner();
-
-        if (owner == null) return;
-
-        try
-
-        {
-
-            var state = await window.Ratings.RateAsync(owner, clip.Id, stars);
-
-            if (Selected?.Id == clip.Id) ShowRating(state);
-
-            else Item(clip.Id)?.SetStars(state.Stars);
-
-        }
-
-        catch (Exception error) { ShowError("Couldn't save rating: " + error.Message); }
 
     }
 
@@ -686,39 +604,11 @@ public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
 
 
 
-    private async void OnExportAs(object sender, RoutedEventArgs args)
-
-    {
-
-        var clip = Selected;
-
-        if (clip == null) return;
-
-        try
-
-        {
-
-            Message.IsOpen = false;
-
-            ShowExportButton.Visibility = Visibility.Collapsed;
-
-            var destination = await window.PickReviewOutputAsync(this, Path.GetFileNameWithoutExtension(clip.FilePath) + " trim.mp4");
-
-            if (destination != null) await ExportCurrentAsync(destination);
-
-        }
-
-        catch (Exception error) { ShowError(error.Message); }
-
-    }
-
-
-
     private bool BurnSelected => IncludeCaptionsBox.IsChecked == true && BurnCaptionsBox.IsChecked == true && captions.Count > 0;
 
 
 
-    private async Task ExportCurrentAsync(string? destination)
+    private async Task ExportCurrentAsync(string? destination = null)
 
     {
 

@@ -47,7 +47,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             var segment = await window.Editing.SaveRangeAsClipAsync(clip, review.Start, review.End ?? duration,
                 editCancellation.Token);
             ExportStatus.Text = $"Saved “{segment.Title}” to the Library.";
-            Reload(select: false);
+            Reload();
         }
         catch (OperationCanceledException) { ExportStatus.Text = "Cancelled. Nothing was added."; }
         catch (Exception error) { ExportStatus.Text = "Couldn't save the range."; ShowError(error.Message); }
@@ -94,51 +94,6 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
         catch (OperationCanceledException) { ExportStatus.Text = "Transcription cancelled."; }
         catch (Exception error) { ShowError(error.Message); }
         finally { editCancellation.Dispose(); editCancellation = null; UpdateEditing(); }
-    }
-
-    async void OnShowExport(object sender, RoutedEventArgs args)
-    {
-        var clip = Selected;
-        if (clip == null) return;
-        ExportStatus.Text = "";
-        var choice = await window.ChooseExportAsync(clip);
-        ExportStatus.Text = window.ExportResultMessage(choice);
-    }
-
-    async void OnOpenExports(object sender, RoutedEventArgs args)
-    {
-        var path = window.Library.ExportRoot;
-        try
-        {
-            // Creating the folder first lets the launcher open it even before any export has been
-            // made.
-            Directory.CreateDirectory(path);
-            await Launcher.LaunchFolderPathAsync(path);
-        }
-        catch (Exception error) { ShowError(error.Message); }
-    }
-
-    async void OnDelete(object sender, RoutedEventArgs args)
-    {
-        var clip = Selected;
-        if (clip == null) return;
-        var proceed = false;
-        // Keep is the default so pressing Enter never moves the clip.
-        var confirm = new ContentDialog
-        {
-            XamlRoot = XamlRoot,
-            Title = "Move this clip to Recently Deleted?",
-            Content = $"“{clip.Title}” and any local export files will move into the companion's Recently Deleted section. Nothing is permanently removed.",
-            PrimaryButtonText = "Move to Recently Deleted",
-            CloseButtonText = "Keep",
-            DefaultButton = ContentDialogButton.Close
-        };
-        // The dialog result is not read; only the primary button sets proceed, so closing, Escape
-        // or Keep all leave the clip in place.
-        confirm.PrimaryButtonClick += (_, _) => proceed = true;
-        await confirm.ShowAsync();
-        if (!proceed) return;
-        await DeleteClipsAsync(new[] { clip });
     }
 
     /// <summary>

@@ -1,13 +1,7 @@
 using System.Collections.Immutable;
 using System.Text.Json;
-using EvriTor.App.Creator;
 using EvriTor.Core.Clips;
-using EvriTor.Core.Clips.Reviews;
-using EvriTor.Core.Integrations;
 using EvriTor.Core.Media;
-using EvriTor.Core.Stats.Metadata;
-using EvriTor.Contracts.Commands;
-using AppOperationResult = EvriTor.App.Status.AppOperationResult;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -23,9 +17,9 @@ namespace EvriTor.App.Views;
 public sealed partial class LibraryPage
 {
     private bool IsIdle() => !Working;
-    internal static string RatingText(int? value) => value is 1 ? "1 star" : value is { } number ? number + " stars" : "unrated";
+    internal static string Stars(int? value) => value is 1 ? "1 star" : value is { } number ? number + " stars" : "unrated";
 
-    private async Task DeleteClipsWithConfirmationAsync(IReadOnlyList<ClipRecord> clips)
+    private async Task ConfirmDeleteAsync(IReadOnlyList<ClipRecord> clips)
     {
         if (Working)
         {
@@ -109,7 +103,7 @@ public sealed partial class LibraryPage
         }
     }
 
-    private async void DeleteClip_Click(object sender, RoutedEventArgs e)
+    private async void OnDelete(object sender, RoutedEventArgs e)
     {
         ClipRecord? clip = Selected;
         if (clip == null)
@@ -138,7 +132,7 @@ public sealed partial class LibraryPage
         await DeleteClipAsync(clip);
     }
 
-    private async void Export_Click(object sender, RoutedEventArgs e)
+    private async void OnExportAs(object sender, RoutedEventArgs e)
     {
         ClipRecord? clip = Selected;
         if (clip == null || Working)
@@ -171,7 +165,7 @@ public sealed partial class LibraryPage
         }
     }
 
-    private async void LocateClip_Click(object sender, RoutedEventArgs e)
+    private async void OnLocate(object sender, RoutedEventArgs e)
     {
         ClipRecord? clip = Selected;
         if (clip == null || Working)
@@ -216,7 +210,7 @@ public sealed partial class LibraryPage
         }
     }
 
-    private async void OpenExports_Click(object sender, RoutedEventArgs e)
+    private async void OnOpenExports(object sender, RoutedEventArgs e)
     {
         try
         {

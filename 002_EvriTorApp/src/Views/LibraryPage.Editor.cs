@@ -7,7 +7,6 @@ namespace EvriTor.App.Views;
 
 public sealed partial class LibraryPage
 {
-    private bool editorHostWired;
     private void OnEditorShellLoaded(object sender, RoutedEventArgs args)
     {
         // Loaded can fire again after the page is unloaded and shown again; wiring more than once
@@ -103,7 +102,6 @@ public sealed partial class LibraryPage
         var seconds = TimeSpan.FromSeconds(Math.Clamp(double.IsFinite(duration) ? duration : 0, 0, 86400));
         EditorMediaMetadata.Text = "Clip · " + dimensions + seconds.ToString(@"mm\:ss");
     }
-    private bool editorFocusChangePending;
     private async void OnEditorFocusToggle(object sender, RoutedEventArgs args)
     {
         // The flag stops a second toggle from reading stale settings while a save is still in

@@ -1,14 +1,6 @@
-using EvriTor.App.Media;
-using EvriTor.App.Package;
-using EvriTor.Core.Analysis;
 using EvriTor.Core.Clips;
-using EvriTor.Core.Detection;
-using EvriTor.Core.Infrastructure;
 using EvriTor.Core.Media;
-using EvriTor.Core.Moments;
-using EvriTor.Core.Publishing;
 using EvriTor.Core.Telemetry;
-using EvriTor.Core.Transcription;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
