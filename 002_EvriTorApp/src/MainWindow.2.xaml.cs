@@ -34,9 +34,7 @@ public sealed partial class MainWindow : Window
     internal Task SettingsReady => settingsReady.Task;
     public ClipStore Clips { get; }
     public CaptureSession Capture { get; }
-    public MediaTools MediaTools { get; }
     public ClipEditing Editing { get; }
-    public SpeechTools SpeechTools { get; }
     public Transcription Transcription { get; }
     public HighlightWorkflow Highlights { get; }
     public RecordingJobs RecordingJobs { get; }
@@ -44,7 +42,6 @@ public sealed partial class MainWindow : Window
     public ClipRatings Ratings { get; }
     public FeedbackReports Feedback { get; }
     public ProductTelemetry Telemetry { get; }
-    public TelemetryIdentitySource TelemetryIdentity { get; }
     /// <summary>
     /// With no telemetry configuration the mode reports "off".
     /// </summary>

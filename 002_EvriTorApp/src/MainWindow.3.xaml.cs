@@ -14,7 +14,6 @@ using EvriTor.Core.AdminWork;
 using EvriTor.Core.Accounts;
 using EvriTor.Core.Clips;
 using EvriTor.Core.Highlights;
-using EvriTor.Core.Integrations;
 using EvriTor.Core.Media;
 using EvriTor.Core.Obs;
 using EvriTor.Core.Onboarding;
@@ -173,7 +172,7 @@ public sealed partial class MainWindow : Window
         AnalysisStore analysisStore = new(Path.Combine(App.Paths.Root, "library.sqlite"));
         // Incomplete transcriptions are kept when the store starts, so interrupted analysis work
         // is not dropped on launch.
-        analysisStore.Initialize(preserveIncompleteTranscriptions: true);
+        analysisStore.Initialize(recoverInterrupted: true);
         // Smoke tests answer analysis requests from a test handler; the real client disables
         // redirects and cookies and has no overall timeout.
         analysisHttp = IsSmokeTest
@@ -319,13 +318,7 @@ public sealed partial class MainWindow : Window
                 (command, posted) => DeliverDeckInputAsync(command, CaptureDeckIngress(posted), false));
         }
         // The capture refresh runs every second but does nothing until the app is usable.
-        captureTimer.Tick += async (_, _) =>
-        {
-            if (CanUseApp)
-            {
-                await RefreshCaptureAsync();
-            }
-        };
+        captureTimer.Tick += OnTick;
         captureTimer.Start();
         // Shutdown order: inputs and background work stop first, voice is turned off before
         // capture is disposed, and the HTTP clients are disposed last because capture and
@@ -339,13 +332,13 @@ public sealed partial class MainWindow : Window
             Updates?.ApplyOnExit();
             voiceLifetime.Cancel();
             microphoneTest?.Cancel();
-            RecordingJobs.Pause(discardUnfinished: true);
+            RecordingJobs.Pause(interrupt: true);
             captureTimer.Stop();
             hotkey?.Dispose();
             deckBridge?.Dispose();
             EndIntegrationTest();
             deckShortcuts?.Dispose();
-            await SetVoiceAsync(enabled: false, friendsNoise: 0, showSaved: false, rethrow: false);
+            await SetVoiceAsync(false, 0, false, false);
             cueSound.Dispose();
             await Capture.DisposeAsync();
             await Telemetry.DisposeAsync();

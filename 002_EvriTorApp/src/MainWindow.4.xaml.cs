@@ -1,10 +1,7 @@
 using EvriTor.App.Views;
 using EvriTor.Core;
 using EvriTor.Core.Highlights;
-using EvriTor.Core.Evidence;
 using EvriTor.Core.Obs;
-using EvriTor.Core.Settings;
-using EvriTor.Core.Library;
 using EvriTor.Core.Updates;
 using System.IO.Compression;
 using System.Runtime.InteropServices;

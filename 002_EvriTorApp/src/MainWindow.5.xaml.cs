@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task ImportRecordingAsync()
+    internal async Task ChooseRecordingAsync()
     {
         if (!CanUseApp) return;
         var picker = new FileOpenPicker();

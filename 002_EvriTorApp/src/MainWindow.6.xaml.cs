@@ -1,9 +1,5 @@
-using EvriTor.App.Pages;
-using EvriTor.App.Rendering;
-using EvriTor.App.ViewModels;
 using EvriTor.App.Views;
 using EvriTor.Core.Accounts;
-using EvriTor.Core.Capture;
 using EvriTor.Core.Telemetry;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -127,7 +123,7 @@ public sealed partial class MainWindow : Window
 				// Only the first matching test runs, so this order sets precedence when several
 				// marker files exist.
 				if (File.Exists(Path.Combine(smokeDirectory, "integrations-test.json")))
-					await VerifyIntegrationsAsync(smokeDirectory);
+					await SmokeAsync(smokeDirectory);
 				else if (VerifyAccounts)
 					await AccountIntegrationTest.RunAsync(this, ContentFrame, smokeDirectory);
 				else if (!liveTelemetryVerification && File.Exists(Path.Combine(smokeDirectory, "admin-work-test.json")))

@@ -24,7 +24,7 @@ namespace EvriTor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task OfferTutorialAsync(bool manual)
+    internal async Task StartTutorialAsync(bool manual)
     {
         // The offeringTutorial flag stops a second dialog from opening while one is already
         // showing; automatic offers are suppressed during smoke tests.

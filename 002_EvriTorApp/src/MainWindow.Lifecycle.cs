@@ -1,7 +1,5 @@
-using EvriTor.App.Capture;
 using EvriTor.Core;
 using EvriTor.Core.Highlights;
-using EvriTor.Core.Import;
 using EvriTor.Core.Obs;
 using EvriTor.Core.Speech;
 using EvriTor.App.Views;
@@ -96,7 +94,7 @@ public sealed partial class MainWindow : Window
             {
                 ObsWorkflow = new ObsSetupWorkflow(
                     host,
-                    onTelemetry: installation.App == CaptureAppKind.Obs
+                    telemetry: installation.App == CaptureAppKind.Obs
                         ? Telemetry
                         : null);
                 await ObsWorkflow.StartAsync();
@@ -137,7 +135,7 @@ public sealed partial class MainWindow : Window
                 }
 
                 done.TrySetResult(await DeliverDeckInputAsync(
-                    command, ingress, countTestCalls: false));
+                    command, ingress, defaultClipShortcut: false));
             }))
         {
             // TryEnqueue returns false when the dispatcher is not accepting work, and the command
@@ -200,7 +198,7 @@ public sealed partial class MainWindow : Window
                         return "not_ready";
                     }
 
-                    await page.CaptureControls.StartCaptureAsync(recordOnly: true);
+                    await page.CaptureControls.StartCaptureAsync(startOnly: true);
                     return Capture.IsLive ? "accepted" : "failed";
 
                 case "evritor":
@@ -370,7 +368,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            await SetVoiceAsync(false, 0, announce: true);
+            await SetVoiceAsync(false, 0, finish: true);
         }
         finally
         {
@@ -406,139 +404,12 @@ public sealed partial class MainWindow : Window
         _ => ElementTheme.Default
     };
 
-    internal static void EnsureIntegrationSmoke(bool success, string context)
+    internal static void Require(bool success, string context)
     {
         if (!success)
         {
             throw new global::System.InvalidOperationException("Integrations smoke: " + context);
         }
-    }
-
-    private async void OnReportingTick(object sender, object args)
-    {
-        await Reporting.RefreshAsync();
-    }
-
-    private string CurrentTelemetryAccount()
-    {
-        return TelemetryIdentity.Current?.AccountId;
-    }
-
-    private void OnReportingClosed(object sender, global::Microsoft.UI.Xaml.WindowEventArgs args)
-    {
-        reportingTimer.Stop();
-        Reporting.Dispose();
-    }
-
-    private string AnalysisUsageScope()
-    {
-        // Accounts are required except in smoke tests that do not verify accounts, which use a
-        // fixed usage scope.
-        if (!IsSmokeTest || VerifyAccounts)
-        {
-            return Account.User?.UsageScope
-                ?? throw new global::EvriTor.Core.Highlights.AiAnalysisException(
-                    "signed_out", "Sign in before analyzing a recording.", false);
-        }
-
-        return "native-smoke-test";
-    }
-
-    private async global::System.Threading.Tasks.Task EnsureAccountOnlineAsync(global::System.Threading.CancellationToken token)
-    {
-        if (VerifyAccounts)
-        {
-            await Account.RequireOnlineAsync(token);
-        }
-    }
-
-    private string CurrentExportFolder()
-    {
-        return Settings.ExportFolder;
-    }
-
-    private async global::System.Threading.Tasks.Task RunRecordingJobAsync(global::EvriTor.Core.Highlights.RecordingJob job, global::System.Action<string, double?, double?> report, global::System.Action checkpoint, global::System.Threading.CancellationToken token)
-    {
-        // Checkpoint runs before and after the tool installs so a pause or cancel takes effect
-        // before the long analysis starts.
-        checkpoint();
-        await MediaTools.InstallAsync(
-            new global::EvriTor.Core.Highlights.InlineProgress<double>(
-            value => report($"Downloading video support · {value:P0}", null, null)),
-            token);
-        await SpeechTools.InstallAsync(
-            new global::EvriTor.Core.Highlights.InlineProgress<string>(
-            message => report(message, null, null)),
-            token);
-        checkpoint();
-
-        // Single throws if the recording is missing or its id is duplicated, which fails the job
-        // rather than analysing the wrong item.
-        var recording = Clips.Recordings().Single(item => item.Id == job.RecordingId);
-        await Highlights.AnalyzeAsync(recording,
-            Analysis,
-            new global::EvriTor.Core.Highlights.InlineProgress<string>(
-                message => report(message, null, null)),
-            token,
-            job.Options,
-            checkpoint,
-            new global::EvriTor.Core.Highlights.InlineProgress<
-                global::EvriTor.Core.Speech.TranscriptionProgress>(
-                progress => report(progress.Message, progress.CompletedSeconds, progress.TotalSeconds)),
-            job.AnalysisId,
-            job.RetryConfirmed);
-    }
-
-    private void OnIssueReportingClosed(object sender, global::Microsoft.UI.Xaml.WindowEventArgs args)
-    {
-        StopIssueReporting();
-    }
-
-    private void OnActualThemeChanged(global::Microsoft.UI.Xaml.FrameworkElement sender, object args)
-    {
-        UpdateCaptionColors();
-    }
-
-    private void OnDeckClipPosted(uint posted)
-    {
-        // The result is discarded; deck clip posts are fire-and-forget and count toward test
-        // calls, other posted commands do not.
-        _ = DeliverDeckInputAsync("evritor",
-            CaptureDeckIngress(posted), countTestCalls: true);
-    }
-
-    private void OnDeckCommandPosted(string command, uint posted)
-    {
-        _ = DeliverDeckInputAsync(command,
-            CaptureDeckIngress(posted), false);
-    }
-
-    private async void OnShellClosed(object sender, global::Microsoft.UI.Xaml.WindowEventArgs args)
-    {
-        // Handlers are detached before disposal so no change event reaches a window that is
-        // closing.
-        AdminWork.Changed -= OnAdminChanged;
-        AdminWork.Dispose();
-        Admin.Changed -= OnAdminChanged;
-        Admin.Dispose();
-        Updates?.ApplyOnExit();
-        voiceLifetime.Cancel();
-        microphoneTest?.Cancel();
-        RecordingJobs.Pause(true);
-        captureTimer.Stop();
-        hotkey?.Dispose();
-        deckBridge?.Dispose();
-        EndIntegrationTest();
-        deckShortcuts?.Dispose();
-        // Voice is turned off before the cue sound and capture are disposed, and the HTTP clients
-        // are disposed last, after the telemetry that may still use them.
-        await SetVoiceAsync(false, 0, false);
-        cueSound.Dispose();
-        await Capture.DisposeAsync();
-        await Telemetry.DisposeAsync();
-        telemetryHttp.Dispose();
-        accountHttp.Dispose();
-        analysisHttp.Dispose();
     }
 
     private readonly record struct DeckIngress(

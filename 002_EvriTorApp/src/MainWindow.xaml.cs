@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.Windows.Storage;
 using Microsoft.Windows.Storage.Pickers;
 using EvriTor.Core;
-using EvriTor.Core.Auth;
 using EvriTor.Core.AdminInbox;
 using EvriTor.Core.AdminWork;
 using EvriTor.Core.Clips;
@@ -17,9 +16,6 @@ using EvriTor.Core.Media;
 using EvriTor.Core.Obs;
 using EvriTor.Core.Telemetry;
 using EvriTor.Core.Onboarding;
-using EvriTor.Core.Voice;
-using EvriTor.Core.Web;
-using EvriTor.Core.Interop;
 using EvriTor.Contracts;
 using Velopack;
 using NAudio.Wave;
@@ -35,60 +31,36 @@ using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Text.Json;
-using WindowState = EvriTor.App.Services.WindowState;
 
 namespace EvriTor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private readonly CancellationTokenSource issueLifetime = new();
     private string? analysisIssueOwner;
     private string? lastFailedAnalysis;
-    private readonly Dictionary<string, DateTimeOffset> recentIssues = new();
-    private readonly CueSound cueSound = new();
     private CustomCueSoundStore? customCueSounds;
-    private readonly object integrationIngressGate = new();
     private bool integrationTesting;
     private long deckInputEpoch;
     private long deckModeChanged;
-    private readonly SemaphoreSlim replayLengthEdits = new(1, 1);
     private (int Generation, int Seconds)? failedReplayLength;
-    private string replayLengthError = "";
-    private readonly DispatcherTimer reportingTimer = new()
-    {
-        Interval = TimeSpan.FromSeconds(15)
-    };
     private bool trimGuardOpen;
     private ContentDialog? tutorialWelcome;
     private bool offeringTutorial;
     private bool tutorialAction;
-    private readonly AppSettingsEditor settingsEditor;
     private readonly string? smokeDirectory;
     private readonly bool liveTelemetryVerification;
-    private readonly Stopwatch startup;
     private bool loaded;
     private ClipHotkey? hotkey;
     private StreamDeckBridge? deckBridge;
     private DeckShortcuts? deckShortcuts;
     private bool deckBusy;
-    private readonly DispatcherTimer captureTimer;
     private int ticks;
-    private readonly TaskCompletionSource settingsReady;
     private readonly HttpClient analysisHttp;
     private readonly HttpClient? reviewHttp;
     private readonly TelemetryConfiguration? telemetryConfiguration;
-    private readonly HttpClient accountHttp;
     private bool accountTransition;
-    private readonly SemaphoreSlim captureLifecycle;
-    private readonly HttpClient telemetryHttp;
-    private readonly HashSet<string> sessionClipIds;
     private VoiceCapture? voice;
-    private readonly SemaphoreSlim voiceOperation;
-    private readonly CancellationTokenSource voiceLifetime;
     private CancellationTokenSource? microphoneTest;
-    private string? voiceStatus;
-    private string? lastHeard;
-    private string? lastVoiceWarning;
     private bool captureTick;
     private int voiceGeneration;
     private string? lastFocusedLibraryClipId;
@@ -119,7 +91,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 await Issues!.ReportAsync(account, area, code, IssueVersion, IsAdminInboxReview,
-                    cancellation: issueLifetime.Token);
+                    token: issueLifetime.Token);
             }
             catch { }
         });
@@ -166,8 +138,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 await Task.Run(() => Issues!.ReportAsync(owner, "app", "app_crash",
-                    version, IsAdminInboxReview, id.ToString("D"), issueLifetime.Token,
-                    mayTruncateVersion: false));
+                    version, IsAdminInboxReview, id.ToString("D"), issueLifetime.Token));
             }
             catch { }
         }
@@ -189,7 +160,7 @@ public sealed partial class MainWindow : Window
             // export_failed report under a fixed owner.
             await Task.Run(() => Issues!.ReportAsync("native-smoke-test",
                 "export", "export_failed", IssueVersion,
-                true, cancellation: issueLifetime.Token));
+                true, token: issueLifetime.Token));
         }
     }
     public void OpenAdminAdvancedTickets() => OpenAdminPrivate("tickets");
@@ -428,10 +399,9 @@ public sealed partial class MainWindow : Window
         RecordingsTab.IsChecked = ContentFrame.Content is Views.RecordingsPage;
         // The confirm dialog runs without being awaited. Returning true tells the caller to stop;
         // the continuation runs later if the user confirms.
-        _ = ConfirmTrimNavigationAsync(draft, continuation);
+        _ = ConfirmDiscardTrimAsync(draft, continuation);
         return true;
     }
-    internal TutorialSession Tutorial { get; } = new();
     private void InitializeTutorial()
     {
         TutorialOverlay.NextRequested += async () => await ContinueTutorialAsync();
