@@ -552,7 +552,7 @@ public sealed partial class MainWindow : Window
         LogTo("telemetry.log", message);
     }
 
-    static void LogTo(string file, string message)
+    internal static void LogTo(string file, string message)
     {
         // A single lock serializes all log writes across threads and files.
         lock (telemetryLogGate)
