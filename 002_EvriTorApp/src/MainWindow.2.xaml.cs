@@ -73,7 +73,7 @@ public sealed partial class MainWindow : Window
         bool connected = Capture.IsConnected && !(ObsWorkflow?.Pending ?? false);
         // Audio counts as ready once it is verified, or once the user has explicitly acknowledged
         // unverified audio on the Home page.
-        bool audioReady = Capture.Audio.State == ObsAudioState.Verified
+        bool audioReady = Capture.Audio.State == ObsAudioState.Configured
             || (ContentFrame.Content is HomePage home && home.CaptureControls.TutorialAudioAcknowledged);
         return new TutorialReadiness(connected, audioReady, ContentFrame.Content is FeedbackPage);
     }
@@ -115,19 +115,19 @@ public sealed partial class MainWindow : Window
             return;
         }
         // The Recording step lives on the Recordings page; the earlier steps live on Home.
-        if (Tutorial.Step == TutorialStep.Recording)
+        if (Tutorial.Step == TutorialStep.UseRecording)
         {
             OpenRecordings();
         }
         // These range tests rely on the declared order of the TutorialStep values.
-        if (Tutorial.Step is >= TutorialStep.ChooseWorkflow and <= TutorialStep.Clip)
+        if (Tutorial.Step is >= TutorialStep.ChooseWorkflow and <= TutorialStep.SaveMoment)
         {
             OpenHome();
             if (ContentFrame.Content is HomePage home && !Capture.IsLive
-                && Tutorial.Step is >= TutorialStep.Connect and <= TutorialStep.Clip)
+                && Tutorial.Step is >= TutorialStep.ConnectCapture and <= TutorialStep.SaveMoment)
             {
                 home.ShowCaptureSetup();
-                if (Tutorial.Step == TutorialStep.Audio)
+                if (Tutorial.Step == TutorialStep.CheckAudio)
                 {
                     home.CaptureControls.ShowTutorialCaptureOptions();
                 }
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
                 action = "Click one of the two starting buttons.";
                 note = "Nothing starts automatically. Skip whenever you want.";
                 break;
-            case TutorialStep.Connect:
+            case TutorialStep.ConnectCapture:
                 target = controls?.FindName("CaptureAppPicker") as FrameworkElement;
                 title = "Connect your capture app.";
                 body = "Choose OBS Studio or Streamlabs Desktop, then use the setup button below. Finish any first-time screens in "
@@ -186,7 +186,7 @@ public sealed partial class MainWindow : Window
                     : "Use Set up " + CaptureAppName + " and wait for Connected.";
                 note = "Keep your scenes. Existing recording and restart safeguards still apply.";
                 break;
-            case TutorialStep.Audio:
+            case TutorialStep.CheckAudio:
                 target = controls?.FindName("CaptureOptions") as FrameworkElement;
                 title = "Make sure your clips have sound.";
                 body = "Select Show " + CaptureAppName
@@ -198,7 +198,7 @@ public sealed partial class MainWindow : Window
                         : "After checking the recording audio, select Next.";
                 note = "A connected app does not prove that a particular sound is present. Confirm your recording tracks.";
                 break;
-            case TutorialStep.Clip:
+            case TutorialStep.SaveMoment:
                 target = Capture.IsLive
                     ? home?.SessionView.FindName("SessionMarkButton") as FrameworkElement
                     : home?.FindName("CaptureEntryButton") as FrameworkElement;
@@ -211,7 +211,7 @@ public sealed partial class MainWindow : Window
                     : Capture.IsLive ? "Save a moment with Mark clip." : "Click Start capture when you are ready.";
                 note = "Early clips can be shorter while replay history builds.";
                 break;
-            case TutorialStep.Recording:
+            case TutorialStep.UseRecording:
                 if (page is RecordingsPage recordings)
                 {
                     FrameworkElement? browse = recordings.FindName("BrowseButton") as FrameworkElement;
@@ -244,7 +244,7 @@ public sealed partial class MainWindow : Window
         }
         // During early setup steps a live capture takes over the overlay and points it at End
         // session, because setup cannot be reviewed while capturing.
-        if (Capture.IsLive && Tutorial.Step is >= TutorialStep.ChooseWorkflow and <= TutorialStep.Audio)
+        if (Capture.IsLive && Tutorial.Step is >= TutorialStep.ChooseWorkflow and <= TutorialStep.CheckAudio)
         {
             target = home?.SessionView.FindName("EndSessionButton") as FrameworkElement;
             title = "Your capture is still running.";

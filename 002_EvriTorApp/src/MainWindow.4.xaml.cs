@@ -599,7 +599,7 @@ private void OpenFeedbackCore(bool preferFeatureRequest = false)
 
     public async Task ConnectObsAsync(ObsInstallation installation)
     {
-        await ConnectCaptureAsync(CaptureAppInstallation.FromObs(installation), launchCaptureApp: true);
+        await ConnectCaptureAsync(CaptureAppInstallation.FromObs(installation), prepare: true);
     }
 
     public async Task SwitchCaptureAppAsync(CaptureAppKind app)

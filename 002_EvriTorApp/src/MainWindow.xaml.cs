@@ -343,7 +343,7 @@ public sealed partial class MainWindow : Window
         try
         {
             if (await Capture.SyncReplayLengthAsync(seconds, Path.Combine(App.Paths.Root,
-                "ReplayLengthBackups")) == ReplayLengthSyncResult.NeedsReconnect)
+                "ReplayLengthBackups")) == ReplayLengthSyncResult.Unavailable)
                 throw new IOException($"Reconnect to {CaptureAppName}, then retry clip length.");
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
