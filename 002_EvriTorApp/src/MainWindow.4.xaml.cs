@@ -1,10 +1,7 @@
 using EvriTor.App.Views;
 using EvriTor.Core;
 using EvriTor.Core.Highlights;
-using EvriTor.Core.Evidence;
 using EvriTor.Core.Obs;
-using EvriTor.Core.Settings;
-using EvriTor.Core.Library;
 using EvriTor.Core.Updates;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
@@ -602,7 +599,7 @@ private void OpenFeedbackCore(bool preferFeatureRequest = false)
 
     public async Task ConnectObsAsync(ObsInstallation installation)
     {
-        await ConnectCaptureAsync(CaptureAppInstallation.FromObs(installation), launchCaptureApp: true);
+        await ConnectCaptureAsync(CaptureAppInstallation.FromObs(installation), prepare: true);
     }
 
     public async Task SwitchCaptureAppAsync(CaptureAppKind app)
