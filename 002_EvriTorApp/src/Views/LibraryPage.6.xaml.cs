@@ -45,7 +45,7 @@ namespace EvriTor.App.Views;
 
 
 
-public sealed partial class LibraryPage : ITrimDraftPage, IComponentConnector
+public sealed partial class LibraryPage : ITrimDraftPage
 
 {
 

@@ -14,6 +14,7 @@ using Windows.Storage;
 using Windows.System;
 using Windows.UI;
 using WinRT.Interop;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace EvriTor.App.Views;
 
