@@ -40,6 +40,18 @@ internal sealed class StreamDeckBridge : IDisposable
             catch (UnauthorizedAccessException) { await DelayAsync(cancel).ConfigureAwait(false); }
         }
     }
+    /// <summary>
+    /// The client side of the bridge: sends one command line and returns the one-word reply,
+    /// read with the same line rules as the command.
+    /// </summary>
+    internal static async Task<string> SendCommandAsync(string command, string pipeName)
+    {
+        await using var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.CurrentUserOnly | PipeOptions.Asynchronous);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await client.ConnectAsync(timeout.Token).ConfigureAwait(false);
+        await client.WriteAsync(Encoding.ASCII.GetBytes(command + "\n"), timeout.Token).ConfigureAwait(false);
+        return await ReadAsync(client, timeout.Token).ConfigureAwait(false);
+    }
     static async Task DelayAsync(CancellationToken cancel) { try { await Task.Delay(250, cancel).ConfigureAwait(false); } catch (OperationCanceledException) { } }
     static async Task<string> ReadAsync(Stream stream, CancellationToken token)
     {
