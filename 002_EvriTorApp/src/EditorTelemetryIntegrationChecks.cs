@@ -1,11 +1,10 @@
-#if EVRITOR_TEST_MODE
 namespace EvriTor.App;
 using System.Text.Json;
 using System.IO;
 using EvriTor.Core.Telemetry;
 internal static class EditorTelemetryIntegrationChecks {
     internal static async Task Verify(string surface, string directory, params string[] required) {
-        var store = new TelemetryStore(Path.Combine(Paths.Root, "telemetry.sqlite"));
+        var store = new TelemetryStore(Path.Combine(App.Paths.Root, "telemetry.sqlite"));
         TelemetryEvent[] events = [];
         var end = DateTimeOffset.UtcNow.AddSeconds(10);
         while (true) {
@@ -19,4 +18,3 @@ internal static class EditorTelemetryIntegrationChecks {
         await File.WriteAllTextAsync(Path.Combine(directory, "editor-telemetry.json"), JsonSerializer.Serialize(new { realTests = true, realEvents = true, untouchedOriginalVerified = false, editor = surface, events = events.GroupBy(e => e.Properties["stage"].ToString()).ToDictionary(g => g.Key, g => g.Count()) }));
     }
 }
-#endif

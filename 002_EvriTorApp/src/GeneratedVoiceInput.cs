@@ -1,4 +1,3 @@
-#if EVRITOR_TEST_MODE
 namespace EvriTor.App;
 
 using System.Linq;
@@ -10,6 +9,8 @@ internal sealed class GeneratedVoiceInput : IWaveIn
 {
     string path;
     bool recording;
+    // The generated wave plays as the 16 kHz 16-bit mono audio the real microphone is opened with.
+    public GeneratedVoiceInput(string path) { this.path = path; WaveFormat = new(16_000, 16, 1); }
     public WaveFormat WaveFormat { get; set; }
     public event EventHandler<WaveInEventArgs>? DataAvailable;
     public event EventHandler<StoppedEventArgs>? RecordingStopped;
@@ -27,4 +28,3 @@ internal sealed class GeneratedVoiceInput : IWaveIn
 
     public void Fail() => RecordingStopped?.Invoke(this, new StoppedEventArgs(new IOException("Generated microphone disconnect")));
 }
-#endif

@@ -158,7 +158,7 @@ internal static class SpeechIntegrationTest
         byte[] pcm)
     {
         var timer = Stopwatch.StartNew();
-        var first = await window.Transcription.OpenLiveSessionAsync();
+        var first = await window.Transcription.OpenLiveSessionAsync(null, CancellationToken.None);
         var warmup = timer.Elapsed.TotalSeconds;
         var processId = first.ProcessId;
         try
