@@ -207,7 +207,7 @@ internal static class HighlightIntegrationTest
         await SmokeTest.SaveScreenshotAsync(limit!, Path.Combine(directory, "daily-limit.png"));
         ((IInvokeProvider)new ButtonAutomationPeer(FindButton(limit!, "PrimaryButton") ?? throw new IOException("The daily limit has no Pro interest action.")).GetPattern(PatternInterface.Invoke)).Invoke();
         await UntilAsync(() => limit!.Content?.ToString()?.Contains("Thanks for your interest", StringComparison.Ordinal) == true, 5, "Explicit Pro interest was not saved locally.");
-        if (await window.Telemetry.ProInterestAsync() == Core.Telemetry.ProInterestState.Unknown) throw new IOException("Pro interest was not persisted.");
+        if (await window.Telemetry.ProInterestAsync() == Core.Telemetry.ProInterestState.Unavailable) throw new IOException("Pro interest was not persisted.");
         await SmokeTest.SaveScreenshotAsync(limit!, Path.Combine(directory, "pro-interest.png"));
         events = telemetryStore.Events();
         // Exactly one of each event is expected; a second would mean the limit dialog or the

@@ -30,7 +30,7 @@ internal static class ObsIntegrationTest
         Invoke(home, "SetupButton");
         await UntilAsync(() => window.Capture.IsConnected, 45, "OBS setup did not connect.");
         await UntilAsync(() =>
-            window.ObsWorkflow is { Busy: false, Phase: ObsSetupPhase.Connected }, 10,
+            window.ObsWorkflow is { Busy: false, Phase: ObsSetupPhase.Ready }, 10,
             "OBS setup did not finish reporting its outcome.");
         var cue = new TelemetryStore(System.IO.Path.Combine(App.Paths.Root, "telemetry.sqlite")).Events();
         Require(cue.Count(item => item.Name == "obs_setup_started") == 1,
@@ -331,7 +331,7 @@ internal static class ObsIntegrationTest
         await Task.Delay(1500);
         home.RefreshStatus();
         Invoke(home, "SetupButton");
-        await UntilAsync(() => window.ObsWorkflow is { Phase: ObsSetupPhase.Restart }, 15,
+        await UntilAsync(() => window.ObsWorkflow is { Phase: ObsSetupPhase.WaitingForClose }, 15,
             "Running OBS did not offer restart for replay setup.");
         home.RefreshStatus();
         await Task.Delay(200);
@@ -350,7 +350,7 @@ internal static class ObsIntegrationTest
         ((IInvokeProvider)new ButtonAutomationPeer((Button)(FindControl(home.RestartDialog!, "PrimaryButton")
                ?? throw new IOException("Restart confirmation button was missing.")))
             .GetPattern(PatternInterface.Invoke)).Invoke();
-        await UntilAsync(() => window.Capture.IsConnected && window.ObsWorkflow is { Phase: ObsSetupPhase.Connected },
+        await UntilAsync(() => window.Capture.IsConnected && window.ObsWorkflow is { Phase: ObsSetupPhase.Ready },
             45, "Confirmed restart did not reopen and reconnect OBS.");
         Require(!window.VoiceListening && !window.Capture.IsLive, "Setup unexpectedly enabled listening.");
         await window.Capture.CheckAudioAsync();
@@ -386,7 +386,7 @@ internal static class ObsIntegrationTest
             await readyControl.RequestAsync("SetCurrentProgramScene", new { sceneName = "Basic listening check" });
             await window.Capture.CheckAudioAsync();
             home.RefreshStatus();
-            Require(window.Capture.Audio.State == ObsAudioState.Ready,
+            Require(window.Capture.Audio.State == ObsAudioState.Configured,
                 "Generated scene audio was not detected on the recording track.");
             Require(primary.Content.ToString() == "Start capture" && primary.IsEnabled,
                 "Ready primary action is not Start capture.");

@@ -21,8 +21,8 @@ internal static class ReframeIntegrationTest
         var reports = new List<object>();
         var sourceInfo = await new MediaProcessor(window.MediaTools.Ffmpeg,
             window.MediaTools.Ffprobe).ProbeAsync(source);
-        foreach (var aspect in new[] { OutputAspectRatio.Square, OutputAspectRatio.Vertical,
-            OutputAspectRatio.YouTubeShort })
+        foreach (var aspect in new[] { OutputAspectRatio.Square, OutputAspectRatio.Portrait,
+            OutputAspectRatio.Landscape })
         {
             // Selecting by index assumes the picker items follow the OutputAspectRatio enum order.
             picker.SelectedIndex = (int)aspect;
@@ -101,9 +101,9 @@ internal static class ReframeIntegrationTest
         Microsoft.UI.Xaml.Controls.Frame frame, Views.LibraryPage page)
     {
         var picker = (Microsoft.UI.Xaml.Controls.ComboBox)page.FindName("AspectBox");
-        // Index 1 must be Square, because the saved record is checked against
-        // OutputAspectRatio.Square below.
-        picker.SelectedIndex = 1;
+        // The picker items follow the OutputAspectRatio enum order, and the saved record is
+        // checked against OutputAspectRatio.Square below.
+        picker.SelectedIndex = (int)OutputAspectRatio.Square;
         await Task.Delay(150);
         var overlay = (Views.ReframeOverlay)page.FindName("CropOverlay");
         overlay.BeginDrag();

@@ -309,16 +309,16 @@ internal static class SmokeTest
         public string AppName => "OBS";
         public bool IsConnected => true;
         public Task<ReplayConfiguration> ReadReplayConfigurationAsync(CancellationToken cancellationToken = default) => Task.FromResult(new ReplayConfiguration(true, seconds));
-        public Task<ReplayState> ReadReplayStateAsync(CancellationToken cancellationToken = default) => Task.FromResult(active ? ReplayState.Active : ReplayState.Inactive);
+        public Task<ReplayState> ReadReplayStateAsync(CancellationToken cancellationToken = default) => Task.FromResult(active ? ReplayState.Running : ReplayState.Offline);
         public Task StartReplayAsync(CancellationToken cancellationToken = default) { active = true; return Task.CompletedTask; }
         public Task StopReplayAsync(CancellationToken cancellationToken = default) { active = false; return Task.CompletedTask; }
         public Task<ReplayLengthSyncResult> SetReplayLengthAsync(int value, string backupDirectory, CancellationToken cancellationToken = default)
         {
             Calls++;
-            // Returning ReplayStreamRequired while anything is live is what forces the window to
+            // Returning OutputsActive while anything is live is what forces the window to
             // keep the edit pending rather than applying it mid-capture.
-            if (active || OtherOutputActive) return Task.FromResult(ReplayLengthSyncResult.ReplayStreamRequired);
-            // With IgnoreWrites the write still counts as Verified but leaves seconds unchanged,
+            if (active || OtherOutputActive) return Task.FromResult(ReplayLengthSyncResult.OutputsActive);
+            // With IgnoreWrites the write still counts as Applied but leaves seconds unchanged,
             // so a later read disagrees with the request and the window must report an error
             // instead of success.
             if (!IgnoreWrites)
@@ -326,7 +326,7 @@ internal static class SmokeTest
                 seconds = value;
                 Applied.Add(value);
             }
-            return Task.FromResult(ReplayLengthSyncResult.Verified);
+            return Task.FromResult(ReplayLengthSyncResult.Applied);
         }
         public Task<Core.Obs.ObsAudioReadiness> CheckAudioAsync(CancellationToken cancellationToken = default) => Task.FromResult(Core.Obs.ObsAudioReadiness.Unknown);
         public Task<string> SaveReplayAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();

@@ -39,7 +39,7 @@ internal static class StreamlabsIntegrationTest
             var home = (HomePage)frame.Content;
             home.ShowCaptureSetup();
             ((ComboBox)home.CaptureControls.FindName("CaptureAppPicker")).SelectedIndex = 1;
-            await Until(() => window.Settings.CaptureApp == CaptureAppKind.StreamlabsDesktop && !window.CaptureConfigurationBusy, 10, "The provider picker did not switch to Streamlabs.");
+            await Until(() => window.Settings.CaptureApp == CaptureAppKind.Streamlabs && !window.CaptureConfigurationBusy, 10, "The provider picker did not switch to Streamlabs.");
             await window.UpdateSettingsAsync(current => current with { StreamlabsExecutable = options.Executable, VoiceTriggerEnabled = options.VoiceWave is not null });
             window.OpenHome();
             await Task.Delay(300);
@@ -59,7 +59,7 @@ internal static class StreamlabsIntegrationTest
             captureChanged = true;
             // Falls back to the executable from the options when nothing is selected. The empty
             // string and false are passed through as given.
-            var automatic = window.SelectedCapture ?? new CaptureAppInstallation(CaptureAppKind.StreamlabsDesktop, options.Executable, "", false);
+            var automatic = window.SelectedCapture ?? new CaptureAppInstallation(CaptureAppKind.Streamlabs, options.Executable, "", false);
             await window.ConnectCaptureAsync(automatic, true);
             await Until(() => window.Capture.IsConnected && window.ObsWorkflow is not null && !window.ObsWorkflow.Pending && !window.ObsWorkflow.Busy, 60, "Automatic Streamlabs setup did not become ready.");
             Require(!window.Capture.IsLive && !window.VoiceListening, "Setup started capture or microphone without a start action.");
@@ -100,7 +100,7 @@ internal static class StreamlabsIntegrationTest
             await Until(() => !window.Capture.IsLive && !window.VoiceListening, 15, "End capture did not stop this session.");
             Require(IsIdle(await control.InvokeAsync("StreamingService", "getModel")), "The replay started by the test was left running.");
             await window.Capture.DetachAsync();
-            await window.ConnectCaptureAsync(new CaptureAppInstallation(CaptureAppKind.StreamlabsDesktop, options.Executable, "", false), true);
+            await window.ConnectCaptureAsync(new CaptureAppInstallation(CaptureAppKind.Streamlabs, options.Executable, "", false), true);
             Require(window.Capture.IsConnected, "Remembered Streamlabs could not reconnect.");
             // The replay buffer is started directly through the tool rather than by the app. This
             // shows that a later stop in the app leaves an externally started replay running.

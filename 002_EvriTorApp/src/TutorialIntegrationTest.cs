@@ -24,7 +24,7 @@ internal static class TutorialIntegrationTest
         window.BeginTutorial();
         await Task.Delay(180);
         if (frame.Content is not HomePage home || coach.Visibility is not Visibility.Visible
-            || window.Tutorial.Step is not TutorialStep.FirstCapture)
+            || window.Tutorial.Step is not TutorialStep.ChooseWorkflow)
             throw new InvalidOperationException("The tutorial did not open on the real Home controls.");
         // Next stays disabled until a workflow is picked, so the first step cannot be passed
         // without a choice.
@@ -34,7 +34,7 @@ internal static class TutorialIntegrationTest
         await Task.Delay(180);
         // Choosing capture must move to ConnectApp, aim the coach at the real app picker, open the
         // setup expander, and keep Next disabled until a real connection exists.
-        if (window.Tutorial.Step is not TutorialStep.ConnectApp
+        if (window.Tutorial.Step is not TutorialStep.ConnectCapture
             || !ReferenceEquals(coach.Target, home.CaptureControls.FindName("CaptureAppPicker"))
             || !((Expander)home.FindName("CaptureSetup")).IsExpanded
             || ((Button)coach.FindName("NextButton")).IsEnabled)
@@ -87,7 +87,7 @@ internal static class TutorialIntegrationTest
         window.BeginTutorial();
         // The tutorial is driven straight to the recording path through its API, so no clip has to
         // be imported; Back from feedback must then land on EditClip on the recordings page.
-        window.Tutorial.ChooseWorkflow(TutorialWorkflow.ImportAndEdit);
+        window.Tutorial.ChooseWorkflow(TutorialWorkflow.Recording);
         window.Tutorial.NoteRecordingImported();
         window.Tutorial.Continue(new(ConfigurationComplete: false, CaptureReady: false,
             TrustedForAction: false));
@@ -95,7 +95,7 @@ internal static class TutorialIntegrationTest
         await Task.Delay(120);
         Invoke((FrameworkElement)coach.FindName("BackButton"));
         await Task.Delay(180);
-        if (window.Tutorial.Step is not TutorialStep.EditClip
+        if (window.Tutorial.Step is not TutorialStep.UseRecording
             || frame.Content is not RecordingsPage || coach.Visibility is not Visibility.Visible)
             throw new InvalidOperationException("Back from recording feedback must restore the recording coach and page.");
         Invoke((FrameworkElement)coach.FindName("SkipButton"));
@@ -132,7 +132,7 @@ internal static class TutorialIntegrationTest
         }
         public Task StopReplayAsync(CancellationToken cancellationToken = default)
         {
-            state = ReplayState.Stopped;
+            state = ReplayState.Offline;
             return Task.CompletedTask;
         }
         /// <summary>
@@ -142,7 +142,7 @@ internal static class TutorialIntegrationTest
         public Task<string> SaveReplayAsync(CancellationToken cancellationToken = default)
             => throw new NotSupportedException("This UI fixture never captures media.");
         public Task<ObsAudioReadiness> CheckAudioAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult(new ObsAudioReadiness(ObsAudioState.Ready, "Test recording route configured"));
+            => Task.FromResult(new ObsAudioReadiness(ObsAudioState.Configured, "Test recording route configured"));
         public ValueTask DisposeAsync()
         {
             IsConnected = false;
@@ -168,7 +168,7 @@ internal static class TutorialIntegrationTest
             await Task.Delay(120);
             // A ready backend must still not go live just because the capture workflow was chosen;
             // setup is shown first.
-            if (window.Capture.IsLive || window.Tutorial.Step is not TutorialStep.ConnectApp
+            if (window.Capture.IsLive || window.Tutorial.Step is not TutorialStep.ConnectCapture
                 || !((Expander)home.FindName("CaptureSetup")).IsExpanded)
                 throw new InvalidOperationException("Choosing a ready capture workflow must reveal setup without starting a session.");
             Invoke((FrameworkElement)coach.FindName("NextButton"));
