@@ -7,6 +7,7 @@ using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Automation.Provider;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
+using AdminWorkPage = EvriTor.App.Views.AdminWorkPage;
 
 namespace EvriTor.App;
 
@@ -179,7 +180,7 @@ internal static class AdminWorkIntegrationTest
         /// <summary>
         /// A third job appears only after a follow-up has been sent.
         /// </summary>
-        public Task<AdminWorkPage> WorkAsync(string owner, string ticketId, string? cursor, CancellationToken token = default) => Task.FromResult(new AdminWorkPage(followUp is null ? [Waiting, Ready] : [Waiting, Ready, followUp], null));
+        public Task<Contracts.AdminWorkPage> WorkAsync(string owner, string ticketId, string? cursor, CancellationToken token = default) => Task.FromResult(new Contracts.AdminWorkPage(followUp is null ? [Waiting, Ready] : [Waiting, Ready, followUp], null));
         /// <summary>
         /// Any id that is neither ready nor follow-up falls back to the waiting job.
         /// </summary>
