@@ -27,7 +27,7 @@ internal static class AdminWorkIntegrationTest
         Fixture fixture = new(readOnly: false, manageDevices: true);
         using AdminWorkWorkspace workspace = new(fixture);
         workspace.Bind("fixture-admin"); await workspace.CheckAccessAsync();
-        AdminWorkPage page = new(window, workspace, "tickets", sessionOwnsWindow: true);
+        AdminWorkPage page = new(window, workspace, "tickets", fixture: true);
         // The delays give layout and the page's asynchronous loads time to finish before controls
         // are read.
         frame.Content = page; await Task.Delay(250);
@@ -104,7 +104,7 @@ internal static class AdminWorkIntegrationTest
         Check(Control<ListView>(page, "TicketList").ItemsSource is null && Control<ListView>(page, "JobList").ItemsSource is null && Control<PasswordBox>(page, "PairingCode").Password.Length == 0 && Control<TextBox>(page, "ReportBox").Text.Length == 0 && Control<TextBlock>(page, "ResultPatch").Text.Length == 0, "Private native controls survived unload.");
         using AdminWorkWorkspace readOnly = new(new Fixture(readOnly: true));
         readOnly.Bind("fixture-admin"); await readOnly.CheckAccessAsync();
-        AdminWorkPage readOnlyPage = new(window, readOnly, "tickets", sessionOwnsWindow: true);
+        AdminWorkPage readOnlyPage = new(window, readOnly, "tickets", fixture: true);
         frame.Content = readOnlyPage; await Task.Delay(100);
         Control<ListView>(readOnlyPage, "TicketList").SelectedIndex = 0; await Task.Delay(50);
         Check(Control<Expander>(readOnlyPage, "CreatePanel").Visibility != Visibility.Visible && Control<Button>(readOnlyPage, "AskButton").Visibility != Visibility.Visible && Control<StackPanel>(readOnlyPage, "TriagePanel").Visibility != Visibility.Visible, "Read-only capability exposed mutation controls.");
@@ -118,7 +118,7 @@ internal static class AdminWorkIntegrationTest
         window.OpenHome(); await Task.Delay(50);
         using AdminWorkWorkspace dispatchOnly = new(new Fixture(readOnly: false, manageDevices: false));
         dispatchOnly.Bind("fixture-admin"); await dispatchOnly.CheckAccessAsync();
-        AdminWorkPage dispatchPage = new(window, dispatchOnly, "tickets", sessionOwnsWindow: true);
+        AdminWorkPage dispatchPage = new(window, dispatchOnly, "tickets", fixture: true);
         frame.Content = dispatchPage; await Task.Delay(100);
         Control<ListView>(dispatchPage, "TicketList").SelectedIndex = 0; await Task.Delay(50);
         Check(Control<Button>(dispatchPage, "AskButton").Visibility == Visibility.Visible, "Dispatch capability was hidden.");

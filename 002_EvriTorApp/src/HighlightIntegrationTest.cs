@@ -135,12 +135,12 @@ internal static class HighlightIntegrationTest
         window.AppWindow.Resize(previousSize);
 
         // An analyzer returning no suggestions must give an empty list, not an error.
-        if ((await window.Highlights.AnalyzeAsync(recording, new EmptyAnalyzer())).Count != 0) throw new IOException("Empty result handling failed.");
+        if ((await window.Highlights.AnalyzeAsync(recording, new EmptyAnalyzer(), null, CancellationToken.None)).Count != 0) throw new IOException("Empty result handling failed.");
         try
         {
             // The token is already cancelled, so PrepareAsync must throw
             // OperationCanceledException; returning normally falls through to the failure.
-            await window.Highlights.PrepareAsync(recording, cancellationToken: new CancellationToken(true));
+            await window.Highlights.PrepareAsync(recording, null, new CancellationToken(true));
             throw new IOException("Cancellation was ignored.");
         }
         catch (OperationCanceledException)
@@ -150,7 +150,7 @@ internal static class HighlightIntegrationTest
         {
             // A path under the test directory that is never created checks that saving from a
             // missing source raises FileNotFoundException.
-            await window.Highlights.SaveAsync(recording with { Path = Path.Combine(directory, "missing.mp4") }, results[0]);
+            await window.Highlights.SaveAsync(recording with { Path = Path.Combine(directory, "missing.mp4") }, results[0], CancellationToken.None);
             throw new IOException("Missing input was accepted.");
         }
         catch (FileNotFoundException)
@@ -163,7 +163,7 @@ internal static class HighlightIntegrationTest
         window.Clips.SaveRecording(recording);
         var remaining = window.Analysis.Remaining;
         var startsBeforeCache = telemetryStore.Events().Count(item => item.Name == "feature_used");
-        await window.Highlights.AnalyzeAsync(recording, window.Analysis);
+        await window.Highlights.AnalyzeAsync(recording, window.Analysis, null, CancellationToken.None);
         if (window.Analysis.Remaining != remaining) throw new IOException("Reopening the same search used another analysis.");
         if (telemetryStore.Events().Count(item => item.Name == "feature_used") != startsBeforeCache) throw new IOException("Reopening cached results emitted another feature start.");
         Invoke(page, "FindMoreButton");
@@ -189,7 +189,7 @@ internal static class HighlightIntegrationTest
         // This is the third real analysis after the first search and the "second search", so the
         // allowance must reach zero here. The fourth search below then relies on that to trigger
         // daily_limit.
-        await window.Highlights.AnalyzeAsync(recording, window.Analysis, options: new HighlightOptions("third search", 30));
+        await window.Highlights.AnalyzeAsync(recording, window.Analysis, null, CancellationToken.None, new HighlightOptions("third search", 30));
         if (window.Analysis.Remaining != 0) throw new IOException("Three analyses did not exhaust the allowance.");
         window.OpenHome();
         // Going Home and back reloads the page, so the daily-limit path is checked on a fresh page

@@ -164,12 +164,12 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
             async Task set(string section, string name, string value) =>
                 await connection.RequestAsync("SetProfileParameter", new { parameterCategory = section, parameterName = name, parameterValue = value });
             string sharing = (await profile("SimpleOutput", "StreamAudioEncoder")).Trim().ToLowerInvariant();
-            string mode = (await profile("AdvOut", "TrackType")).Trim().ToLowerInvariant();
-            // The earlier values are captured before any change, so the caller can restore them.
-            ObsPreparation preparation = new(
-                await profile("SimpleOutput", "FilePath"), sharing, mode,
-                await profile("SimpleOutput", "RecRB"), await profile("SimpleOutput", "RecRBTime"),
-                await profile("AdvOut", "RecRB"), await profile("AdvOut", "RecRBTime"));
+            // The earlier values are read before any change. OBS builds its replay output when it
+            // starts, so a replay buffer that was off in the active output mode, or the audio
+            // encoder changed below, takes effect only after a restart.
+            string section = await profile("Output", "Mode") == "Advanced" ? "AdvOut" : "SimpleOutput";
+            ObsPreparation preparation = await profile(section, "RecRB") is "true" or "1" && sharing != "opus"
+                ? ObsPreparation.Ready : ObsPreparation.RestartRequired;
             // With opus, the simple-output audio encoder becomes aac and the advanced track type
             // becomes 1.
             if (sharing == "opus")

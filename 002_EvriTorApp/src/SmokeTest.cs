@@ -277,7 +277,7 @@ internal static class SmokeTest
     /// premultiplied BGRA8 pixels, so the encoder must be told that format or the colours and alpha
     /// come out wrong.
     /// </summary>
-    internal static async Task SaveScreenshotAsync(Microsoft.UI.Xaml.FrameworkElement element, string path)
+    internal static async Task SaveScreenshotAsync(Microsoft.UI.Xaml.UIElement element, string path)
     {
         var target = new Microsoft.UI.Xaml.Media.Imaging.RenderTargetBitmap();
         await target.RenderAsync(element);

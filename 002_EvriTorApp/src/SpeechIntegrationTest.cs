@@ -89,7 +89,7 @@ internal static class SpeechIntegrationTest
             throw new IOException("Cue or silence check failed.");
         var liveChecks = await VerifyLiveAsync(window, config.RootElement, pcm);
 
-        var cached = await window.Transcription.TranscribeAsync(copy);
+        var cached = await window.Transcription.TranscribeAsync(copy, null, CancellationToken.None);
         // The second transcription must give the same segments, showing the stored transcript is
         // reused.
         if (!captions.SequenceEqual(cached))

@@ -71,7 +71,7 @@ internal static class StreamlabsIntegrationTest
             home.RefreshStatus();
             await SaveLayoutsAsync(window, home, directory, "ready");
 
-            await home.CaptureControls.StartCaptureAsync(mic: false);
+            await home.CaptureControls.StartCaptureAsync();
             await Until(() => window.Capture.IsLive && (options.VoiceWave is null || window.VoiceListening), 15, "Start capture did not start Streamlabs replay.");
             Require(!((ComboBox)home.CaptureControls.FindName("CaptureAppPicker")).IsEnabled, "The provider picker stayed enabled during capture.");
             // Waits longer than the 30-second history, so the first clip can hold a full buffer.

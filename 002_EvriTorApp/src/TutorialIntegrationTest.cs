@@ -89,8 +89,8 @@ internal static class TutorialIntegrationTest
         // be imported; Back from feedback must then land on EditClip on the recordings page.
         window.Tutorial.ChooseWorkflow(TutorialWorkflow.Recording);
         window.Tutorial.NoteRecordingImported();
-        window.Tutorial.Continue(new(ConfigurationComplete: false, CaptureReady: false,
-            TrustedForAction: false));
+        window.Tutorial.Continue(new(Connected: false, RecordingAudioReady: false,
+            FeedbackVisible: false));
         window.OpenFeedback();
         await Task.Delay(120);
         Invoke((FrameworkElement)coach.FindName("BackButton"));
