@@ -19,7 +19,7 @@ object body;
 // Routing checks only the path suffix, ignoring method and query. The first matching branch wins,
 // and "me" matches any path ending in those letters.
 if (path.EndsWith("register"))
-body = new { verification_required = true };
+body = new { outcome = "verification_required" };
 else if (path.EndsWith("login"))
 {
 var requestBody = await request.Content!.ReadAsStringAsync(token);
@@ -28,12 +28,12 @@ if (!requestBody.Contains("fixture-password", StringComparison.Ordinal))
 return new HttpResponseMessage(HttpStatusCode.Unauthorized);
 body = new
 {
-refresh_token = new string('a', 43),
-user = new { user_id = "gateway-native", email = "native@example.com", display_name = "Native tester" },
+token = new string('a', 43),
+user = new { id = "gateway-native", email = "native@example.com", displayName = "Native tester" },
 };
 }
 else if (path.EndsWith("me"))
-body = new { user = new { user_id = "gateway-native", email = "native@example.com", display_name = "Native tester" } };
+body = new { user = new { id = "gateway-native", email = "native@example.com", displayName = "Native tester" } };
 else if (path.EndsWith("accounts:signInWithPassword"))
 body = new { localId = "firebase-native", idToken = "native-id-token", refreshToken = "native-refresh-token", expiresIn = "3600" };
 else if (path.EndsWith("accounts:lookup"))

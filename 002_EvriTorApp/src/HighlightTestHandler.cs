@@ -22,15 +22,15 @@ internal sealed class HighlightTestHandler : HttpMessageHandler
 
         // The user text is itself a JSON document carrying the clip context.
         using var context = JsonDocument.Parse(userText!);
-        var duration = context.RootElement.GetProperty("Duration").GetDouble();
+        var duration = context.RootElement.GetProperty("duration").GetDouble();
         // Without a query the reason ends with a trailing space.
         var query = context.RootElement.TryGetProperty("query", out var q) ? q.GetString() : "";
         var suggestions = new[]
         {
             new
             {
-                startSeconds = 0,
-                endSeconds = Math.Min(30, duration),
+                start = 0,
+                end = Math.Min(30, duration),
                 reason = $"Test fixture suggestion; no AI called. {query}"
             }
         };
@@ -52,7 +52,7 @@ internal sealed class HighlightTestHandler : HttpMessageHandler
                         new
                         {
                             type = "output_text",
-                            text = JsonSerializer.Serialize(new { suggestions })
+                            text = JsonSerializer.Serialize(new { clips = suggestions })
                         }
                     }
                 }
