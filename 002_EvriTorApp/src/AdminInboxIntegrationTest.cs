@@ -113,9 +113,9 @@ static class AdminInboxIntegrationTest
         Control<ListView>(page, "InboxList").SelectedIndex = 0;
         await Until(() => Control<TextBlock>(page, "DetailDescription").Text.Contains(
             "export", StringComparison.OrdinalIgnoreCase));
-        // Index 5 is expected to be Resolved, and the later query for "resolved" must find exactly
+        // Index 4 is expected to be Resolved, and the later query for "resolved" must find exactly
         // this issue with the fixed version saved.
-        Control<ComboBox>(page, "EditStatus").SelectedIndex = 5; // Resolved
+        Control<ComboBox>(page, "EditStatus").SelectedIndex = 4; // Resolved
         Control<TextBox>(page, "FixedVersion").Text = "0.10.1";
         Invoke(Control<Button>(page, "SaveButton"));
         await Until(() => Control<TextBlock>(page, "SaveStatus").Text == "Status saved.");
@@ -145,7 +145,7 @@ static class AdminInboxIntegrationTest
         Control<TextBox>(page, "VersionFilter").Text = "";
         await RefreshScopeAsync();
         // The real UI status filter go through the same application query.
-        Control<ComboBox>(page, "StatusFilter").SelectedIndex = 4; // Fixed
+        Control<ComboBox>(page, "StatusFilter").SelectedIndex = 5; // Fixed
         // The short delay lets the filter change start a load before the wait, so the Busy check
         // does not pass on the state left from before.
         await Task.Delay(100);
