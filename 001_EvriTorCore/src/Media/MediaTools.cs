@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
 
 namespace EvriTor.Core.Media;
 
@@ -52,7 +50,7 @@ public sealed class MediaTools
             staging = Path.Combine(directory, "media-download-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(staging);
             var archive = Path.Combine(staging, "ffmpeg.zip");
-            await DownloadAsync(archive, progress, cancellationToken);
+            await Speech.SpeechTools.DownloadAsync(Url, archive, Bytes, Sha256, cancellationToken, progress, "Video tools");
             await Task.Run(() =>
             {
                 using var zip = ZipFile.OpenRead(archive);
@@ -74,31 +72,5 @@ public sealed class MediaTools
             if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
             install.Release();
         }
-    }
-
-    private static async Task DownloadAsync(string path, IProgress<double>? progress, CancellationToken cancellationToken)
-    {
-        using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
-        using var response = await http.GetAsync(Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        response.EnsureSuccessStatusCode();
-        using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
-        using (var output = File.Create(path))
-        {
-            var buffer = new byte[81_920];
-            var total = 0L;
-            int count;
-            while ((count = await input.ReadAsync(buffer, cancellationToken)) > 0)
-            {
-                total += count;
-                // Aborts as soon as the body passes the pinned size.
-                if (total > Bytes) throw new IOException("Video tools download exceeded its expected size.");
-                await output.WriteAsync(buffer.AsMemory(0, count), cancellationToken);
-                progress?.Report((double)total / Bytes);
-            }
-            if (total != Bytes) throw new IOException("Video tools download was incomplete.");
-        }
-        using var file = File.OpenRead(path);
-        if (!Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken)).Equals(Sha256, StringComparison.OrdinalIgnoreCase))
-            throw new IOException("Video tools download checksum mismatch. Retry setup.");
     }
 }

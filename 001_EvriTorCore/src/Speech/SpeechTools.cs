@@ -120,7 +120,7 @@ public sealed class SpeechTools
         }
     }
 
-    internal static async Task DownloadAsync(string url, string path, long length, string sha256, CancellationToken cancellationToken)
+    internal static async Task DownloadAsync(string url, string path, long length, string sha256, CancellationToken cancellationToken, IProgress<double>? progress = null, string label = "Speech")
     {
         using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
         using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
@@ -136,16 +136,17 @@ public sealed class SpeechTools
                 total += count;
                 // The download aborts as soon as it passes the pinned size, so an oversized
                 // response is never written to disk in full.
-                if (total > length) throw new IOException("Speech download exceeded its expected size.");
+                if (total > length) throw new IOException($"{label} download exceeded its expected size.");
                 await output.WriteAsync(buffer.AsMemory(0, count), cancellationToken);
+                progress?.Report((double)total / length);
             }
             // A short body fails here before hashing; the hash is taken only after the output file
             // is closed.
-            if (total != length) throw new IOException("Speech download was incomplete.");
+            if (total != length) throw new IOException($"{label} download was incomplete.");
         }
         using var file = File.OpenRead(path);
         if (!Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken)).Equals(sha256, StringComparison.OrdinalIgnoreCase))
-            throw new IOException("Speech download checksum mismatch. Retry setup.");
+            throw new IOException($"{label} download checksum mismatch. Retry setup.");
     }
 }
 
