@@ -182,6 +182,8 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
             string size = ((long)ObsSetup.ActiveLoopMegabytes * 1024 * 1024).ToString();
             await set("SimpleOutput", "RecRB", "true"); await set("SimpleOutput", "RecRBTime", ObsSetup.ActiveLoopSeconds.ToString());
             await set("AdvOut", "RecRB", "true"); await set("AdvOut", "RecRBTime", ObsSetup.ActiveLoopSeconds.ToString()); await set("AdvOut", "RecRBSize", size);
+            // A ready OBS is attached to capture here, as the Streamlabs host does, so setup ends connected.
+            if (preparation == ObsPreparation.Ready) await ConnectAsync();
             return preparation;
         }
         finally { await connection.DisposeAsync(); }
