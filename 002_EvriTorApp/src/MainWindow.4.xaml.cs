@@ -46,13 +46,13 @@ public sealed partial class MainWindow
     /// </summary>
     private void UpdateCaptionColors()
     {
-        var dark = Root.ActualTheme == Microsoft.UI.Xaml.ElementTheme.Dark;
+        var light = Root.ActualTheme == Microsoft.UI.Xaml.ElementTheme.Light;
         var accessibility = new Windows.UI.ViewManagement.AccessibilitySettings();
         var uiSettings = new Windows.UI.ViewManagement.UISettings();
         var highContrast = accessibility.HighContrast;
         var foreground = highContrast
             ? uiSettings.GetColorValue(Windows.UI.ViewManagement.UIColorType.Foreground)
-            : dark ? Windows.UI.Color.FromArgb(255, 41, 38, 36)
+            : light ? Windows.UI.Color.FromArgb(255, 41, 38, 36)
                    : Windows.UI.Color.FromArgb(255, 246, 244, 241);
         var titleBar = AppWindow.TitleBar;
         // The normal and inactive backgrounds are transparent, so the custom title bar shows
@@ -61,11 +61,11 @@ public sealed partial class MainWindow
         titleBar.ButtonInactiveBackgroundColor = Microsoft.UI.Colors.Transparent;
         titleBar.ButtonForegroundColor = foreground;
         titleBar.ButtonInactiveForegroundColor = foreground;
-        titleBar.ButtonHoverBackgroundColor = dark
+        titleBar.ButtonHoverBackgroundColor = light
             ? Windows.UI.Color.FromArgb(255, (byte)232, (byte)223, (byte)213)
             : Windows.UI.Color.FromArgb(255, (byte)50, (byte)59, (byte)67);
         titleBar.ButtonHoverForegroundColor = foreground;
-        titleBar.ButtonPressedBackgroundColor = dark
+        titleBar.ButtonPressedBackgroundColor = light
             ? Windows.UI.Color.FromArgb(255, (byte)223, (byte)213, (byte)202)
             : Windows.UI.Color.FromArgb(255, (byte)40, (byte)47, (byte)53);
         titleBar.ButtonPressedForegroundColor = foreground;
