@@ -208,6 +208,9 @@ public sealed partial class MainWindow
             : Capture.IsLive ? "Capture active" : Capture.IsConnected ? $"{CaptureAppName} connected" : $"{CaptureAppName} offline";
         ConnectionDot.Visibility = Capture.IsConnected ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
         OfflineDot.Visibility = Capture.IsConnected ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
+        // Signing in shows the tabs and activity links change in the title bar, so its clickable
+        // regions are measured again.
+        StudioTitleBar.RecomputeDragRegions();
         RefreshTutorial();
     }
 
