@@ -54,10 +54,12 @@ public partial class App : Application
         }
         Crashes = new(Path.Combine(Paths.Root, "Crashes"));
         Tutorial = new(Paths.Root);
-        // The tutorial decides between a new and an existing profile before anything else of this
-        // run writes into the profile folder.
+        // The tutorial and the release notice both tell a new profile from an existing one by whether
+        // the folder is empty, so that is read once, before the tutorial writes into it.
+        var fresh = !Directory.Exists(Paths.Root) || !Directory.EnumerateFileSystemEntries(Paths.Root).Any();
         await Tutorial.InitializeAsync();
-        releaseNotice = ReleaseNotice.Prepare(Paths.Root, ReleaseVersion);
+        if (fresh) ReleaseNotice.TryClaim(Paths.Root, ReleaseVersion);
+        else releaseNotice = ReleaseNotice.Prepare(Paths.Root, ReleaseVersion);
         Crashes.RecoverUncleanExit(Version);
         Crashes.MarkRunning(Version);
         UnhandledException += (_, failure) => Crashes.Write(failure.Exception, "unhandled", Version);
