@@ -164,7 +164,7 @@ public static class StreamlabsSetup
             await connection.InvokeAsync(
                 "StreamSettingsService",
                 "setGoLiveSettings",
-                new object?[] { new { output = route.Display } },
+                new object?[] { new { recording = route.Display } },
                 cancellationToken);
         }
 
