@@ -23,10 +23,10 @@ public sealed record SpeechResult(
 /// </summary>
 public static class CueMatcher
 {
-    // Either verb followed by "that" or a misheard form of it, optionally
-    // separated by whitespace or a hyphen.
+    // The wake word "evritor" that the app tells users to say, or either verb followed by "that"
+    // or a misheard form of it, optionally separated by whitespace or a hyphen.
     static readonly Regex Command = new(
-        @"\b(?<verb>clip|click)(?:\s+|-)?(?:that|tha|dat|da)\b",
+        @"\b(?:evritor|(?<verb>clip|click)(?:\s+|-)?(?:that|tha|dat|da))\b",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     // "click that" followed by another word is narration, not a command.

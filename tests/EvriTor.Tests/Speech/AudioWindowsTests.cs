@@ -18,11 +18,11 @@ public sealed class AudioWindowsTests
     {
         var cues = new List<CueSpan>();
         // The window from 0 s hears "clip that" at 2.4–2.95 s; the window from 2 s hears it again,
-        // then a separate command at 3.5–4.0 s.
+        // then the wake word as a separate command at 3.5–4.0 s.
         await using var processor = new VoiceProcessor(
             (pcm, _) => Task.FromResult(pcm[0] == 0
                 ? Words((2.4, 2.7, " clip"), (2.7, 2.95, " that"))
-                : Words((0.45, 0.7, " clip"), (0.7, 1.0, " that."), (1.5, 1.8, " Clip"), (1.8, 2.0, " that"))),
+                : Words((0.45, 0.7, " clip"), (0.7, 1.0, " that."), (1.5, 2.0, " Evritor"))),
             (cue, _) => { cues.Add(cue); return Task.CompletedTask; }, _ => { }, 3, 2);
         processor.Add(Seconds(5));
         await processor.FinishAsync();
