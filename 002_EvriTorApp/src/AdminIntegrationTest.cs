@@ -27,14 +27,14 @@ internal static class AdminIntegrationTest
         workspace.Bind("fixture-admin"); await workspace.CheckAccessAsync();
         AdminPage page = new(window, workspace);
         frame.Content = page; await Task.Delay(250);
-        Check(page.ActualWidth > 0 && Control<ListView>(page, "MetricList").Items.Count == 9 && Control<ListView>(page, "UserList").Items.Count == 2,
+        Check(page.ActualWidth > 0 && Control<ItemsControl>(page, "MetricList").Items.Count == 9 && Control<ItemsControl>(page, "UserList").Items.Count == 2,
             "The admin report did not render.");
         // Tickets and Work belong to the window's own workspace only.
         Check(Control<Button>(page, "TicketsButton").Visibility != Visibility.Visible, "A fixture workspace exposed admin tickets.");
         Control<TextBox>(page, "SearchBox").Text = "beta";
-        Check(Control<ListView>(page, "UserList").Items.Count == 1 && Control<TextBlock>(page, "PageLabel").Text == "Page 1 of 1", "User search did not filter.");
+        Check(Control<ItemsControl>(page, "UserList").Items.Count == 1 && Control<TextBlock>(page, "PageLabel").Text == "Page 1 of 1", "User search did not filter.");
         page.Select("errors");
-        Check(Control<ListView>(page, "ErrorList").Items.Count == 1 && Control<TextBlock>(page, "ErrorNote").Text.StartsWith("Latest 1 "), "Reported errors did not render.");
+        Check(Control<ItemsControl>(page, "ErrorList").Items.Count == 1 && Control<TextBlock>(page, "ErrorNote").Text.StartsWith("Latest 1 "), "Reported errors did not render.");
         await SmokeTest.SaveScreenshotAsync((FrameworkElement)window.Content, Path.Combine(directory, "admin.png"));
         fixture.Denied = true;
         Invoke(Control<Button>(page, "RefreshButton")); await Task.Delay(100);
@@ -42,7 +42,7 @@ internal static class AdminIntegrationTest
         Check(!workspace.Allowed && Control<InfoBar>(page, "Status").IsOpen && !Control<Button>(page, "RefreshButton").IsEnabled,
             "A denied refresh kept admin access.");
         window.OpenHome(); await Task.Delay(100);
-        Check(workspace.Report is null && Control<ListView>(page, "UserList").ItemsSource is null && Control<TextBox>(page, "SearchBox").Text.Length == 0,
+        Check(workspace.Report is null && Control<ItemsControl>(page, "UserList").ItemsSource is null && Control<TextBox>(page, "SearchBox").Text.Length == 0,
             "The admin report survived leaving the page.");
         Check(adminTab.Visibility != Visibility.Visible && !window.Admin.Allowed, "Fixture leaked shell access.");
         await File.WriteAllTextAsync(Path.Combine(directory, "result.json"), JsonSerializer.Serialize(new { AdminHidden = true, Report = true, Search = true, Errors = true, Denied = true, Unload = true }));
