@@ -66,7 +66,7 @@ public static class WorkerProcess
   try{if(!process.HasExited)process.Kill(true);return process.WaitForExit(5_000);}catch(InvalidOperationException){return true;}catch{return false;}
  }
 }
-public sealed class WorkerException(string code):Exception(code)
+public sealed class WorkerException(string code):Exception(MessageFor(code))
 {
  public string Code{get;}=code;
  private static string MessageFor(string code)=>code switch{
