@@ -56,7 +56,7 @@ internal sealed record AdminInboxReview(string Endpoint, string DataRoot, bool R
             => throw new HttpRequestException("Account sign-in is disabled in local review. This session uses only its local test identity.");
     }
 
-    private sealed class Transport(Uri origin) : DelegatingHandler
+    private sealed class Transport(Uri origin) : DelegatingHandler(new HttpClientHandler())
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
         {
