@@ -22,9 +22,7 @@ public sealed class ReplaySaveTests : IAsyncLifetime, IClipValidator
 
     public async Task InitializeAsync()
     {
-        video = Path.Combine(directory, "buffer.mp4");
-        await MediaProcessor.RunAsync("ffmpeg", ["-hide_banner", "-loglevel", "error", "-nostdin", "-y",
-            "-f", "lavfi", "-i", "testsrc=size=64x48:rate=15:duration=1", "-c:v", "libx264", "-pix_fmt", "yuv420p", video], CancellationToken.None);
+        video = await TestMedia.VideoAsync(Path.Combine(directory, "buffer.mp4"), "-f lavfi -i testsrc=size=64x48:rate=15:duration=1");
         store = new ClipStore(Path.Combine(directory, "library.sqlite"));
         store.Initialize();
     }

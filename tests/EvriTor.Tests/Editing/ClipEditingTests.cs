@@ -23,13 +23,7 @@ public sealed class ClipEditingTests : IDisposable
     /// <summary>A 3 s, 160x120 clip with sound, recorded in the store from outside the Library.</summary>
     private async Task<ClipRecord> ClipAsync()
     {
-        var path = Path.Combine(directory, "replay.mp4");
-        await MediaProcessor.RunAsync("ffmpeg",
-        [
-            "-hide_banner", "-loglevel", "error", "-nostdin", "-y",
-            "-f", "lavfi", "-i", "testsrc=size=160x120:rate=30:duration=3", "-f", "lavfi", "-i", "sine=frequency=440:duration=3",
-            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path,
-        ], CancellationToken.None);
+        var path = await TestMedia.VideoAsync(Path.Combine(directory, "replay.mp4"));
         return await Record("replay", path, 3);
     }
 

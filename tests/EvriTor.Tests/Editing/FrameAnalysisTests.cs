@@ -8,19 +8,10 @@ public sealed class FrameAnalysisTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, true);
 
-    private async Task<string> VideoAsync(string input, string name)
-    {
-        var path = Path.Combine(directory, name);
-        await MediaProcessor.RunAsync("ffmpeg",
-            ["-hide_banner", "-loglevel", "error", "-nostdin", "-y", .. input.Split(' '), "-c:v", "libx264", "-pix_fmt", "yuv420p", path],
-            CancellationToken.None);
-        return path;
-    }
-
     [Fact]
     public async Task MakesCachedFramesWaveformAndThumbnail()
     {
-        var source = await VideoAsync("-f lavfi -i testsrc=size=160x120:rate=30:duration=3 -f lavfi -i sine=frequency=440:duration=3 -c:a aac -shortest", "clip.mp4");
+        var source = await TestMedia.VideoAsync(Path.Combine(directory, "clip.mp4"));
         var cache = Path.Combine(directory, "Cache");
         var view = new TrimRange(0.5, 2.5);
 
@@ -43,8 +34,8 @@ public sealed class FrameAnalysisTests : IDisposable
     public async Task FollowsMovementOnTheRightWithKeysInsideTheFrame()
     {
         // A white square circles in the right part of a black 320x180 picture.
-        var source = await VideoAsync("-f lavfi -i color=c=black:s=320x180:r=30:d=3 -f lavfi -i color=c=white:s=32x32:r=30:d=3 " +
-            "-filter_complex [0][1]overlay=x=240+20*sin(8*t):y=74+20*cos(8*t)", "action.mp4");
+        var source = await TestMedia.VideoAsync(Path.Combine(directory, "action.mp4"), "-f lavfi -i color=c=black:s=320x180:r=30:d=3 -f lavfi -i color=c=white:s=32x32:r=30:d=3 " +
+            "-filter_complex [0][1]overlay=x=240+20*sin(8*t):y=74+20*cos(8*t)");
 
         var keys = await new AutoReframe("ffmpeg", "ffprobe").AnalyzeAsync(source,
             [new EditSegment(0, 1.5), new EditSegment(2, 3)], OutputAspectRatio.Portrait, CancellationToken.None);

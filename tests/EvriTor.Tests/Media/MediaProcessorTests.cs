@@ -10,17 +10,7 @@ public sealed class MediaProcessorTests : IDisposable
 
     public void Dispose() => Directory.Delete(directory, true);
 
-    private async Task<string> SourceAsync()
-    {
-        var path = Path.Combine(directory, "source.mp4");
-        await MediaProcessor.RunAsync("ffmpeg",
-        [
-            "-hide_banner", "-loglevel", "error", "-nostdin", "-y",
-            "-f", "lavfi", "-i", "testsrc=size=160x120:rate=30:duration=3", "-f", "lavfi", "-i", "sine=frequency=440:duration=3",
-            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path,
-        ], CancellationToken.None);
-        return path;
-    }
+    private Task<string> SourceAsync() => TestMedia.VideoAsync(Path.Combine(directory, "source.mp4"));
 
     [Fact]
     public async Task ProbesAndTrimsIntoAPartialFile()

@@ -143,9 +143,7 @@ public sealed class HighlightAnalysisTests : IDisposable
         File.CreateSymbolicLink(Path.Combine(tools, "ffprobe.exe"), "/usr/bin/ffprobe");
         File.WriteAllText(Path.Combine(tools, "verified.txt"), "");
         var media = new MediaTools(Path.Combine(directory, "Tools"), null);
-        var video = Path.Combine(directory, "session.mp4");
-        await MediaProcessor.RunAsync(media.Ffmpeg, ["-hide_banner", "-loglevel", "error", "-nostdin", "-y", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=30:duration=4",
-            "-f", "lavfi", "-i", "sine=frequency=440:duration=4", "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", video], default);
+        var video = await TestMedia.VideoAsync(Path.Combine(directory, "session.mp4"), TestMedia.Clip.Replace("duration=3", "duration=4"), media.Ffmpeg);
         var clips = new ClipStore(Library);
         clips.Initialize();
         var workflow = new HighlightWorkflow(clips, media, new Transcription(new SpeechTools(directory), media, clips, Path.Combine(directory, "SpeechWork")),
