@@ -33,7 +33,7 @@ public sealed class ClipEditing(ClipStore store, MediaProcessor media, string li
         }
         else output = Path.GetFullPath(destination);
         // Like a saved copy, an export may never replace the clip or the replay it came from.
-        if (Same(output, input) || clip.SourcePath is not null && Same(output, clip.SourcePath))
+        if (ClipFiles.Same(output, input) || clip.SourcePath is not null && ClipFiles.Same(output, clip.SourcePath))
             throw new IOException("Choose another file. An export can't replace the clip or its original replay.");
         var job = new ExportJob(Guid.NewGuid().ToString("N"), clip.Id, "exporting", output, start, end);
         store.StartExport(job);
@@ -133,7 +133,4 @@ public sealed class ClipEditing(ClipStore store, MediaProcessor media, string li
 
     /// <summary>Unlists a clip whose video lives elsewhere; the file stays on disk.</summary>
     public static void RemoveFromLibrary(ClipStore store, ClipRecord clip) => store.Delete(clip.Id);
-
-    private static bool Same(string path, string other) =>
-        string.Equals(path, Path.GetFullPath(other), StringComparison.OrdinalIgnoreCase);
 }

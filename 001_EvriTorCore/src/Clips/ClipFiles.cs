@@ -25,6 +25,6 @@ public static class ClipFiles
         }
     }
 
-    private static bool Same(string path, string other) =>
+    internal static bool Same(string path, string other) =>
         string.Equals(path, Path.GetFullPath(other), StringComparison.OrdinalIgnoreCase);
 }
