@@ -34,7 +34,7 @@ internal static class EditRenderLayout
             var ch = Math.Clamp((int)Math.Round(height * source.Height), 2, source.Height - cy);
             // The camera band height is rounded to an even number and leaves at least 2 px for
             // gameplay. For example, a 1920 px canvas with share 0.36 gives 692.
-            var camH = Math.Clamp((int)Math.Round(canvas.Height * facecam.SafeShare / 2d) * 2, 2, canvas.Height - 2);
+            var camH = CameraBand(canvas.Height, facecam);
             // Gameplay deliberately fills vertically and may be cropped horizontally; the
             // selected source rectangle, never the whole webcam, owns its framing policy.
             var game = Fill(source.Width, source.Height, canvas.Width, canvas.Height - camH, focusX, "0.5");
@@ -55,10 +55,18 @@ internal static class EditRenderLayout
     {
         // These values crop the source to the output's aspect ratio before scaling. For example,
         // 1920×1080 filling 1080×1228 keeps a 950×1080 slice.
-        var cropWidth = Math.Clamp((int)((long)height * outputWidth / outputHeight), 2, width);
-        var cropHeight = Math.Clamp((int)((long)width * outputHeight / outputWidth), 2, height);
+        var (cropWidth, cropHeight) = FillCrop(width, height, outputWidth, outputHeight);
         return $"{Crop(width, height, cropWidth, cropHeight, focusX, focusY)},scale={outputWidth}:{outputHeight}:reset_sar=1,setsar=1";
     }
+
+    /// <summary>The portrait facecam layout's camera band height on a canvas of this height.</summary>
+    internal static int CameraBand(int canvasHeight, FacecamLayout facecam) =>
+        Math.Clamp((int)Math.Round(canvasHeight * facecam.SafeShare / 2d) * 2, 2, canvasHeight - 2);
+
+    /// <summary>The slice of a width x height source that fills an output of the given size.</summary>
+    internal static (int Width, int Height) FillCrop(int width, int height, int outputWidth, int outputHeight) =>
+        (Math.Clamp((int)((long)height * outputWidth / outputHeight), 2, width),
+         Math.Clamp((int)((long)width * outputHeight / outputWidth), 2, height));
 
     private static string Crop(int width, int height, int croppedWidth, int croppedHeight, string focusX, string focusY) =>
         $"crop={croppedWidth}:{croppedHeight}:x='{width - croppedWidth}*({focusX})':y='{height - croppedHeight}*({focusY})':exact=1";

@@ -59,9 +59,8 @@ public sealed class AutoReframe(string ffmpeg, string ffprobe)
         if (camera is not null)
         {
             var canvas = VideoFraming.Canvas(info.Width, info.Height, aspect);
-            var band = canvas.Height - Math.Clamp((int)Math.Round(canvas.Height * facecam!.SafeShare / 2d) * 2, 2, canvas.Height - 2);
-            cropWidth = Math.Clamp((int)((long)info.Height * canvas.Width / band), 2, info.Width) / (double)info.Width;
-            cropHeight = Math.Clamp((int)((long)info.Width * band / canvas.Width), 2, info.Height) / (double)info.Height;
+            var (width, height) = EditRenderLayout.FillCrop(info.Width, info.Height, canvas.Width, canvas.Height - EditRenderLayout.CameraBand(canvas.Height, facecam!));
+            (cropWidth, cropHeight) = (width / (double)info.Width, height / (double)info.Height);
         }
         else
         {
