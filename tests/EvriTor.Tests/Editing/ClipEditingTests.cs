@@ -1,5 +1,6 @@
 using EvriTor.Core.Clips;
 using EvriTor.Core.Media;
+using EvriTor.Tests.Media;
 
 namespace EvriTor.Tests.Editing;
 
@@ -38,12 +39,9 @@ public sealed class ClipEditingTests : IDisposable
     public async Task ExportsATrimmedCropIntoTheExportFolderAsAReadyJob()
     {
         var clip = await ClipAsync();
-        // Debian's ffmpeg 5.1 has no scale reset_sar, which the crop graph asks for; this wrapper
-        // keeps the graph ffmpeg was given and runs it without that one option.
-        var ffmpeg = Path.Combine(directory, "ffmpeg.sh");
-        await File.WriteAllTextAsync(ffmpeg,
-            $"#!/bin/sh\nif [ -f graph.txt ]; then cp graph.txt '{directory}/graph.txt'; sed -i 's/:reset_sar=1//g' graph.txt; fi\nexec ffmpeg \"$@\"\n");
-        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // Debian's ffmpeg 5.1 has no scale reset_sar, which the crop graph asks for; this stand-in
+        // keeps the graph ffmpeg was given and runs it without that option.
+        var ffmpeg = await RenderedVideo.KeepingFfmpegAsync(directory);
 
         var job = await Editing(ffmpeg).ExportAsync(clip, .5, 2.5, CancellationToken.None,
             aspectRatio: OutputAspectRatio.Square, crop: new VideoCropPosition(0, .5));
