@@ -376,7 +376,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
             window.RecordingJobs.Current?.RecordingId == Selected?.Id;
         // Only stopped jobs can be resumed. A job running for this recording never shows Resume.
         var canResume = job?.State is "paused" or "failed" or "cancelled" && !jobRunning;
-        var hasSuggestions = Selected?.Results is not null && !jobRunning;
+        var hasSuggestions = shownResults is not null && !jobRunning;
         AllowanceText.Text = window.IsSmokeTest
             ? "Test suggestions · no API calls"
             : window.Analysis.Remaining is { } remaining &&
