@@ -50,12 +50,12 @@ public sealed class LiveSpeechSession : IAsyncDisposable
         };
         // The same decoding settings as recording transcription, plus the Voice-Activity-Detector
         // so steady microphone noise yields no text.
-        foreach (var argument in new[]
-        {
-            "-m", tools.Model, "--host", "127.0.0.1", "--port", port.ToString(), "-l", "en", "-ng",
-            "-t", Math.Clamp(Environment.ProcessorCount / 2, 1, 4).ToString(), "-bs", "1", "-bo", "1", "-nf",
+        string[] arguments =
+        [
+            "-m", tools.Model, "--host", "127.0.0.1", "--port", port.ToString(), .. Transcription.DecodingArguments,
             "--vad", "-vm", tools.VadModel,
-        }) start.ArgumentList.Add(argument);
+        ];
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
         process = Process.Start(start) ?? throw new IOException("The speech helper did not start.");
         // The server opens its port once the model is loaded; any HTTP answer means it is ready.
         while (true)

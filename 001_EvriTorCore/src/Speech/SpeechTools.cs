@@ -299,6 +299,10 @@ public sealed class Transcription
         }
     }
 
+    /// <summary>English, on the CPU, half the cores up to 4, greedy decoding without temperature fallback.</summary>
+    internal static string[] DecodingArguments =>
+        ["-l", "en", "-ng", "-t", Math.Clamp(Environment.ProcessorCount / 2, 1, 4).ToString(), "-bs", "1", "-bo", "1", "-nf"];
+
     private async Task<IReadOnlyList<CaptionSegment>> RecognizeWaveAsync(string wave, string directory, CancellationToken cancellationToken)
     {
         // Gaming audio often contains rests before a cue word, but whisper.cpp
@@ -308,8 +312,7 @@ public sealed class Transcription
         var prefix = Path.Combine(directory, "speech");
         await MediaProcessor.RunAsync(tools.Executable,
         [
-            "-m", tools.Model, "-f", wave, "-l", "en", "-ng", "-t", Math.Clamp(Environment.ProcessorCount / 2, 1, 4).ToString(),
-            "-bs", "1", "-bo", "1", "-nf", "-oj", "-of", prefix,
+            "-m", tools.Model, "-f", wave, .. DecodingArguments, "-oj", "-of", prefix,
         ], cancellationToken);
         using var document = JsonDocument.Parse(await File.ReadAllTextAsync(prefix + ".json", cancellationToken));
         return document.RootElement.GetProperty("transcription").EnumerateArray().Select(segment =>
