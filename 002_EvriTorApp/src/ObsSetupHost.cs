@@ -167,7 +167,7 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
             // The earlier values are read before any change. OBS builds its replay output when it
             // starts, so a replay buffer that was off in the active output mode, or the audio
             // encoder changed below, takes effect only after a restart.
-            string section = await profile("Output", "Mode") == "Advanced" ? "AdvOut" : "SimpleOutput";
+            string section = await ObsReplayLength.OutputCategoryAsync(connection, CancellationToken.None);
             ObsPreparation preparation = await profile(section, "RecRB") is "true" or "1" && sharing != "opus"
                 ? ObsPreparation.Ready : ObsPreparation.RestartRequired;
             // With opus, the simple-output audio encoder becomes aac and the advanced track type

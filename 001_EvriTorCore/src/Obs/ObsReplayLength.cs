@@ -31,7 +31,7 @@ public static class ObsReplayLength
     }
 
     /// <summary>Any output mode other than Advanced keeps its settings under SimpleOutput.</summary>
-    internal static async Task<string> OutputCategoryAsync(IObsConnection connection, CancellationToken cancellationToken)
+    public static async Task<string> OutputCategoryAsync(IObsConnection connection, CancellationToken cancellationToken)
         => await ProfileParameterAsync(connection, "Output", "Mode", cancellationToken) == "Advanced" ? "AdvOut" : "SimpleOutput";
 
     /// <summary>The profile's own value, or OBS's default when it has none.</summary>
