@@ -115,7 +115,7 @@ public sealed partial class FirebaseAuthClient(
         var key = configuration.ApiKey;
         // Requests are refused unless the project id and an API key of 20 to 100 URL-safe
         // characters are configured, before any network call is made.
-        if (configuration.ProjectId != "your-firebase-project-id" ||
+        if (configuration.ProjectId == "your-firebase-project-id" ||
             key == null || !Regex.IsMatch(key, "^[A-Za-z0-9_-]{20,100}$"))
         {
             throw new AccountException("configuration", "This build is missing its Firebase account configuration.");

@@ -20,7 +20,7 @@ public sealed class AccountClientTests
     AccountClient Client()
     {
         var http = new HttpClient(service);
-        return new(http, store, new FirebaseAuthClient(http, new("your-firebase-project-id", "test-api-key-0123456789")));
+        return new(http, store, new FirebaseAuthClient(http, new("evritor-test-project", "test-api-key-0123456789")));
     }
 
     HttpResponseMessage Answer(ServiceRequest request)
