@@ -260,8 +260,12 @@ public sealed class AdminWorkClient : IAdminWorkService
             }
             // GetBuffer avoids a copy; only the first Length bytes are valid. A JSON null result
             // counts as invalid.
-            return JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(output.GetBuffer(), 0,
-                checked((int)output.Length)), Json) ?? throw Invalid();
+            try
+            {
+                return JsonSerializer.Deserialize<T>(Encoding.UTF8.GetString(output.GetBuffer(), 0,
+                    checked((int)output.Length)), Json) ?? throw Invalid();
+            }
+            catch (JsonException) { throw Invalid(); }
         }
     }
 
