@@ -127,7 +127,7 @@ public sealed class HighlightWorkflow
                     byte[] pcm = Transcription.PcmFromWave(await File.ReadAllBytesAsync(wave, cancellationToken));
                     // Reads little-endian signed 16-bit samples and sums their magnitudes scaled
                     // to 0..1.
-                    for (int offset = 0; offset + 1 < pcm.Length; offset += 2) energy += Math.Abs((short)(pcm[offset] | pcm[offset + 1] << 8)) / 32768.0;
+                    for (int offset = 0; offset + 1 < pcm.Length; offset += 2) energy += Math.Abs((int)(short)(pcm[offset] | pcm[offset + 1] << 8)) / 32768.0;
                     // Averages over sample count; Math.Max avoids dividing by zero when the clip
                     // holds no audio.
                     energy /= Math.Max(1, pcm.Length / 2);
@@ -152,7 +152,12 @@ public sealed class HighlightWorkflow
         }
         finally
         {
-            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            try
+            {
+                if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             // Released in finally so a failed or cancelled preparation never leaves the gate held.
             operation.Release();
         }
