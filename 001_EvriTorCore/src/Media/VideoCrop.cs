@@ -229,7 +229,7 @@ public sealed class VideoSelectionPlayback
         // restart can report metadata while it still preserves the old
         // position. Never let that belated stale event stop or move playback.
         if (!double.IsFinite(duration) || selection.End > duration + .05)
-            return true;
+            return false;
         // Native elements may acknowledge absolute starts that differ from
         // ordinary browser semantics. Preserve that startup seek for a bounded
         // interval; afterwards position is clamped, not the old completion state.

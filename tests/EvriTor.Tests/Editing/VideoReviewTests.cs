@@ -18,4 +18,14 @@ public sealed class VideoReviewTests
         Assert.Equal([225d, 600d, 160d, 48d, 180d], new[] { (400d, 900d), (1600, 2000), (1600, 400), (1600, 100), (double.NaN, 900) }
             .Select(size => VideoReview.PreviewHeight(size.Item1, size.Item2)));
     }
+
+    [Fact]
+    public void SelectionPlaybackStopsAtItsEndButNotOnStaleMetadata()
+    {
+        var playback = new VideoSelectionPlayback();
+        playback.Begin(2, 8, 10);
+        playback.SeekCompleted(2);
+        // A shorter or unknown duration belongs to another source and must not end the selection.
+        Assert.Equal((false, false, true), (playback.ShouldStop(9, 5), playback.ShouldStop(9, double.NaN), playback.ShouldStop(9, 10)));
+    }
 }
