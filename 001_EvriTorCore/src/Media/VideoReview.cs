@@ -6,8 +6,10 @@ public static class VideoReview
     /// <summary>Uses metadata while it is available; otherwise the player's actual measured duration.</summary>
     public static double Duration(double stored, double live)
     {
-        if (!double.IsFinite(live) || live <= 0 || !double.IsFinite(stored) || stored <= 0)
+        if (!double.IsFinite(live) || live <= 0)
             throw new ArgumentException("Wait for a video with a known duration to load.");
+        if (!double.IsFinite(stored) || stored <= 0)
+            return live;
         // The shorter duration is used so that ranges never pass the end the player can actually
         // reach.
         return Math.Min(stored, live);

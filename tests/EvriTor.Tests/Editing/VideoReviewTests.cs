@@ -8,6 +8,7 @@ public sealed class VideoReviewTests
     public void ReviewUsesTheReachableLengthAndKeepsSeeksAndMarksInsideIt()
     {
         Assert.Equal(9.5, VideoReview.Duration(10, 9.5));
+        Assert.Equal(9.5, VideoReview.Duration(0, 9.5));
         Assert.Throws<ArgumentException>(() => VideoReview.Duration(10, double.NaN));
         Assert.Equal((0d, 10d), (VideoReview.Seek(2, -5, 10), VideoReview.Seek(8, 5, 10)));
         Assert.Throws<ArgumentException>(() => VideoReview.Seek(2, 1, 0));
