@@ -44,9 +44,11 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
         // when the page leaves, so it is not shown on the next visit before a reload.
         state.ClearContent();
         ClearPrivateControls();
-        // Query and app-version text are forgotten on unload, while category, status and source
-        // keep their last values for SelectAsync.
+        // Query, app-version text, category, status and source are reset on unload to match the
+        // fresh ticket load on the next visit.
         query = appVersion = "";
+        category = status = source = "all";
+        Choose(CategoryFilter, "all"); Choose(StatusFilter, "all"); Choose(SourceFilter, "all");
         workTicketId = null;
     }
 
