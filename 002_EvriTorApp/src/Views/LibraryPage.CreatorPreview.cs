@@ -185,7 +185,8 @@ public sealed partial class LibraryPage
         creatorPlayhead = 0;
         // Starts the render without awaiting it; the wait below polls for the player it sets.
         OnRenderCreatorPreview(this, new());
-        await WaitForCreatorVerificationAsync(() => creatorPreviewPlayer is not null,
+        await WaitForCreatorVerificationAsync(() => creatorPreviewPlayer is { } opened &&
+            opened.PlaybackSession.NaturalDuration > TimeSpan.Zero,
             "The edited preview did not open.");
         var preview = creatorPreviewPlayer ?? throw new IOException("The edited preview disappeared.");
         var renderedLength = preview.PlaybackSession.NaturalDuration.TotalSeconds;
