@@ -212,7 +212,7 @@ public sealed partial class SettingsPage : Page
             SaveStatus.Severity = InfoBarSeverity.Success;
             SaveStatus.Message = "Appearance saved.";
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException)
         {
             SaveStatus.Severity = InfoBarSeverity.Error;
             SaveStatus.Message = "Couldn't save your settings. Check folder access and try again.";
