@@ -63,7 +63,7 @@ internal sealed class VoiceCapture : IAsyncDisposable
                 // Dividing the 16-bit sample by 32,768 gives a value from 0 to 1. A full-scale
                 // sample of -32,768 reaches exactly 1.0, and a value of 0.99 or more counts as
                 // clipped.
-                var sample = Math.Abs(BitConverter.ToInt16(args.Buffer, index)) / 32_768d;
+                var sample = Math.Abs((int)BitConverter.ToInt16(args.Buffer, index)) / 32_768d;
                 loudest = Math.Max(loudest, sample);
                 if (sample >= 0.99) Interlocked.Increment(ref clipped);
             }
