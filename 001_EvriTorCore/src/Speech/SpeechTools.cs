@@ -336,7 +336,7 @@ public sealed class Transcription
         // shorter counts as silent.
         if (pcm.Length < 3_200) return false;
         for (var offset = 0; offset + 1 < pcm.Length; offset += 2)
-            if (Math.Abs((short)(pcm[offset] | pcm[offset + 1] << 8)) > 2) return true;
+            if (Math.Abs((int)(short)(pcm[offset] | pcm[offset + 1] << 8)) > 2) return true;
         return false;
     }
 

@@ -75,4 +75,14 @@ public sealed class AudioWindowsTests
         Assert.Same(windows[3], pending.Take());
         Assert.Null(pending.Take());
     }
+
+    [Fact]
+    public void SilentCaptureIsIgnoredAndAClippedOneIsHeard()
+    {
+        var capture = new byte[3_200];
+        Assert.False(Transcription.HasAudibleSamples(capture));
+        // -32768, the full-scale negative sample of clipped input.
+        capture[1] = 0x80;
+        Assert.True(Transcription.HasAudibleSamples(capture));
+    }
 }
