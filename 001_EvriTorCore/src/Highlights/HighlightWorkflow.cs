@@ -292,7 +292,12 @@ public sealed class HighlightWorkflow
         }
         finally
         {
-            if (partial is not null && File.Exists(partial)) File.Delete(partial);
+            try
+            {
+                if (partial is not null && File.Exists(partial)) File.Delete(partial);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             operation.Release();
         }
     }

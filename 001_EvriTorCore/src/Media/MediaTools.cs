@@ -69,7 +69,12 @@ public sealed class MediaTools
         }
         finally
         {
-            if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
+            try
+            {
+                if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             install.Release();
         }
     }

@@ -115,7 +115,12 @@ public sealed class SpeechTools
         }
         finally
         {
-            if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
+            try
+            {
+                if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             install.Release();
         }
     }
@@ -258,7 +263,12 @@ public sealed class Transcription
         }
         finally
         {
-            if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            try
+            {
+                if (Directory.Exists(directory)) Directory.Delete(directory, true);
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
             inference.Release();
         }
     }
