@@ -8,17 +8,17 @@ public static class WorkerProcess
  {
   // Starts from an empty environment so nothing from the worker's own process leaks into the
   // child; only the variables set below are visible to it.
-  var p=new ProcessStartInfo(executable){WorkingDirectory=cwd,UseShellExecute=false,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};p.Environment.Clear();
-  p.Environment["PATH"]="/usr/bin:/bin:/usr/sbin:/sbin";p.Environment["HOME"]=privateHome;p.Environment["TMPDIR"]=Path.Combine(privateHome,"tmp");p.Environment["LANG"]="en_US.UTF-8";
+  var start=new ProcessStartInfo(executable){WorkingDirectory=cwd,UseShellExecute=false,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,CreateNoWindow=true};start.Environment.Clear();
+  start.Environment["PATH"]="/usr/bin:/bin:/usr/sbin:/sbin";start.Environment["HOME"]=privateHome;start.Environment["TMPDIR"]=Path.Combine(privateHome,"tmp");start.Environment["LANG"]="en_US.UTF-8";
   // Git reads no system or global config and never prompts on a terminal, so a tool that needs
   // input fails instead of hanging until the timeout.
-  p.Environment["GIT_CONFIG_NOSYSTEM"]="1";p.Environment["GIT_CONFIG_GLOBAL"]=OperatingSystem.IsWindows()?"NUL":"/dev/null";p.Environment["GIT_TERMINAL_PROMPT"]="0";
+  start.Environment["GIT_CONFIG_NOSYSTEM"]="1";start.Environment["GIT_CONFIG_GLOBAL"]=OperatingSystem.IsWindows()?"NUL":"/dev/null";start.Environment["GIT_TERMINAL_PROMPT"]="0";
   // GIT_CONFIG_COUNT must match the number of KEY/VALUE pairs; adding a fourth setting without
   // raising it to 4 means Git ignores it.
-  p.Environment["GIT_CONFIG_COUNT"]="3";p.Environment["GIT_CONFIG_KEY_0"]="credential.helper";p.Environment["GIT_CONFIG_VALUE_0"]="";
-  p.Environment["GIT_CONFIG_KEY_1"]="core.hooksPath";p.Environment["GIT_CONFIG_VALUE_1"]=OperatingSystem.IsWindows()?"NUL":"/dev/null";
-  p.Environment["GIT_CONFIG_KEY_2"]="protocol.allow";p.Environment["GIT_CONFIG_VALUE_2"]="never";
-  foreach(var arg in arguments)p.ArgumentList.Add(arg);return p;
+  start.Environment["GIT_CONFIG_COUNT"]="3";start.Environment["GIT_CONFIG_KEY_0"]="credential.helper";start.Environment["GIT_CONFIG_VALUE_0"]="";
+  start.Environment["GIT_CONFIG_KEY_1"]="core.hooksPath";start.Environment["GIT_CONFIG_VALUE_1"]=OperatingSystem.IsWindows()?"NUL":"/dev/null";
+  start.Environment["GIT_CONFIG_KEY_2"]="protocol.allow";start.Environment["GIT_CONFIG_VALUE_2"]="never";
+  foreach(var arg in arguments)start.ArgumentList.Add(arg);return start;
  }
  /// <summary>
  /// Output beyond maxOutput characters, or errors beyond min(maxOutput, 65536), throws
@@ -28,34 +28,34 @@ public static class WorkerProcess
  {
   // The private home and its tmp folder must exist before start, since TMPDIR points inside HOME.
   Directory.CreateDirectory(start.Environment["HOME"]!);Directory.CreateDirectory(start.Environment["TMPDIR"]!);
-  using var p=new Process{StartInfo=start};using var limit=CancellationTokenSource.CreateLinkedTokenSource(token);limit.CancelAfter(timeout??TimeSpan.FromSeconds(30));
+  using var process=new Process{StartInfo=start};using var limit=CancellationTokenSource.CreateLinkedTokenSource(token);limit.CancelAfter(timeout??TimeSpan.FromSeconds(30));
   // Closing stdin at once means a child waiting for input sees end of file instead of blocking.
-  if(!p.Start())throw new WorkerException("process_failed");p.StandardInput.Close();
+  if(!process.Start())throw new WorkerException("process_failed");process.StandardInput.Close();
   // Both pipes are drained at the same time; reading only one could fill the other pipe's buffer
   // and stall the child.
-  var outTask=ReadBoundedAsync(p.StandardOutput,maxOutput,limit.Token);var errTask=ReadBoundedAsync(p.StandardError,Math.Min(maxOutput,65536),limit.Token);
-  var exit=p.WaitForExitAsync(limit.Token);var all=Task.WhenAll(outTask,errTask);
+  var outTask=ReadBoundedAsync(process.StandardOutput,maxOutput,limit.Token);var errTask=ReadBoundedAsync(process.StandardError,Math.Min(maxOutput,65536),limit.Token);
+  var exit=process.WaitForExitAsync(limit.Token);var all=Task.WhenAll(outTask,errTask);
   // If the readers finish first, awaiting them surfaces a size failure before the exit wait. Any
   // exception, including the timeout, kills the whole process tree before rethrowing.
-  try{if(await Task.WhenAny(exit,all)==all)await all;await exit;await all;var code=p.ExitCode;var o=await outTask;var e=await errTask;return new WorkerProcessResult(code,o,e);}catch{TryKillTree(p);throw;}
+  try{if(await Task.WhenAny(exit,all)==all)await all;await exit;await all;var code=process.ExitCode;var output=await outTask;var error=await errTask;return new WorkerProcessResult(code,output,error);}catch{TryKillTree(process);throw;}
  }
  internal static async Task WriteOutputAsync(ProcessStartInfo start,string destination,long maximum,CancellationToken token)
  {
   Directory.CreateDirectory(start.Environment["HOME"]!);Directory.CreateDirectory(start.Environment["TMPDIR"]!);
-  using var p=new Process{StartInfo=start};using var limit=CancellationTokenSource.CreateLinkedTokenSource(token);limit.CancelAfter(TimeSpan.FromSeconds(30));
-  if(!p.Start())throw new WorkerException("process_failed");p.StandardInput.Close();
-  var errTask=ReadBoundedAsync(p.StandardError,4096,limit.Token);
+  using var process=new Process{StartInfo=start};using var limit=CancellationTokenSource.CreateLinkedTokenSource(token);limit.CancelAfter(TimeSpan.FromSeconds(30));
+  if(!process.Start())throw new WorkerException("process_failed");process.StandardInput.Close();
+  var errTask=ReadBoundedAsync(process.StandardError,4096,limit.Token);
   // CreateNew refuses to overwrite an existing destination, so each export needs a fresh path.
-  async Task copy(){await using var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None);var b=new byte[8192];long total=0;int n;
+  async Task copy(){await using var output=new FileStream(destination,FileMode.CreateNew,FileAccess.Write,FileShare.None);var buffer=new byte[8192];long total=0;int read;
    // The check runs before the write, so the file never holds more than maximum bytes.
-   while((n=await p.StandardOutput.BaseStream.ReadAsync(b,limit.Token))!=0){total+=n;if(total>maximum)throw new WorkerException("unsafe_export");await output.WriteAsync(b.AsMemory(0,n),limit.Token);} }
-  var copyTask=copy();var exit=p.WaitForExitAsync(limit.Token);var streams=Task.WhenAll(copyTask,errTask);
-  try{if(await Task.WhenAny(exit,streams)==streams)await streams;await exit;await streams;if(p.ExitCode!=0)throw new WorkerException("export_failed");}catch{TryKillTree(p);throw;}
+   while((read=await process.StandardOutput.BaseStream.ReadAsync(buffer,limit.Token))!=0){total+=read;if(total>maximum)throw new WorkerException("unsafe_export");await output.WriteAsync(buffer.AsMemory(0,read),limit.Token);} }
+  var copyTask=copy();var exit=process.WaitForExitAsync(limit.Token);var streams=Task.WhenAll(copyTask,errTask);
+  try{if(await Task.WhenAny(exit,streams)==streams)await streams;await exit;await streams;if(process.ExitCode!=0)throw new WorkerException("export_failed");}catch{TryKillTree(process);throw;}
  }
  internal static async Task<string> ReadBoundedAsync(StreamReader reader,int maximum,CancellationToken token)
  {
-  var text=new StringBuilder();var buffer=new char[4096];int n;
-  while((n=await reader.ReadAsync(buffer,token))!=0){if(text.Length+n>maximum)throw new WorkerException("output_too_large");text.Append(buffer,0,n);}return text.ToString();
+  var text=new StringBuilder();var buffer=new char[4096];int read;
+  while((read=await reader.ReadAsync(buffer,token))!=0){if(text.Length+read>maximum)throw new WorkerException("output_too_large");text.Append(buffer,0,read);}return text.ToString();
  }
  /// <summary>
  /// Returns true when the tree is gone within 5 seconds, or when the process was never started or

@@ -48,8 +48,8 @@ public sealed class WorkerQueueClient(HttpClient http,WorkerEnrollment? enrollme
    // A declared length is checked first, but the loop below still enforces the cap, since the
    // header can be missing or wrong.
    if(response.Content.Headers.ContentLength is > MaxResponseBytes)throw new WorkerException("invalid_response");
-   await using var stream=await response.Content.ReadAsStreamAsync(limit.Token);using var output=new MemoryStream();var buffer=new byte[8192];int n;
-   while((n=await stream.ReadAsync(buffer,limit.Token))!=0){if(output.Length+n>MaxResponseBytes)throw new WorkerException("invalid_response");await output.WriteAsync(buffer.AsMemory(0,n),limit.Token);}
+   await using var stream=await response.Content.ReadAsStreamAsync(limit.Token);using var output=new MemoryStream();var buffer=new byte[8192];int read;
+   while((read=await stream.ReadAsync(buffer,limit.Token))!=0){if(output.Length+read>MaxResponseBytes)throw new WorkerException("invalid_response");await output.WriteAsync(buffer.AsMemory(0,read),limit.Token);}
    // A JSON null body is treated the same as a malformed reply.
    return JsonSerializer.Deserialize<T>(output.ToArray(),Json)??throw new WorkerException("invalid_response");
   }
