@@ -37,7 +37,7 @@ public static class WorkerProcess
   var exit=process.WaitForExitAsync(limit.Token);var all=Task.WhenAll(outTask,errTask);
   // If the readers finish first, awaiting them surfaces a size failure before the exit wait. Any
   // exception, including the timeout, kills the whole process tree before rethrowing.
-  try{if(await Task.WhenAny(exit,all)==all)await all;await exit;await all;var code=process.ExitCode;var output=await outTask;var error=await errTask;return new WorkerProcessResult(code,output,error);}catch{TryKillTree(process);throw;}
+  try{if(await Task.WhenAny(exit,all)==all)await all;await exit;await all;return new WorkerProcessResult(process.ExitCode,await outTask,await errTask);}catch{TryKillTree(process);throw;}
  }
  internal static async Task WriteOutputAsync(ProcessStartInfo start,string destination,long maximum,CancellationToken token)
  {
