@@ -28,47 +28,47 @@ public static class AdminWorkValidation
         // The query may be empty; "all" bypasses the category and status lists.
         Text(query, 200); if (category != "all") Category(category); if (status != "all") Status(status);
     }
-    public static void Capabilities(AdminCapabilities c)
+    public static void Capabilities(AdminCapabilities capabilities)
     {
         // At most one "app" and one "site" repository, each with a 40-hex base commit.
-        if (c.Repositories is null || c.Repositories.Length > 2
-            || c.Repositories.Select(r => r?.Id).Distinct().Count() != c.Repositories.Length
-            || c.Repositories.Any(r => r is null || r.Id is not "app" and not "site"
-                || !Hash(r.BaseCommit, 40) || string.IsNullOrWhiteSpace(r.Name) || r.Name.Length > 80)
-            || (!c.ViewTickets && (c.ManageTickets || c.DispatchWork || c.ReviewWork || c.ManageDevices)))
+        if (capabilities.Repositories is null || capabilities.Repositories.Length > 2
+            || capabilities.Repositories.Select(repository => repository?.Id).Distinct().Count() != capabilities.Repositories.Length
+            || capabilities.Repositories.Any(repository => repository is null || repository.Id is not "app" and not "site"
+                || !Hash(repository.BaseCommit, 40) || string.IsNullOrWhiteSpace(repository.Name) || repository.Name.Length > 80)
+            || (!capabilities.ViewTickets && (capabilities.ManageTickets || capabilities.DispatchWork || capabilities.ReviewWork || capabilities.ManageDevices)))
             throw AdminWorkClient.Invalid();
     }
-    public static void Ticket(AdminTicket t)
+    public static void Ticket(AdminTicket ticket)
     {
-        if (t is null || !SafeId(t.Id) || t.Description is null || t.Description.Length > 8000
-            || t.AppVersion is null || t.AppVersion.Length > 64 || t.Source is null || t.Source.Length > 40 || !Categories.Contains(t.Category) || !Statuses.Contains(t.Status)
-            || !Priorities.Contains(t.Priority) || t.Revision < 0 || t.Notes is null || t.Notes.Length > 100
-            || t.Notes.Any(n => n is null || n.Text is null || n.Text.Length > 4000 || n.Actor is null || n.Actor.Length > 128)) throw AdminWorkClient.Invalid();
+        if (ticket is null || !SafeId(ticket.Id) || ticket.Description is null || ticket.Description.Length > 8000
+            || ticket.AppVersion is null || ticket.AppVersion.Length > 64 || ticket.Source is null || ticket.Source.Length > 40 || !Categories.Contains(ticket.Category) || !Statuses.Contains(ticket.Status)
+            || !Priorities.Contains(ticket.Priority) || ticket.Revision < 0 || ticket.Notes is null || ticket.Notes.Length > 100
+            || ticket.Notes.Any(note => note is null || note.Text is null || note.Text.Length > 4000 || note.Actor is null || note.Actor.Length > 128)) throw AdminWorkClient.Invalid();
     }
-    public static void Draft(WorkDraft d)
+    public static void Draft(WorkDraft draft)
     {
         // Ids must be URL-safe, and the base commit must be 40 lowercase hex characters.
-        if (d is null || !SafeId(d.TicketId) || d.TicketRevision < 0 || d.Mode is not ("investigate" or "prepare_patch") || d.Repository is not ("app" or "site")
-            || !Hash(d.ExpectedBaseCommit, 40) || (d.ParentWorkId is not null && !SafeId(d.ParentWorkId)))
+        if (draft is null || !SafeId(draft.TicketId) || draft.TicketRevision < 0 || draft.Mode is not ("investigate" or "prepare_patch") || draft.Repository is not ("app" or "site")
+            || !Hash(draft.ExpectedBaseCommit, 40) || (draft.ParentWorkId is not null && !SafeId(draft.ParentWorkId)))
             throw new ArgumentException("Choose a current ticket, repository and work mode.");
         // Excerpt and diagnostics may be empty; instruction and acceptance criteria may not be
         // blank.
-        Text(d.Instruction, 4000, required: true); Text(d.ReportExcerpt, 8000); Text(d.Diagnostics, 16000); Text(d.AcceptanceCriteria, 4000, required: true);
+        Text(draft.Instruction, 4000, required: true); Text(draft.ReportExcerpt, 8000); Text(draft.Diagnostics, 16000); Text(draft.AcceptanceCriteria, 4000, required: true);
     }
-    public static void Job(AdminWorkJob j, bool fullResult = true)
+    public static void Job(AdminWorkJob job, bool fullResult = true)
     {
         // The snapshot hash is recomputed, so a job whose snapshot was altered after hashing is
         // rejected.
-        if (j is null || !SafeId(j.Id) || !SafeId(j.TicketId) || j.Snapshot is null || !Hash(j.SnapshotHash, 64) || j.SnapshotHash != EvriTor.Contracts.AdminWorkHash.Snapshot(j.Snapshot)
-            || !Hash(j.Snapshot.BaseCommit, 40) || j.Snapshot.Mode is not ("investigate" or "prepare_patch") || j.Snapshot.Repository is not ("app" or "site") || j.Revision < 0 || j.LeaseGeneration < 0
-            || j.Status is not ("queued" or "failed" or "running" or "needs_input" or "result_ready" or "cancel_requested" or "cancelled")
-            || (j.Snapshot.ParentWorkId is not null && !SafeId(j.Snapshot.ParentWorkId)) || (j.Snapshot.SessionId is not null && !SafeId(j.Snapshot.SessionId)) || j.Message?.Length > 1000
-            || j.Snapshot.Instruction is null || j.Snapshot.Instruction.Length > 4000 || j.Snapshot.ReportExcerpt is null || j.Snapshot.ReportExcerpt.Length > 8000
-            || j.Snapshot.Diagnostics is null || j.Snapshot.Diagnostics.Length > 16000 || j.Snapshot.AcceptanceCriteria is null || j.Snapshot.AcceptanceCriteria.Length > 4000) throw AdminWorkClient.Invalid();
-        var result = j.Result;
+        if (job is null || !SafeId(job.Id) || !SafeId(job.TicketId) || job.Snapshot is null || !Hash(job.SnapshotHash, 64) || job.SnapshotHash != EvriTor.Contracts.AdminWorkHash.Snapshot(job.Snapshot)
+            || !Hash(job.Snapshot.BaseCommit, 40) || job.Snapshot.Mode is not ("investigate" or "prepare_patch") || job.Snapshot.Repository is not ("app" or "site") || job.Revision < 0 || job.LeaseGeneration < 0
+            || job.Status is not ("queued" or "failed" or "running" or "needs_input" or "result_ready" or "cancel_requested" or "cancelled")
+            || (job.Snapshot.ParentWorkId is not null && !SafeId(job.Snapshot.ParentWorkId)) || (job.Snapshot.SessionId is not null && !SafeId(job.Snapshot.SessionId)) || job.Message?.Length > 1000
+            || job.Snapshot.Instruction is null || job.Snapshot.Instruction.Length > 4000 || job.Snapshot.ReportExcerpt is null || job.Snapshot.ReportExcerpt.Length > 8000
+            || job.Snapshot.Diagnostics is null || job.Snapshot.Diagnostics.Length > 16000 || job.Snapshot.AcceptanceCriteria is null || job.Snapshot.AcceptanceCriteria.Length > 4000) throw AdminWorkClient.Invalid();
+        var result = job.Result;
         // A result must belong to the same base commit and snapshot as its job; the patch hash is
         // recomputed only when fullResult is true.
-        if (result is not null && (result.BaseCommit != j.Snapshot.BaseCommit || result.SnapshotHash != j.SnapshotHash || result.Patch is null || result.Patch.Length > 2_097_152 || !Hash(result.PatchHash, 64)
+        if (result is not null && (result.BaseCommit != job.Snapshot.BaseCommit || result.SnapshotHash != job.SnapshotHash || result.Patch is null || result.Patch.Length > 2_097_152 || !Hash(result.PatchHash, 64)
             || (fullResult && result.PatchHash != EvriTor.Contracts.AdminWorkHash.Patch(result.Patch)) || result.Summary is null || result.Summary.Length > 12000 || result.TestsRun is null || result.TestsRun.Length > 12000 || result.ChecksNeeded is null || result.ChecksNeeded.Length > 12000)) throw AdminWorkClient.Invalid();
     }
     /// <summary>
