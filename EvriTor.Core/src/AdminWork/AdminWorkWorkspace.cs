@@ -84,12 +84,12 @@ public sealed class AdminWorkWorkspace : IDisposable
 
     public Task CheckAccessAsync()
     {
-        return Run(async (o, ct) =>
+        return Run(async (account, ct) =>
         {
-            var caps = await service.CapabilitiesAsync(o, ct);
+            var caps = await service.CapabilitiesAsync(account, ct);
             // A reply for a different account is treated as a denial, so capabilities from another
             // account are never stored.
-            if (caps.AccountId != o) { throw new AdminWorkException("denied", "Access is unavailable for this account."); }
+            if (caps.AccountId != account) { throw new AdminWorkException("denied", "Access is unavailable for this account."); }
             AdminWorkValidation.Capabilities(caps);
             // Without ViewTickets, all content is cleared but the capabilities are kept, so the
             // caller can tell "checked and denied" apart from "not yet checked".
@@ -111,9 +111,9 @@ public sealed class AdminWorkWorkspace : IDisposable
         // Filters are recorded before the call, so a second "next" issued before the reply
         // compares against these values.
         ticketQuery = query; ticketCategory = category; ticketStatus = status; ticketSource = source; ticketVersion = appVersion;
-        return Run(async (o, ct) =>
+        return Run(async (account, ct) =>
         {
-            var page = await service.TicketsAsync(o, query, category, status, cursor, source, appVersion, ct);
+            var page = await service.TicketsAsync(account, query, category, status, cursor, source, appVersion, ct);
             return () =>
             {
                 Tickets = Merge(append ? Tickets : Array.Empty<AdminTicket>(), page.Items, t => t.Id);
@@ -127,13 +127,13 @@ public sealed class AdminWorkWorkspace : IDisposable
     {
         if (!HasAccess) { return Task.CompletedTask; }
         SelectedTicket = null;
-        return Run(async (o, ct) => { var t = await service.TicketAsync(o, id, ct); return () => SelectedTicket = t; });
+        return Run(async (account, ct) => { var ticket = await service.TicketAsync(account, id, ct); return () => SelectedTicket = ticket; });
     }
 
     public Task CreateTicketAsync(string category, string description)
     {
         if (Capabilities?.ManageTickets != true) { return Task.CompletedTask; }
-        return Run(async (o, ct) => { var t = await service.CreateTicketAsync(o, new(category, description, ""), ct); return () => Apply(t); });
+        return Run(async (account, ct) => { var ticket = await service.CreateTicketAsync(account, new(category, description, ""), ct); return () => Apply(ticket); });
     }
 
     public Task UpdateTicketAsync(string status, string priority)
@@ -142,21 +142,21 @@ public sealed class AdminWorkWorkspace : IDisposable
         // The revision is part of the retry key, so once the ticket changes on the server an edit
         // gets a new id instead of replaying the old one.
         var id = RetryId("update", new { ticket.Id, ticket.Revision, status, priority });
-        return Run(async (o, ct) => { var t = await service.UpdateTicketAsync(o, ticket.Id, new(status, priority, ticket.Revision, id, null), ct); return () => { Apply(t); ForgetRetry(); }; });
+        return Run(async (account, ct) => { var updated = await service.UpdateTicketAsync(account, ticket.Id, new(status, priority, ticket.Revision, id, null), ct); return () => { Apply(updated); ForgetRetry(); }; });
     }
 
     public Task AddNoteAsync(string text)
     {
         if (Capabilities?.ManageTickets != true || SelectedTicket is not { } ticket) { return Task.CompletedTask; }
         var id = RetryId("note", new { ticket.Id, ticket.Revision, text });
-        return Run(async (o, ct) => { var t = await service.AddNoteAsync(o, ticket.Id, new(text, ticket.Revision, id), ct); return () => { Apply(t); ForgetRetry(); }; });
+        return Run(async (account, ct) => { var updated = await service.AddNoteAsync(account, ticket.Id, new(text, ticket.Revision, id), ct); return () => { Apply(updated); ForgetRetry(); }; });
     }
 
     public Task DispatchAsync(WorkDraft draft)
     {
         if (Capabilities?.DispatchWork != true) { return Task.CompletedTask; }
         var request = new SubmitWork(RetryId("dispatch", draft), draft);
-        return Run(async (o, ct) => { var j = await service.SendAsync(o, request, ct); return () => { Apply(j); ForgetRetry(); }; });
+        return Run(async (account, ct) => { var job = await service.SendAsync(account, request, ct); return () => { Apply(job); ForgetRetry(); }; });
     }
 
     public Task LoadWorkAsync(string? ticketId = null, bool next = false)
@@ -167,21 +167,21 @@ public sealed class AdminWorkWorkspace : IDisposable
         if (append && cursor is null) { return Task.CompletedTask; }
         if (!append) { Jobs = Array.Empty<AdminWorkJob>(); SelectedJob = null; workCursor = null; }
         workTicket = ticketId;
-        return Run(async (o, ct) => { var p = await service.WorkAsync(o, ticketId, cursor, ct); return () => { Jobs = Merge(append ? Jobs : Array.Empty<AdminWorkJob>(), p.Items, j => j.Id); workCursor = p.NextCursor; }; });
+        return Run(async (account, ct) => { var page = await service.WorkAsync(account, ticketId, cursor, ct); return () => { Jobs = Merge(append ? Jobs : Array.Empty<AdminWorkJob>(), page.Items, j => j.Id); workCursor = page.NextCursor; }; });
     }
 
     public Task SelectJobAsync(string id)
     {
         if (!HasAccess) { return Task.CompletedTask; }
         SelectedJob = null;
-        return Run(async (o, ct) => { var j = await service.JobAsync(o, id, ct); return () => SelectedJob = j; });
+        return Run(async (account, ct) => { var job = await service.JobAsync(account, id, ct); return () => SelectedJob = job; });
     }
 
     public Task CancelSelectedJobAsync()
     {
         if (Capabilities?.DispatchWork != true || SelectedJob is not { } job) { return Task.CompletedTask; }
         var id = RetryId("cancel", new { job.Id, job.Revision });
-        return Run(async (o, ct) => { var j = await service.CancelAsync(o, job.Id, new(job.Revision, id), ct); return () => { Apply(j); ForgetRetry(); }; });
+        return Run(async (account, ct) => { var updated = await service.CancelAsync(account, job.Id, new(job.Revision, id), ct); return () => { Apply(updated); ForgetRetry(); }; });
     }
 
     public Task ReviewSelectedJobAsync(string decision)
@@ -190,13 +190,13 @@ public sealed class AdminWorkWorkspace : IDisposable
         // The patch hash ties the review decision to the exact result shown. A new result produces
         // a new id.
         var id = RetryId("review", new { job.Id, job.Revision, result.PatchHash, decision });
-        return Run(async (o, ct) => { var j = await service.ReviewAsync(o, job.Id, new(decision, result.PatchHash, job.Revision, id), ct); return () => { Apply(j); ForgetRetry(); }; });
+        return Run(async (account, ct) => { var updated = await service.ReviewAsync(account, job.Id, new(decision, result.PatchHash, job.Revision, id), ct); return () => { Apply(updated); ForgetRetry(); }; });
     }
 
     public Task LoadDevicesAsync()
     {
         return Capabilities?.ManageDevices == true
-            ? Run(async (o, ct) => { var d = await service.DevicesAsync(o, ct); return () => Devices = d; })
+            ? Run(async (account, ct) => { var devices = await service.DevicesAsync(account, ct); return () => Devices = devices; })
             : Task.CompletedTask;
     }
 
@@ -204,14 +204,14 @@ public sealed class AdminWorkWorkspace : IDisposable
     {
         if (Capabilities?.ManageDevices != true) { return Task.CompletedTask; }
         PairingOffer = null;
-        return Run(async (o, ct) => { var p = await service.PairingAsync(o, ct); return () => PairingOffer = p; });
+        return Run(async (account, ct) => { var offer = await service.PairingAsync(account, ct); return () => PairingOffer = offer; });
     }
 
     public Task RevokeDeviceAsync(string id)
     {
         // The device is marked inactive locally instead of being reloaded. Any open pairing offer
         // is dropped as well.
-        if (Capabilities?.ManageDevices == true) { return Run(async (o, ct) => { await service.RevokeAsync(o, id, ct); return () => { Devices = Devices.Select(d => d.Id == id ? d with { Active = false } : d).ToArray(); PairingOffer = null; }; }); }
+        if (Capabilities?.ManageDevices == true) { return Run(async (account, ct) => { await service.RevokeAsync(account, id, ct); return () => { Devices = Devices.Select(d => d.Id == id ? d with { Active = false } : d).ToArray(); PairingOffer = null; }; }); }
         return Task.CompletedTask;
     }
 
@@ -292,7 +292,7 @@ public sealed class AdminWorkWorkspace : IDisposable
     }
 
     void Publish() => Changed?.Invoke();
-    bool Current(string o, long generation) => !disposed && owner == o && epoch == generation;
+    bool Current(string account, long generation) => !disposed && owner == account && epoch == generation;
     public void Dispose()
     {
         if (disposed) { return; }
