@@ -74,14 +74,14 @@ public sealed class AdminInboxWorkspace : IDisposable
         kind = nextKind;
         status = nextStatus;
         version = nextVersion;
-        return Run(async (o, ct) =>
+        return Run(async (account, ct) =>
         {
-            AdminTicketPage page = await service.ListAsync(o, nextKind, nextStatus, nextVersion, null, ct);
+            AdminTicketPage page = await service.ListAsync(account, nextKind, nextStatus, nextVersion, null, ct);
             string? selectedId = Selected?.Id;
             // The selection is refetched only when it is still in the new first page; otherwise it
             // is dropped with the refresh.
             var detail = selectedId is not null && page.Items.Any(t => t.Id == selectedId && !t.SourceDeleted)
-                ? await Detail(o, selectedId, ct)
+                ? await Detail(account, selectedId, ct)
                 : (null, null);
             return () =>
             {
@@ -104,9 +104,9 @@ public sealed class AdminInboxWorkspace : IDisposable
         // The cursor is captured now, so a later refresh that replaces it does not change which
         // page this call requests.
         string? next = cursor;
-        return Run(async (o, ct) =>
+        return Run(async (account, ct) =>
         {
-            AdminTicketPage page = await service.ListAsync(o, kind, status, version, next, ct);
+            AdminTicketPage page = await service.ListAsync(account, kind, status, version, next, ct);
             return () =>
             {
                 // Existing items come first, so DistinctBy keeps the already-loaded copy of a
@@ -139,9 +139,9 @@ public sealed class AdminInboxWorkspace : IDisposable
         // Cleared at once so the old selection is not shown while the new one loads.
         Selected = null;
         Requester = null;
-        return Run(async (o, ct) =>
+        return Run(async (account, ct) =>
         {
-            (AdminTicket? ticket, AdminFeatureRequester? requester) = await Detail(o, id, ct);
+            (AdminTicket? ticket, AdminFeatureRequester? requester) = await Detail(account, id, ct);
             return () =>
             {
                 Selected = ticket;
@@ -159,9 +159,9 @@ public sealed class AdminInboxWorkspace : IDisposable
         // Set only inside the publish step, so it stays false when the run is superseded, canceled
         // or fails.
         bool saved = false;
-        await Run(async (o, ct) =>
+        await Run(async (account, ct) =>
         {
-            AdminTicket ticket = await service.UpdateAsync(o, selected, nextStatus, fixedVersion, ct);
+            AdminTicket ticket = await service.UpdateAsync(account, selected, nextStatus, fixedVersion, ct);
             return () =>
             {
                 // A save can find the source deleted; the ticket then leaves both the selection
