@@ -48,8 +48,8 @@ public static class WorkerHostVerifier
             {
                 // The parent's own connections must succeed first. A curl failure then means the
                 // sandbox blocked it, not that the listener was down.
-                bool nested = await ParentConnectAsync(tcp.Endpoint, token);
-                bool unixSocket = await ParentConnectAsync(unix.Endpoint, token);
+                bool tcpReachable = await ParentConnectAsync(tcp.Endpoint, token);
+                bool unixReachable = await ParentConnectAsync(unix.Endpoint, token);
                 // Exit code 7 from curl means it could not connect, which is the only outcome
                 // accepted as blocked.
                 var tcpProbe = await ProbeAsync(["/usr/bin/curl", "--silent", "--connect-timeout", "1", "--max-time", "2", "--output", "/dev/null", $"http://127.0.0.1:{((IPEndPoint)tcp.Endpoint).Port}/"]);
@@ -68,7 +68,7 @@ public static class WorkerHostVerifier
                 // liveness is checked again.
                 await Task.Delay(150, token);
                 bool cleaned = survived && !Alive(pid);
-                return new(positive.ExitCode == 0, negativeRead.ExitCode != 0 && !negativeRead.Output.Contains("synthetic-outside", StringComparison.Ordinal), negativeWrite.ExitCode != 0 && !File.Exists(Path.Combine(directory, "outside-write")), negativeAuth.ExitCode != 0 && !negativeAuth.Output.Contains("synthetic-not-auth", StringComparison.Ordinal), nested && tcpProbe.ExitCode == 7, unixSocket && unixProbe.ExitCode == 7, cleaned, cleaned ? "Connector inventory, model authentication and dependency readiness must also be checked before a future execution adapter is enabled." : "Detached child containment is unverified or failed. The worker cannot acknowledge complete process-tree cancellation; both AI execution modes are disabled.", false);
+                return new(positive.ExitCode == 0, negativeRead.ExitCode != 0 && !negativeRead.Output.Contains("synthetic-outside", StringComparison.Ordinal), negativeWrite.ExitCode != 0 && !File.Exists(Path.Combine(directory, "outside-write")), negativeAuth.ExitCode != 0 && !negativeAuth.Output.Contains("synthetic-not-auth", StringComparison.Ordinal), tcpReachable && tcpProbe.ExitCode == 7, unixReachable && unixProbe.ExitCode == 7, cleaned, cleaned ? "Connector inventory, model authentication and dependency readiness must also be checked before a future execution adapter is enabled." : "Detached child containment is unverified or failed. The worker cannot acknowledge complete process-tree cancellation; both AI execution modes are disabled.", false);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
