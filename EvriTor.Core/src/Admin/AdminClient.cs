@@ -115,9 +115,9 @@ public sealed class AdminClient : IAdminService
                 new JsonDocumentOptions { MaxDepth = 32 });
             // The response must name the same account as owner, or it is rejected as denied; the
             // document is disposed here because it is not returned.
-            if (!document.RootElement.TryGetProperty("accountId", out var uid) ||
-                uid.ValueKind != JsonValueKind.String ||
-                uid.GetString() != owner)
+            if (!document.RootElement.TryGetProperty("accountId", out var accountId) ||
+                accountId.ValueKind != JsonValueKind.String ||
+                accountId.GetString() != owner)
             {
                 document.Dispose();
                 throw Denied();

@@ -28,8 +28,8 @@ public sealed record AdminUser(
     /// Negative counts print "Unavailable" rather than a number; a null Metrics separates
     /// "not_loaded" (report limit hit) from simply having no reports.
     /// </summary>
-    public string Activity => Metrics is { } m
-        ? $"{Count(m.Launches)} opens · {Count(m.Clips)} clips · {Count(m.ActiveDays)} reported days · {Count(m.Crashes)} crashes · {Count(m.SetupFailures)} setup failures"
+    public string Activity => Metrics is { } metrics
+        ? $"{Count(metrics.Launches)} opens · {Count(metrics.Clips)} clips · {Count(metrics.ActiveDays)} reported days · {Count(metrics.Crashes)} crashes · {Count(metrics.SetupFailures)} setup failures"
         : UsageStatus == "not_loaded" ? "Usage not loaded because the report limit was reached" : "No reports observed in this period";
     public string LastSeen => LastReportAt is { } at
         ? $"Last report {at.ToLocalTime():MMM d, h:mm tt} · app {Version ?? "unknown"} · {State ?? "unmatched"}"
