@@ -166,11 +166,11 @@ public sealed class AdminReport
             Users.Count > 2000 || Errors.Count > 50 ||
             (Configured && (AsOf is null || Range is null || Directory is null ||
                 !(new[] { "summary", "users", "errors" }).All(Sections.ContainsKey))) ||
-            (Users.Any(u => u is null || String.IsNullOrWhiteSpace(u.Uid) ||
-                u.Uid.Length > 200) ||
-            Errors.Any(e => e is null || e.Details is null ||
-                e.Details.Length > 20000 || e.Message is null ||
-                e.Message.Length > 1000)))
+            (Users.Any(user => user is null || String.IsNullOrWhiteSpace(user.Uid) ||
+                user.Uid.Length > 200) ||
+            Errors.Any(error => error is null || error.Details is null ||
+                error.Details.Length > 20000 || error.Message is null ||
+                error.Message.Length > 1000)))
             throw new AdminException("response", "The report service returned an unexpected response. Try again later.");
     }
 
