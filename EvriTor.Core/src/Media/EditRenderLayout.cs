@@ -28,18 +28,18 @@ internal static class EditRenderLayout
             var (x, y, width, height) = facecam.Region;
             // The webcam crop stays inside the frame and is at least 2 px on each side, since x
             // and y are clamped to leave 2 px and width and height are clamped to what remains.
-            var cx = Math.Clamp((int)Math.Round(x * source.Width), 0, source.Width - 2);
-            var cy = Math.Clamp((int)Math.Round(y * source.Height), 0, source.Height - 2);
-            var cw = Math.Clamp((int)Math.Round(width * source.Width), 2, source.Width - cx);
-            var ch = Math.Clamp((int)Math.Round(height * source.Height), 2, source.Height - cy);
+            var cropX = Math.Clamp((int)Math.Round(x * source.Width), 0, source.Width - 2);
+            var cropY = Math.Clamp((int)Math.Round(y * source.Height), 0, source.Height - 2);
+            var cropWidth = Math.Clamp((int)Math.Round(width * source.Width), 2, source.Width - cropX);
+            var cropHeight = Math.Clamp((int)Math.Round(height * source.Height), 2, source.Height - cropY);
             // The camera band height is rounded to an even number and leaves at least 2 px for
             // gameplay. For example, a 1920 px canvas with share 0.36 gives 692.
             var camH = CameraBand(canvas.Height, facecam);
             // Gameplay deliberately fills vertically and may be cropped horizontally; the
             // selected source rectangle, never the whole webcam, owns its framing policy.
             var game = Fill(source.Width, source.Height, canvas.Width, canvas.Height - camH, focusX, "0.5");
-            var cam = Fill(cw, ch, canvas.Width, camH, "0.5", "0.5");
-            return $"[picture]split=2[gamesrc][camsrc];[gamesrc]{game}[game];[camsrc]crop={cw}:{ch}:{cx}:{cy}:exact=1,{cam}[cam];" +
+            var cam = Fill(cropWidth, cropHeight, canvas.Width, camH, "0.5", "0.5");
+            return $"[picture]split=2[gamesrc][camsrc];[gamesrc]{game}[game];[camsrc]crop={cropWidth}:{cropHeight}:{cropX}:{cropY}:exact=1,{cam}[cam];" +
                 (facecam.OnTop ? "[cam][game]vstack=inputs=2" : "[game][cam]vstack=inputs=2");
         }
         // Plain, unanimated cropping is handled elsewhere. This path only builds a crop when the
@@ -82,7 +82,7 @@ internal static class EditRenderLayout
         double Boundary(int i) => Math.Round(starts[i] * 60d, MidpointRounding.AwayFromZero) / 60d;
         string Map(int lo, int hi)
         {
-            if (lo == hi) { var s = pieces[lo]; return $"clip({F(s.Start)}+(t-({F(Boundary(lo))}))*{F(s.SafeSpeed)},{F(s.Start)},{F(s.End)})"; }
+            if (lo == hi) { var segment = pieces[lo]; return $"clip({F(segment.Start)}+(t-({F(Boundary(lo))}))*{F(segment.SafeSpeed)},{F(segment.Start)},{F(segment.End)})"; }
             var mid = (lo + hi) / 2;
             // The 2 µs tolerance keeps a frame landing exactly on a boundary from being assigned
             // to the earlier segment because of float error.

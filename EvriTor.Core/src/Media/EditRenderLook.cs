@@ -61,7 +61,7 @@ public static class EditRenderLook
             look.Saturation is < 0 or > 2.5 || look.Warmth is < -1 or > 1 || look.Vignette is < 0 or > 1)
             throw new ArgumentException("Invalid color look.", nameof(look));
 
-        (double b, double c, double s, double w, double v) = look.Filter switch
+        (double brightness, double contrast, double saturation, double warmth, double vignette) = look.Filter switch
         {
             LookFilter.Vivid => (0.0, 1.06, 1.35, 0.0, 0.0),
             LookFilter.Cinematic => (0.0, 1.12, 0.88, 0.15, 0.45),
@@ -74,8 +74,8 @@ public static class EditRenderLook
         };
         // Preset and user values are combined, then clamped again to the same ranges, e.g. Punchy
         // contrast 1.22 times 1.8 is held at 1.8.
-        return (Math.Clamp(b + look.Brightness, -.5, .5), Math.Clamp(c * look.Contrast, .4, 1.8),
-            Math.Clamp(s * look.Saturation, 0, 2.5), Math.Clamp(w + look.Warmth, -1, 1), Math.Max(v, look.Vignette));
+        return (Math.Clamp(brightness + look.Brightness, -.5, .5), Math.Clamp(contrast * look.Contrast, .4, 1.8),
+            Math.Clamp(saturation * look.Saturation, 0, 2.5), Math.Clamp(warmth + look.Warmth, -1, 1), Math.Max(vignette, look.Vignette));
     }
 
     /// <summary>

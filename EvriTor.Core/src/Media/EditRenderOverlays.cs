@@ -84,13 +84,13 @@ internal static class EditRenderOverlays
             // End is clamped to the clip length; fades take at most a third of the visible time,
             // capped at 0.25 s in and 0.2 s out.
             double end = Math.Min(cue.End, length), fade = (end - cue.Start) / 3;
-            string t = "min(1,(t-" + F(cue.Start) + ")/" + F(Math.Min(.25, fade)) + ")", o = "min(1,(" + F(end) + "-t)/" + F(Math.Min(.2, fade)) + ")", color = Color(cue.Color);
-            string alpha = cue.Motion is TextMotion.Fade or TextMotion.Rise ? "min(" + t + "," + o + ")" :
-                cue.Motion == TextMotion.Pop ? "min(1,min(2.5*" + t + "," + o + "))" : "1";
-            string rise = cue.Motion == TextMotion.Rise ? "+h*0.04*pow(1-" + t + ",3)" : "";
+            string fadeIn = "min(1,(t-" + F(cue.Start) + ")/" + F(Math.Min(.25, fade)) + ")", fadeOut = "min(1,(" + F(end) + "-t)/" + F(Math.Min(.2, fade)) + ")", color = Color(cue.Color);
+            string alpha = cue.Motion is TextMotion.Fade or TextMotion.Rise ? "min(" + fadeIn + "," + fadeOut + ")" :
+                cue.Motion == TextMotion.Pop ? "min(1,min(2.5*" + fadeIn + "," + fadeOut + "))" : "1";
+            string rise = cue.Motion == TextMotion.Rise ? "+h*0.04*pow(1-" + fadeIn + ",3)" : "";
             // Pop grows size from 0.6 to 1.08 over the first 70% of the fade-in, then settles to
             // 1.
-            string pop = cue.Motion == TextMotion.Pop ? "*if(lt(" + t + ",0.7),0.6+0.48*" + t + "/0.7,1.08-0.08*(" + t + "-0.7)/0.3)" : "";
+            string pop = cue.Motion == TextMotion.Pop ? "*if(lt(" + fadeIn + ",0.7),0.6+0.48*" + fadeIn + "/0.7,1.08-0.08*(" + fadeIn + "-0.7)/0.3)" : "";
             // The size never drops below 4 pixels.
             string size = "max(4," + F(pixels) + pop + ")";
             string? background = cue.Style == TextStyle.Boxed ? ":box=1:boxcolor=black@0.68:boxborderw=" + Math.Max(2, (int)(pixels * .38)) :
