@@ -174,10 +174,10 @@ CREATE TABLE IF NOT EXISTS recordings (id TEXT PRIMARY KEY, path TEXT NOT NULL, 
         if (!reader.Read()) return null;
         // Only schema version 1 is readable, and it matches the version WriteEdit always stores.
         // Change both together.
-        if (reader.GetInt32(0) != 1) throw new IOException("This edit was saved by an unsupported version of EvriTor.");
+        if (reader.GetInt32(0) != CreatorEditProject.SchemaVersion) throw new IOException("This edit was saved by an unsupported version of EvriTor.");
         // The size is checked with SQL length() before the payload is loaded, so an oversized row
         // never gets read. The limit is 1,000,000, as in EditPayload.
-        if (reader.GetInt64(1) > 1000000) throw new IOException("The saved edit is too large.");
+        if (reader.GetInt64(1) > CreatorEditProject.MaxJsonLength) throw new IOException("The saved edit is too large.");
         // Parse and validation failures become IOException, and the inner exception is kept.
         // Callers handle one exception type, and the clip and review rows stay untouched.
         try { var project = CreatorEditProject.Deserialize(reader.GetString(2)); project.Validate(reader.GetDouble(3)); return project; }
@@ -219,7 +219,7 @@ CREATE TABLE IF NOT EXISTS recordings (id TEXT PRIMARY KEY, path TEXT NOT NULL, 
         var payload = CreatorEditProject.Serialize(project);
         // The payload length is counted in UTF-16 chars against the same 1,000,000 limit used when
         // reading.
-        if (payload.Length > 1000000) throw new ArgumentException("This edit is too large.", nameof(project));
+        if (payload.Length > CreatorEditProject.MaxJsonLength) throw new ArgumentException("This edit is too large.", nameof(project));
         return payload;
     }
 
@@ -244,7 +244,7 @@ CREATE TABLE IF NOT EXISTS recordings (id TEXT PRIMARY KEY, path TEXT NOT NULL, 
         else
         {
             command.CommandText = "INSERT INTO edit_projects (clip_id,schema_version,payload) VALUES ($id,$version,$payload)\nON CONFLICT(clip_id) DO UPDATE SET schema_version=$version,payload=$payload;";
-            command.Parameters.AddWithValue("$version", 1); command.Parameters.AddWithValue("$payload", payload);
+            command.Parameters.AddWithValue("$version", CreatorEditProject.SchemaVersion); command.Parameters.AddWithValue("$payload", payload);
         }
         command.ExecuteNonQuery();
     }

@@ -116,7 +116,7 @@ public sealed class HighlightWorkflow
                 byte[] pixels = await File.ReadAllBytesAsync(gray, cancellationToken), image = await File.ReadAllBytesAsync(jpeg, cancellationToken);
                 // Each JPEG is capped at 64 KiB because it is sent base64-encoded in the analysis
                 // request.
-                if (image.Length > 64 * 1024) throw new IOException("A sampled image exceeded the size limit.");
+                if (image.Length > AnalysisLimits.ImageBytes) throw new IOException("A sampled image exceeded the size limit.");
                 // Motion is the mean absolute gray difference from the previous 64x36 frame,
                 // scaled to 0..1; the first sample always scores 0.
                 double motion = previous is null ? 0 : pixels.Zip(previous, (left, right) => Math.Abs(left - right) / 255.0).Average();

@@ -74,7 +74,7 @@ public sealed record CreatorEditProject
             In(segment.Start, 0, sourceDuration);
             // Each cut must last at least 0.1 s. The epsilon absorbs floating-point error when an
             // end is set to exactly start + 0.1 or to the source end.
-            In(segment.End, segment.Start + .1 - epsilon, sourceDuration + epsilon);
+            In(segment.End, segment.Start + EditTimeline.MinimumPiece - epsilon, sourceDuration + epsilon);
             In(segment.Speed, .25, 4);
         }
         var last = -1d;
