@@ -91,9 +91,8 @@ public static class EditTimeline
     {
         // A timeline keeps at least one segment.
         if (segments.Count <= 1 || !segments.Any(s => s.Id == id)) return null;
-        IReadOnlyList<EditSegment> result = ImmutableCollectionsMarshal.AsImmutableArray(
+        return ImmutableCollectionsMarshal.AsImmutableArray(
             segments.Where(s => s.Id != id).ToArray());
-        return result;
     }
 
     public static IReadOnlyList<EditSegment> SetSpeed(IReadOnlyList<EditSegment> segments, Guid id, double speed) =>
