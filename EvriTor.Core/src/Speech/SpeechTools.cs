@@ -397,7 +397,7 @@ public sealed class Transcription
         writer.Write((short)1);
         writer.Write(16000);
         // The byte rate is 16,000 samples × 2 bytes, and the block align of 2 matches mono 16-bit.
-        writer.Write(32000);
+        writer.Write(AudioFormat.BytesPerSecond);
         writer.Write((short)2);
         writer.Write((short)16);
         writer.Write(Encoding.ASCII.GetBytes("data"));
