@@ -81,12 +81,12 @@ public sealed class ObsSetup(string backupDirectory, Func<bool>? isRunning = nul
         {
             throw new ObsException("Open OBS once and choose a profile, then close OBS and retry setup.");
         }
-        var path2 = Path.Combine(profilesDirectory, selection, "basic.ini");
-        if (!File.Exists(path2))
+        var profilePath = Path.Combine(profilesDirectory, selection, "basic.ini");
+        if (!File.Exists(profilePath))
         {
             throw new ObsException("Open OBS once to finish its first-run setup, then close it and retry.");
         }
-        return path2;
+        return profilePath;
     }
 
     public static string PrepareProfile(string original)
@@ -202,14 +202,14 @@ public sealed class ObsSetup(string backupDirectory, Func<bool>? isRunning = nul
             try { return await ObsConnection.ConnectAsync(credentials.Port, credentials.Password, cancellationToken); }
             catch (Exception ex) when (ex is not OperationCanceledException) { throw new ObsException("Couldn't connect to running OBS. Enable Tools → WebSocket Server Settings, use manual connection, or close OBS when safe and retry setup."); }
         }
-        var credentials2 = PrepareStopped(installation);
+        var preparedCredentials = PrepareStopped(installation);
         Open(installation);
         // Up to 20 attempts 500 ms apart give the freshly opened app roughly ten seconds to bring
         // its server up.
         for (var attempt = 0; attempt < 20; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            try { return await ObsConnection.ConnectAsync(credentials2.Port, credentials2.Password, cancellationToken); }
+            try { return await ObsConnection.ConnectAsync(preparedCredentials.Port, preparedCredentials.Password, cancellationToken); }
             catch (Exception ex) when ((ex is WebSocketException or ObsException or OperationCanceledException) && !cancellationToken.IsCancellationRequested)
             {
                 await Task.Delay(500, cancellationToken);
