@@ -161,8 +161,8 @@ internal sealed record StreamlabsOutputRoute(
     public string? ReplayTimestamp(JsonElement model)
         => model.TryGetProperty("status", out var status)
             && status.ValueKind == JsonValueKind.Object
-            && status.TryGetProperty(Display, out var route)
-                ? Text(route, "replayBufferTime")
+            && status.TryGetProperty(Display, out var displayStatus)
+                ? Text(displayStatus, "replayBufferTime")
                 : null;
 
     /// <summary>
@@ -205,8 +205,8 @@ internal sealed record StreamlabsOutputRoute(
         => model.ValueKind == JsonValueKind.Object
             && model.TryGetProperty("status", out var status)
             && status.ValueKind == JsonValueKind.Object
-            && status.TryGetProperty(display, out var route)
-            ? StreamlabsCaptureBackend.ParseReplayState(Text(route, "replayBuffer"))
+            && status.TryGetProperty(display, out var displayStatus)
+            ? StreamlabsCaptureBackend.ParseReplayState(Text(displayStatus, "replayBuffer"))
             : ReplayState.Unknown;
 
     /// <summary>

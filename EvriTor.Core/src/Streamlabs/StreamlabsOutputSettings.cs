@@ -84,7 +84,7 @@ public sealed record StreamlabsOutputSettings(
             || !fields.TryGetValue("RecRB", out var enabledValue)
             || enabledValue.ValueKind is not (JsonValueKind.True or JsonValueKind.False)
             || !fields.TryGetValue("RecRBTime", out var timeValue)
-            || !TryInteger(timeValue, out var seconds0) || seconds0 <= 0)
+            || !TryInteger(timeValue, out var currentSeconds) || currentSeconds <= 0)
         {
             throw Unreadable();
         }
@@ -110,9 +110,9 @@ public sealed record StreamlabsOutputSettings(
         }
         // With no requested length, RecRBTime is never planned. Example: current 30, requested 60
         // plans RecRBTime 60 with previous 30.
-        if (requestedSeconds is { } target && seconds0 != target)
+        if (requestedSeconds is { } target && currentSeconds != target)
         {
-            Plan("RecRBTime", target, seconds0);
+            Plan("RecRBTime", target, currentSeconds);
         }
         // A zero limit is valid; (0, MinimumReplayMemoryMegabytes) is typically forbidden
         // by the default FFmpeg encoder.
@@ -131,7 +131,7 @@ public sealed record StreamlabsOutputSettings(
         return new(
             mode,
             enabled,
-            seconds0,
+            currentSeconds,
             supported,
             required,
             previous);
