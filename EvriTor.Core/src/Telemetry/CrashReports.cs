@@ -133,10 +133,10 @@ public sealed class CrashReports
     }
 
     private static bool SameRelease(string? current, string target) =>
-        Version.TryParse(current, out var c) && Version.TryParse(target, out var t) &&
-        c.Major == t.Major && c.Minor == t.Minor &&
-        Math.Max(c.Build, 0) == Math.Max(t.Build, 0) &&
-        Math.Max(c.Revision, 0) == Math.Max(t.Revision, 0);
+        Version.TryParse(current, out var currentRelease) && Version.TryParse(target, out var targetRelease) &&
+        currentRelease.Major == targetRelease.Major && currentRelease.Minor == targetRelease.Minor &&
+        Math.Max(currentRelease.Build, 0) == Math.Max(targetRelease.Build, 0) &&
+        Math.Max(currentRelease.Revision, 0) == Math.Max(targetRelease.Revision, 0);
 
     public IReadOnlyList<CrashReport> Pending()
     {

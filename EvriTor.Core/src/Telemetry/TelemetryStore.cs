@@ -14,14 +14,14 @@ public sealed class TelemetryStore
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databasePath))!);
         // Pooling is off, so every call opens its own connection and disposing it closes the file.
         // DefaultTimeout of 1 bounds how long a command waits on a locked database.
-        var c = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Pooling = false, DefaultTimeout = 1 }.ToString());
-        c.Open();
-        return c;
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath, Pooling = false, DefaultTimeout = 1 }.ToString());
+        connection.Open();
+        return connection;
     }
     public void Initialize()
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = """
 CREATE TABLE IF NOT EXISTS telemetry_receipts (
     event_key TEXT PRIMARY KEY, id TEXT NOT NULL UNIQUE, name TEXT NOT NULL,
@@ -46,8 +46,8 @@ SELECT event_key,id,name,account,payload,
     }
     public bool Claim(string key, TelemetryEvent item)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         // A new row starts in the 'sending' state. A duplicate event_key or id is ignored and
         // affects zero rows, so the method returns false.
         cmd.CommandText = "INSERT OR IGNORE INTO telemetry_receipts(event_key,id,name,account,payload,state) VALUES($key,$id,$name,$account,$payload,'sending')";
@@ -60,8 +60,8 @@ SELECT event_key,id,name,account,payload,
     }
     public void Finish(string id, string state)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "UPDATE telemetry_receipts SET state=$state WHERE id=$id";
         cmd.Parameters.AddWithValue("$id", id);
         cmd.Parameters.AddWithValue("$state", state);
@@ -69,37 +69,37 @@ SELECT event_key,id,name,account,payload,
     }
     public IReadOnlyList<TelemetryEvent> Events()
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         // Only the 1000 highest rowids are read. They are then re-sorted by event Timestamp,
         // oldest first.
         cmd.CommandText = "SELECT payload FROM telemetry_receipts WHERE payload IS NOT NULL ORDER BY rowid DESC LIMIT 1000";
-        using var r = cmd.ExecuteReader();
+        using var reader = cmd.ExecuteReader();
         var items = new List<TelemetryEvent>();
-        while (r.Read()) items.Add(JsonSerializer.Deserialize<TelemetryEvent>(r.GetString(0))!);
+        while (reader.Read()) items.Add(JsonSerializer.Deserialize<TelemetryEvent>(reader.GetString(0))!);
         return items.OrderBy(item => item.Timestamp).ToArray();
     }
     public int UndeliveredCount()
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         // Any state other than 'delivered' counts, including 'sending' and 'legacy_unsent'.
         cmd.CommandText = "SELECT COUNT(*) FROM telemetry_receipts WHERE state!='delivered'";
         return Convert.ToInt32(cmd.ExecuteScalar());
     }
     public (TelemetryEvent Event, string State)? Receipt(string key)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "SELECT payload, state FROM telemetry_receipts WHERE event_key=$key AND payload IS NOT NULL";
         cmd.Parameters.AddWithValue("$key", key);
-        using var r = cmd.ExecuteReader();
-        return r.Read() ? (JsonSerializer.Deserialize<TelemetryEvent>(r.GetString(0))!, r.GetString(1)) : null;
+        using var reader = cmd.ExecuteReader();
+        return reader.Read() ? (JsonSerializer.Deserialize<TelemetryEvent>(reader.GetString(0))!, reader.GetString(1)) : null;
     }
     public TelemetryEvent? InterestEvent(string account)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         // If several rows match, ExecuteScalar returns only the first column of the first row.
         cmd.CommandText = "SELECT payload FROM telemetry_receipts WHERE account=$account AND name='pro_interest_expressed'";
         cmd.Parameters.AddWithValue("$account", account);
@@ -107,8 +107,8 @@ SELECT event_key,id,name,account,payload,
     }
     public ProInterestState Interest(string account)
     {
-        using var c = Open();
-        using var cmd = c.CreateCommand();
+        using var connection = Open();
+        using var cmd = connection.CreateCommand();
         cmd.CommandText = "SELECT state FROM telemetry_receipts WHERE account=$account AND name='pro_interest_expressed'";
         cmd.Parameters.AddWithValue("$account", account);
         // A matching row that is not 'delivered', whatever its state, reports Pending. A
