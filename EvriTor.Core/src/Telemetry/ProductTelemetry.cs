@@ -104,8 +104,7 @@ public sealed class ProductTelemetry : IAsyncDisposable
          {
             // The editor sink and the transport run side by side, each with its own two-second
             // cap, so one slow path does not delay the other.
-            var work = new[] { EditorSinkAsync(item), SendAsync(item) };
-            await Task.WhenAll(work);
+            await Task.WhenAll(new[] { EditorSinkAsync(item), SendAsync(item) });
          }
       }
       catch
