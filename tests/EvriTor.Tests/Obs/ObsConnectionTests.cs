@@ -71,7 +71,7 @@ public sealed class ObsConnectionTests
             ["Mic"] = new Dictionary<string, bool> { ["1"] = false, ["2"] = true },
             ["Game"] = new Dictionary<string, bool> { ["1"] = false, ["2"] = true }
         };
-        await using var peer = new ObsPeer("", (type, data) => (type, name: data.ValueKind == JsonValueKind.Object && data.TryGetProperty("inputName", out var n) ? n.GetString()! : null) switch
+        await using var peer = new ObsPeer("", (type, data) => (type, name: data.ValueKind == JsonValueKind.Object && data.TryGetProperty("inputName", out var input) ? input.GetString()! : null) switch
         {
             ("GetProfileParameter", _) => new { parameterValue = data.GetProperty("parameterName").GetString() == "Mode" ? "Advanced" : "2", defaultParameterValue = (string?)null },
             ("GetInputList", _) => new { inputs = new[] { "Camera", "Desktop", "Mic", "Game" }.Select(inputName => new { inputName }) },
