@@ -233,12 +233,12 @@ public sealed partial class MainWindow : Window
             // Unchecked subtraction keeps the age right across wraparound; for example, received
             // low bits 5 and posted 4294967291 give an age of 10.
             var age = unchecked((int)((uint)received - posted));
-            var posturedAt = received - age;
+            var postedAt = received - age;
             // Input counts only if it was posted within the last two seconds. It must also be
             // posted after the last switch into or out of test mode, unless the mode has never
             // changed, so a key pressed before the switch cannot land in the new mode.
-            return new DeckIngress(deckInputEpoch, integrationTesting, posturedAt,
-                age is >= 0 and <= 2_000 && (deckInputEpoch == 0 || posturedAt > deckModeChanged));
+            return new DeckIngress(deckInputEpoch, integrationTesting, postedAt,
+                age is >= 0 and <= 2_000 && (deckInputEpoch == 0 || postedAt > deckModeChanged));
         }
     }
     private async Task<string> DeliverDeckInputAsync(string command, DeckIngress ingress,
