@@ -163,16 +163,16 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
             }
             async Task set(string section, string name, string value) =>
                 await connection.RequestAsync("SetProfileParameter", new { parameterCategory = section, parameterName = name, parameterValue = value });
-            string sharing = (await profile("SimpleOutput", "StreamAudioEncoder")).Trim().ToLowerInvariant();
+            string streamAudioEncoder = (await profile("SimpleOutput", "StreamAudioEncoder")).Trim().ToLowerInvariant();
             // The earlier values are read before any change. OBS builds its replay output when it
             // starts, so a replay buffer that was off in the active output mode, or the audio
             // encoder changed below, takes effect only after a restart.
             string section = await ObsReplayLength.OutputCategoryAsync(connection, CancellationToken.None);
-            ObsPreparation preparation = await profile(section, "RecRB") is "true" or "1" && sharing != "opus"
+            ObsPreparation preparation = await profile(section, "RecRB") is "true" or "1" && streamAudioEncoder != "opus"
                 ? ObsPreparation.Ready : ObsPreparation.RestartRequired;
             // With opus, the simple-output audio encoder becomes aac and the advanced track type
             // becomes 1.
-            if (sharing == "opus")
+            if (streamAudioEncoder == "opus")
             {
                 await set("SimpleOutput", "StreamAudioEncoder", "aac");
                 await set("AdvOut", "TrackType", "1");
