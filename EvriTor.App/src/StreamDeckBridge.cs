@@ -58,7 +58,7 @@ internal sealed class StreamDeckBridge : IDisposable
         byte[] one = new byte[1]; var text = new StringBuilder();
         // Reading stops once more than 16 characters are buffered, which yields an empty command.
         while (text.Length <= 16 && await stream.ReadAsync(one, token).ConfigureAwait(false) == 1)
-        { int c = one[0]; if (c == '\n') return text.ToString(); if (c is not (>= 'a' and <= 'z' or '_')) return ""; text.Append((char)c); }
+        { int character = one[0]; if (character == '\n') return text.ToString(); if (character is not (>= 'a' and <= 'z' or '_')) return ""; text.Append((char)character); }
         return "";
     }
     /// <summary>
