@@ -555,7 +555,7 @@ public sealed partial class MainWindow : Window
     internal static void LogTo(string file, string message)
     {
         // A single lock serializes all log writes across threads and files.
-        lock (telemetryLogGate)
+        lock (logGate)
         {
             Directory.CreateDirectory(App.Paths.Logs);
             string path = Path.Combine(App.Paths.Logs, file);

@@ -17,7 +17,7 @@ namespace EvriTor.App;
 
 public sealed partial class MainWindow : Window
 {
-    private static readonly object telemetryLogGate = new object();
+    private static readonly object logGate = new object();
 
     public async Task ConnectCaptureAsync(
         CaptureAppInstallation installation,
