@@ -62,12 +62,12 @@ public sealed partial class MainWindow
         titleBar.ButtonForegroundColor = foreground;
         titleBar.ButtonInactiveForegroundColor = foreground;
         titleBar.ButtonHoverBackgroundColor = light
-            ? Windows.UI.Color.FromArgb(255, (byte)232, (byte)223, (byte)213)
-            : Windows.UI.Color.FromArgb(255, (byte)50, (byte)59, (byte)67);
+            ? Windows.UI.Color.FromArgb(255, 232, 223, 213)
+            : Windows.UI.Color.FromArgb(255, 50, 59, 67);
         titleBar.ButtonHoverForegroundColor = foreground;
         titleBar.ButtonPressedBackgroundColor = light
-            ? Windows.UI.Color.FromArgb(255, (byte)223, (byte)213, (byte)202)
-            : Windows.UI.Color.FromArgb(255, (byte)40, (byte)47, (byte)53);
+            ? Windows.UI.Color.FromArgb(255, 223, 213, 202)
+            : Windows.UI.Color.FromArgb(255, 40, 47, 53);
         titleBar.ButtonPressedForegroundColor = foreground;
     }
 

@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
     {
         await SettingsReady; OpenIntegrations();
         Require(ContentFrame.Content is Views.IntegrationsPage && IntegrationsTab.IsChecked == true, "destination not selected");
-        await Task.Delay(250); await SmokeTest.SaveScreenshotAsync((FrameworkElement)Content, Path.Combine(directory, "integrations.png"));
+        await Task.Delay(250); await SmokeTest.SaveScreenshotAsync(Content, Path.Combine(directory, "integrations.png"));
         int retainedClips = sessionClipIds.Count;
         Require(await DeliverDeckInputAsync("start_capture", CaptureDeckIngress()) == "not_ready", "unarmed Start should remain gated");
         DeckIngress stalePress = CaptureDeckIngress();
@@ -118,7 +118,7 @@ public sealed partial class MainWindow : Window
         Require(ContentFrame.Content is FeedbackPage && FeedbackTab.IsChecked == true, "existing feedback page not selected");
         var typeBox = (ContentFrame.Content as FeedbackPage)?.FindName("CategoryBox") as ComboBox;
         Require(typeBox?.SelectedIndex == 1, "blank tab entry did not prioritize Feature request");
-        await SmokeTest.SaveScreenshotAsync((FrameworkElement)Content, Path.Combine(directory, "feature-requests.png"));
+        await SmokeTest.SaveScreenshotAsync(Content, Path.Combine(directory, "feature-requests.png"));
         // The deckActions count is written as a fixed 3, not read from DeckShortcuts.Commands, so
         // it will not follow changes to that list.
         await File.WriteAllTextAsync(Path.Combine(directory, "result.json"), JsonSerializer.Serialize(new { success = true, deckActions = 3, integrationTestRoundTrip = true, privatePipeAckVerified = true, realControlsSealedDuringTest = true, navigationDisarms = true, featureRequest = true }));
