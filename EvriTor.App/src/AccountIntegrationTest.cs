@@ -56,8 +56,8 @@ internal static class AccountIntegrationTest
             && window.TelemetryIdentity.Current?.AccountId == "firebase-native", "Account binding did not use Firebase UID.");
 
         await window.Telemetry.RecordingHighlightsStartedAsync("auth-binding-fixture");
-        var receipts = new TelemetryStore(Path.Combine(App.Paths.Root, "telemetry.sqlite"));
-        var events = receipts.Events();
+        var telemetryStore = new TelemetryStore(Path.Combine(App.Paths.Root, "telemetry.sqlite"));
+        var events = telemetryStore.Events();
         // Exactly one of each proves the failed and unverified submissions above emitted no
         // sign-in or opening events.
         Check(events.Count(item => item.Name == "sign_in_completed") == 1
@@ -67,7 +67,7 @@ internal static class AccountIntegrationTest
         await window.CompleteSignInAsync(false);
         // Restoring the session and completing sign-in again within the same launch must add no
         // events, so the total is compared with the snapshot taken before.
-        Check(receipts.Events().Count == events.Count, "Session restoration duplicated opening/sign-in within one launch.");
+        Check(telemetryStore.Events().Count == events.Count, "Session restoration duplicated opening/sign-in within one launch.");
         var usage = events.Single(item => item.Name == "feature_used");
         Check(usage.AccountId == "firebase-native"
             && string.Equals(usage.Properties["is_test"].ToString(), "true", StringComparison.OrdinalIgnoreCase),
@@ -86,7 +86,7 @@ internal static class AccountIntegrationTest
         await window.Clips.CompleteAsync("auth-preserved-clip", "original-source", ownedFile, 1);
         // The clip count is taken before sign-out so that sign-out can be shown to neither add nor
         // remove clips.
-        var library = window.Clips.List().Count;
+        var clipCount = window.Clips.List().Count;
         window.OpenSettings();
         await Task.Delay(250);
         if (frame.Content is not Views.SettingsPage settings)
@@ -107,7 +107,7 @@ internal static class AccountIntegrationTest
         Check(!window.CanUseApp && frame.Content == null && window.TelemetryIdentity.Current == null,
             "Sign-out retained app access or telemetry identity.");
         Check(await new ProtectedAccountSessionStore(App.Paths.Root).ReadAsync() == null, "Sign-out retained protected credentials.");
-        Check(window.Clips.List().Count == library, "Sign-out changed the library.");
+        Check(window.Clips.List().Count == clipCount, "Sign-out changed the library.");
         // The media file written before sign-out must come back with the same text.
         Check(await File.ReadAllTextAsync(ownedFile) == "Preserve local library on sign-out.", "Sign-out changed saved media.");
         await SmokeTest.SaveScreenshotAsync((FrameworkElement)window.Content, Path.Combine(directory, "signed-out.png"));

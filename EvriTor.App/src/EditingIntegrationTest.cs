@@ -111,8 +111,8 @@ internal static class EditingIntegrationTest
                 "Review duration check did not finish.");
             // With playback unavailable, a 0 to 30 range cannot be confirmed against the real
             // media, so a saved End of 30 means the stale 60-second duration was trusted.
-            var staleOperationRv = window.Clips.Review("editing-fixture");
-            if (staleOperationRv.End == 30)
+            var staleReview = window.Clips.Review("editing-fixture");
+            if (staleReview.End == 30)
                 throw new IOException("Review trusted stale duration before playback was ready.");
             Invoke(page, "ExportButton");
             await UntilAsync(
@@ -121,8 +121,8 @@ internal static class EditingIntegrationTest
                 "Export duration check did not finish.");
             // Export must fail its duration check the same way review did and must not write the
             // out-of-bounds range as a side effect.
-            staleOperationRv = window.Clips.Review("editing-fixture");
-            if (staleOperationRv.End == 30)
+            staleReview = window.Clips.Review("editing-fixture");
+            if (staleReview.End == 30)
                 throw new IOException("Export persisted a stale out-of-bounds review.");
             ((NumberBox)page.FindName("EndBox")).Value = 7;
             // An end of 7 fits inside the real clip, so this export has to succeed while the

@@ -38,7 +38,7 @@ internal static class EditorLayoutIntegrationTest
         var aspect = (ComboBox)page.FindName("AspectBox");
         var originalAspect = aspect.SelectedIndex;
         var expanders = Descendants(page).OfType<Expander>()
-            .Select(e => (e, original: e.IsExpanded))
+            .Select(expander => (expander, original: expander.IsExpanded))
             .ToArray();
         var results = new List<object>();
         var media = new MediaProcessor(window.MediaTools.Ffmpeg, window.MediaTools.Ffprobe);
@@ -51,7 +51,7 @@ internal static class EditorLayoutIntegrationTest
             // restore them.
             foreach (var item in expanders)
             {
-                item.e.IsExpanded = true;
+                item.expander.IsExpanded = true;
             }
 
             foreach (var size in new[]
@@ -194,7 +194,7 @@ internal static class EditorLayoutIntegrationTest
         {
             foreach (var item in expanders)
             {
-                item.e.IsExpanded = item.original;
+                item.expander.IsExpanded = item.original;
             }
             // The aspect is restored before the resize so the final layout pass uses the original
             // shape.
@@ -229,7 +229,7 @@ internal static class EditorLayoutIntegrationTest
         var delete = Required<Button>("DeleteButton");
         var originalAspect = aspect.SelectedIndex;
         var expanders = Descendants(page).OfType<Expander>()
-            .Select(e => (e, original: e.IsExpanded))
+            .Select(expander => (expander, original: expander.IsExpanded))
             .ToArray();
         var results = new List<object>();
         var media = new MediaProcessor(window.MediaTools.Ffmpeg, window.MediaTools.Ffprobe);
@@ -250,7 +250,7 @@ internal static class EditorLayoutIntegrationTest
 
             foreach (var item in expanders)
             {
-                item.e.IsExpanded = true;
+                item.expander.IsExpanded = true;
             }
 
             var targets = new[]
@@ -458,7 +458,7 @@ internal static class EditorLayoutIntegrationTest
         {
             foreach (var item in expanders)
             {
-                item.e.IsExpanded = item.original;
+                item.expander.IsExpanded = item.original;
             }
             // Settings are written back after the resize, and the focus layout is synced again so
             // the page matches the restored preference.

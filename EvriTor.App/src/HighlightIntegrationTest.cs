@@ -105,7 +105,7 @@ internal static class HighlightIntegrationTest
         Invoke(page, "PreviewButton");
         // Position was set to 4 s, the end of the 1–4 s range, so a reading strictly inside (1.1,
         // 3.9) proves Preview jumped back to the start rather than staying put or overrunning.
-        await UntilAsync(() => { var p = reviewPlayer.PlaybackSession.Position.TotalSeconds; return p > 1.1 && p < 3.9; }, 5, $"Replay did not restart inside the selected range (state {reviewPlayer.PlaybackSession.PlaybackState}, position {reviewPlayer.PlaybackSession.Position}).");
+        await UntilAsync(() => { var position = reviewPlayer.PlaybackSession.Position.TotalSeconds; return position > 1.1 && position < 3.9; }, 5, $"Replay did not restart inside the selected range (state {reviewPlayer.PlaybackSession.PlaybackState}, position {reviewPlayer.PlaybackSession.Position}).");
         reviewPlayer.Pause();
         Invoke(page, "SaveButton");
         await UntilAsync(() => window.Clips.List().Any(clip => clip.Status == "ready"), 60, "Selected range was not saved.");

@@ -24,7 +24,7 @@ internal sealed class HighlightTestHandler : HttpMessageHandler
         using var context = JsonDocument.Parse(userText!);
         var duration = context.RootElement.GetProperty("duration").GetDouble();
         // Without a query the reason ends with a trailing space.
-        var query = context.RootElement.TryGetProperty("query", out var q) ? q.GetString() : "";
+        var query = context.RootElement.TryGetProperty("query", out var queryProperty) ? queryProperty.GetString() : "";
         var suggestions = new[]
         {
             new

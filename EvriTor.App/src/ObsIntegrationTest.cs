@@ -32,10 +32,10 @@ internal static class ObsIntegrationTest
         await UntilAsync(() =>
             window.ObsWorkflow is { Busy: false, Phase: ObsSetupPhase.Ready }, 10,
             "OBS setup did not finish reporting its outcome.");
-        var cue = new TelemetryStore(System.IO.Path.Combine(App.Paths.Root, "telemetry.sqlite")).Events();
-        Require(cue.Count(item => item.Name == "obs_setup_started") == 1,
+        var setupEvents = new TelemetryStore(System.IO.Path.Combine(App.Paths.Root, "telemetry.sqlite")).Events();
+        Require(setupEvents.Count(item => item.Name == "obs_setup_started") == 1,
             "OBS setup start was missing or duplicated.");
-        Require(cue.Count(item => item.Name == "obs_setup_finished" &&
+        Require(setupEvents.Count(item => item.Name == "obs_setup_finished" &&
                                  item.Properties["outcome"].ToString() == "success") == 1,
             "OBS setup success was missing or duplicated.");
         Require(!window.VoiceListening && !window.Capture.IsLive,

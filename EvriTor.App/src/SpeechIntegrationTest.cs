@@ -192,12 +192,12 @@ internal static class SpeechIntegrationTest
             if (!Transcription.IsCue(quietResult.Text))
                 throw new IOException(
                     "Quiet generated speech was missed: " + quietResult.Text);
-            var noisyQuiet = await first.RecognizeAsync(
+            var offsetQuiet = await first.RecognizeAsync(
                 DegradedMicrophone(pcm, noisy: false));
-            if (!Transcription.IsCue(noisyQuiet.Text))
+            if (!Transcription.IsCue(offsetQuiet.Text))
                 throw new IOException(
                     "Quiet speech with microphone offset was missed: " +
-                    noisyQuiet.Text);
+                    offsetQuiet.Text);
             var noisyQuietCommand = await first.RecognizeAsync(
                 DegradedMicrophone(pcm, noisy: true));
             if (!Transcription.IsCue(noisyQuietCommand.Text))

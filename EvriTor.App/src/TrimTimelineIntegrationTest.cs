@@ -75,8 +75,8 @@ internal static class TrimTimelineIntegrationTest
             // Each handle needs a visible, opaque-enough border of at least 20×30 so it can be
             // grabbed.
             bool usable = Descendants(handle).OfType<Border>().Any(border =>
-                border.Background is SolidColorBrush color &&
-                color.Color.A > 100 &&
+                border.Background is SolidColorBrush brush &&
+                brush.Color.A > 100 &&
                 border.ActualWidth >= 20 &&
                 border.ActualHeight >= 30);
             if (!usable)
