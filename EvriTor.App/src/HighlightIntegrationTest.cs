@@ -81,7 +81,7 @@ internal static class HighlightIntegrationTest
         Invoke(page, "DoneButton");
         // Done sends the job to the background and returns Home while analysis keeps running;
         // completion is awaited through the stored results below.
-        await UntilAsync(() => ((Frame)frame).Content is HomePage, 5, "Background navigation did not finish.");
+        await UntilAsync(() => frame.Content is HomePage, 5, "Background navigation did not finish.");
         if (frame.Content is not HomePage) throw new IOException("Done did not return Home.");
         await UntilAsync(() => window.Clips.Recordings()[0].Results is not null, 120, "Local analysis did not finish.");
         await window.RecordingJobs.Completion;

@@ -135,8 +135,7 @@ internal static class ObsIntegrationTest
             Require(window.Capture.ReplaySeconds == 30 && window.ReplayLengthStatus.Contains("Will apply"),
                 "Live length change did not remain pending.");
             var active = await control.RequestAsync("GetReplayBufferStatus");
-            bool filled = active.GetProperty("outputActive").GetBoolean();
-            Require(filled, "Length edit interrupted replay.");
+            Require(active.GetProperty("outputActive").GetBoolean(), "Length edit interrupted replay.");
             await Task.Delay(500);
             await SmokeTest.SaveScreenshotAsync(window.Content, System.IO.Path.Combine(directory, "filling.png"));
             await Task.Delay(3000);
