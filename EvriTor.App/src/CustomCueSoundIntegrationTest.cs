@@ -49,7 +49,7 @@ internal static class CustomCueSoundIntegrationTest
     private static void WriteSilence(string path, int seconds)
     {
         using var writer = new WaveFileWriter(path, new WaveFormat(16_000, 16, 1));
-        writer.Write(new byte[seconds * 32_000], 0, seconds * 32_000);
+        writer.Write(new byte[seconds * Core.Speech.AudioFormat.BytesPerSecond], 0, seconds * Core.Speech.AudioFormat.BytesPerSecond);
     }
 
     private static T Control<T>(FrameworkElement page, string name) where T : FrameworkElement => (T)page.FindName(name);

@@ -22,7 +22,7 @@ internal sealed class GeneratedVoiceInput : IWaveIn
     {
         if (!recording) throw new IOException("Test input is not listening.");
         var data = Transcription.PcmFromWave(File.ReadAllBytes(path));
-        if (seconds is double length) data = data.Take((int)(length * 32000)).ToArray();
+        if (seconds is double length) data = data.Take((int)(length * AudioFormat.BytesPerSecond)).ToArray();
         DataAvailable?.Invoke(this, new WaveInEventArgs(data, data.Length));
     }
 
