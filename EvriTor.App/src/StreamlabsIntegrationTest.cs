@@ -75,7 +75,7 @@ internal static class StreamlabsIntegrationTest
             await Until(() => window.Capture.IsLive && (options.VoiceWave is null || window.VoiceListening), 15, "Start capture did not start Streamlabs replay.");
             Require(!((ComboBox)home.CaptureControls.FindName("CaptureAppPicker")).IsEnabled, "The provider picker stayed enabled during capture.");
             // Waits longer than the 30-second history, so the first clip can hold a full buffer.
-            // That is why 27 to 36 seconds is accepted at line 71.
+            // That is why 27 to 36 seconds is accepted below.
             await Task.Delay(35_000);
             await window.MarkClipAsync("button");
             await Until(() => window.Clips.List().Count(clip => clip.Status == "ready") == 1, 45, "The native Mark clip action did not save a playable Streamlabs replay.");

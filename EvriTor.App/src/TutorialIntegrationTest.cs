@@ -32,7 +32,7 @@ internal static class TutorialIntegrationTest
             throw new InvalidOperationException("Tutorial advanced without a workflow choice.");
         Invoke((FrameworkElement)home.FindName("CaptureEntryButton"));
         await Task.Delay(180);
-        // Choosing capture must move to ConnectApp, aim the coach at the real app picker, open the
+        // Choosing capture must move to ConnectCapture, aim the coach at the real app picker, open the
         // setup expander, and keep Next disabled until a real connection exists.
         if (window.Tutorial.Step is not TutorialStep.ConnectCapture
             || !ReferenceEquals(coach.Target, home.CaptureControls.FindName("CaptureAppPicker"))
@@ -86,7 +86,7 @@ internal static class TutorialIntegrationTest
         // Exercise the library short-circuit explicitly. No imported media is needed.
         window.BeginTutorial();
         // The tutorial is driven straight to the recording path through its API, so no clip has to
-        // be imported; Back from feedback must then land on EditClip on the recordings page.
+        // be imported; Back from feedback must then land on UseRecording on the recordings page.
         window.Tutorial.ChooseWorkflow(TutorialWorkflow.Recording);
         window.Tutorial.NoteRecordingImported();
         window.Tutorial.Continue(new(Connected: false, RecordingAudioReady: false,
