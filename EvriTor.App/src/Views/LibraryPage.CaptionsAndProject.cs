@@ -589,12 +589,12 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             if (active.PlaybackSession.NaturalDuration > TimeSpan.Zero)
                 active.PlaybackSession.Position = TimeSpan.FromSeconds(creatorPlayhead);
         }
-        else if (EvriTor.Core.Media.EditTimeline.Locate(cuts, creatorPlayhead) is { } clip)
+        else if (EvriTor.Core.Media.EditTimeline.Locate(cuts, creatorPlayhead) is { } located)
         {
             // Without a rendered preview, the output time is mapped back to a source position in
             // the original video.
             viewer.PauseForGesture();
-            viewer.SeekTo(clip.Source);
+            viewer.SeekTo(located.Source);
         }
         RefreshCreatorWorkspace();
     }

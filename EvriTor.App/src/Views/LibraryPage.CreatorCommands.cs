@@ -295,12 +295,12 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
             creatorOverlayInspector.ZoomChanged += ApplyCreatorZoom;
         }
         var duration = EditTimeline.Duration(CurrentCreatorSegments());
-        var selectedProject = history.Current;
+        var project = history.Current;
         var text = creatorSelectedLane == CreatorLane.Text
-            ? selectedProject.Texts.FirstOrDefault(cue => cue.Id == creatorSelection)
+            ? project.Texts.FirstOrDefault(cue => cue.Id == creatorSelection)
             : null;
         var zoom = creatorSelectedLane == CreatorLane.Zoom
-            ? selectedProject.Zooms.FirstOrDefault(cue => cue.Id == creatorSelection)
+            ? project.Zooms.FirstOrDefault(cue => cue.Id == creatorSelection)
             : null;
         CreatorPanel.SetInspector(creatorOverlayInspector);
         creatorOverlayInspector.Apply(new(duration, text, zoom, !Working, Enum.GetValues<TextStyle>(),

@@ -314,7 +314,7 @@ public sealed partial class LibraryPage : ITrimDraftPage
 
         var sourceAvailable = File.Exists(Selected?.FilePath);
 
-        var tools = window.MediaTools.Available;
+        var toolsAvailable = window.MediaTools.Available;
 
         CaptionFeedback.Visibility = captionActivity ? Visibility.Visible : Visibility.Collapsed;
 
@@ -324,7 +324,7 @@ public sealed partial class LibraryPage : ITrimDraftPage
 
         BulkKeepButton.IsEnabled = BulkCutButton.IsEnabled = BulkDeleteButton.IsEnabled = !busy;
 
-        BulkExportButton.IsEnabled = !busy && tools;
+        BulkExportButton.IsEnabled = !busy && toolsAvailable;
 
         NameBox.IsEnabled = DecisionBox.IsEnabled = !busy;
 
@@ -332,11 +332,11 @@ public sealed partial class LibraryPage : ITrimDraftPage
 
         PlaySelectionButton.IsEnabled = sourceAvailable;
 
-        SaveRangeButton.IsEnabled = ExportButton.IsEnabled = ExportAsButton.IsEnabled = !busy && tools && sourceAvailable;
+        SaveRangeButton.IsEnabled = ExportButton.IsEnabled = ExportAsButton.IsEnabled = !busy && toolsAvailable && sourceAvailable;
 
         InstallToolsButton.IsEnabled = !busy;
 
-        InstallToolsButton.Visibility = ToolsNotice.Visibility = tools ? Visibility.Collapsed : Visibility.Visible;
+        InstallToolsButton.Visibility = ToolsNotice.Visibility = toolsAvailable ? Visibility.Collapsed : Visibility.Visible;
 
         EditProgress.Visibility = CancelEditButton.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
 
@@ -348,7 +348,7 @@ public sealed partial class LibraryPage : ITrimDraftPage
 
         SpeechSetupButton.IsEnabled = !busy;
 
-        TranscribeButton.IsEnabled = !busy && window.SpeechTools.Available && tools && sourceAvailable;
+        TranscribeButton.IsEnabled = !busy && window.SpeechTools.Available && toolsAvailable && sourceAvailable;
 
         BurnCaptionsBox.IsEnabled = IncludeCaptionsBox.IsChecked == true;
 

@@ -34,20 +34,20 @@ public sealed partial class LibraryPage
     private void ApplyEditorMetrics()
     {
         if (EditorShell is null) return;
-        var actual = EditorShell.ActualWidth;
+        var width = EditorShell.ActualWidth;
         var height = EditorShell.ActualHeight;
         // Layout passes before measurement report zero sizes, which would produce negative column
         // widths.
-        if (actual <= 0 || height <= 0) return;
+        if (width <= 0 || height <= 0) return;
         var stageSelected = ViewerCard.Visibility == Visibility.Visible;
-        var narrow = actual < 1100;
-        var inspectorWidth = actual < 900 ? 240 : narrow ? 280 : 330;
-        var veryShortNarrow = height < 300 && actual < 750;
-        var headerStacked = actual < 820 && !veryShortNarrow;
+        var narrow = width < 1100;
+        var inspectorWidth = width < 900 ? 240 : narrow ? 280 : 330;
+        var veryShortNarrow = height < 300 && width < 750;
+        var headerStacked = width < 820 && !veryShortNarrow;
         // The stage keeps 144–240 px; for example, at a width of 800 the inspector takes 240 and
         // 800−240−68 = 492 is capped at 240.
         EditorStageColumn.MinWidth = stageSelected
-            ? Math.Min(240, Math.Max(144, actual - inspectorWidth - 68))
+            ? Math.Min(240, Math.Max(144, width - inspectorWidth - 68))
             : 0;
         EditorStageColumn.Width = stageSelected
             ? new GridLength(1, GridUnitType.Star) : new GridLength(0);
@@ -57,9 +57,9 @@ public sealed partial class LibraryPage
             ? Math.Clamp(height * .26, 44, 110) : Math.Max(140, (height - 110) * .42);
         ReviewRow.Visibility = veryShortNarrow || Selected?.Status != "ready"
             ? Visibility.Collapsed : Visibility.Visible;
-        NameBox.Width = actual < 620 ? 120 : narrow ? 160 : 240;
+        NameBox.Width = width < 620 ? 120 : narrow ? 160 : 240;
         // Very short, narrow shells leave width − 376 for the name, kept between 104 and 136 px.
-        if (veryShortNarrow) NameBox.Width = Math.Min(136, Math.Max(104, actual - 376));
+        if (veryShortNarrow) NameBox.Width = Math.Min(136, Math.Max(104, width - 376));
         Grid.SetRow(EditorHeaderActions, headerStacked ? 1 : 0);
         Grid.SetColumn(EditorHeaderActions, headerStacked ? 0 : 1);
         Grid.SetColumnSpan(EditorHeaderActions, headerStacked ? 2 : 1);

@@ -330,8 +330,8 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
         {
             window.Clips.Rename(clip.Id, name);
             var updated = clip with { Name = name };
-            var old = Item(clip.Id);
-            old?.Update(updated, old.Decision, old.Stars, old.FileAvailable);
+            var item = Item(clip.Id);
+            item?.Update(updated, item.Decision, item.Stars, item.FileAvailable);
             NameBox.Text = name ?? "";
             // Name filter and sort must reflect the edit at once: typing "5s" into
             // the filter should include the clip just renamed to that.

@@ -31,33 +31,33 @@ public sealed class TrimHandle : ContentControl
         {
             get
             {
-                var o = handle.Owner;
+                var owner = handle.Owner;
                 // Start handle stops 0.25 before End; end handle stops at Duration or Start plus
                 // MaximumLength, whichever is smaller. Start 5, MaximumLength 30, Duration 20
                 // gives 20.
-                return o is null ? 0 : handle.IsStart
-                    ? o.Session.Range.End - .25
-                    : Math.Min(o.Session.Duration, o.Session.Range.Start + o.Session.MaximumLength);
+                return owner is null ? 0 : handle.IsStart
+                    ? owner.Session.Range.End - .25
+                    : Math.Min(owner.Session.Duration, owner.Session.Range.Start + owner.Session.MaximumLength);
             }
         }
         public double Minimum
         {
             get
             {
-                var o = handle.Owner;
+                var owner = handle.Owner;
                 // Start handle may not sit earlier than End minus MaximumLength, floored at 0;
                 // e.g. End 40, MaximumLength 30 gives 10, End 20 gives 0.
-                return o is null ? 0 : handle.IsStart
-                    ? Math.Max(0, o.Session.Range.End - o.Session.MaximumLength)
-                    : o.Session.Range.Start + .25;
+                return owner is null ? 0 : handle.IsStart
+                    ? Math.Max(0, owner.Session.Range.End - owner.Session.MaximumLength)
+                    : owner.Session.Range.Start + .25;
             }
         }
         public double Value
         {
             get
             {
-                var o = handle.Owner;
-                return o is null ? 0 : handle.IsStart ? o.Session.Range.Start : o.Session.Range.End;
+                var owner = handle.Owner;
+                return owner is null ? 0 : handle.IsStart ? owner.Session.Range.Start : owner.Session.Range.End;
             }
         }
 

@@ -255,13 +255,13 @@ public sealed partial class TrimTimeline : UserControl
         if (cancelling) return;
         // Only a gesture that was really under way rolls the playhead back and raises
         // RangeChanged, GestureCancelled and a seek; a bare cancel just redraws.
-        bool was = Session.InGesture || scrubbing;
+        bool wasActive = Session.InGesture || scrubbing;
         Session.CancelGesture();
         boundary = null; scrubbing = false; pointerDown = false; pointerId = null;
         cancelling = true;
         Strip.ReleasePointerCaptures();
         cancelling = false;
-        if (was)
+        if (wasActive)
         {
             position = initialPosition;
             RangeChanged?.Invoke();
