@@ -195,9 +195,8 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
                 token.ThrowIfCancellationRequested();
                 var clip = item.Clip;
                 var review = window.Clips.Review(clip.Id);
-                var transcript = review.Transcript;
                 var captions = IncludeCaptionsBox.IsChecked == true
-                    ? CaptionsFromTranscript(transcript) : null;
+                    ? CaptionsFromTranscript(review.Transcript) : null;
                 // Only when there are captions to render — a non-empty caption
                 // document with no cues would still run the full software encode.
                 var burn = BurnCaptionsBox.IsChecked == true && captions is { Count: > 0 };

@@ -334,8 +334,7 @@ public sealed partial class TrimTimeline : UserControl
     private async void LoadFrames()
     {
         if (workSuspended) return;
-        var previous = frameCancellation;
-        previous?.Cancel();
+        frameCancellation?.Cancel();
         var cancellation = new CancellationTokenSource();
         frameCancellation = cancellation;
         // The generation counter marks every await below. CancelWork also increments it, so
