@@ -550,8 +550,8 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
         bool canSplit = withCuts
             && cuts.Count < MaximumCreatorPieces
             && EvriTor.Core.Media.EditTimeline.Locate(cuts, creatorPlayhead) is { } locatedSplit
-            && locatedSplit.Source - cuts[locatedSplit.Index].Start >= .1
-            && cuts[locatedSplit.Index].End - locatedSplit.Source >= .1;
+            && locatedSplit.Source - cuts[locatedSplit.Index].Start >= EvriTor.Core.Media.EditTimeline.MinimumPiece
+            && cuts[locatedSplit.Index].End - locatedSplit.Source >= EvriTor.Core.Media.EditTimeline.MinimumPiece;
         CreatorCapabilities capabilities = withCuts
             ? CreatorCapabilities.Split | CreatorCapabilities.Delete | CreatorCapabilities.Speed
             : textTool

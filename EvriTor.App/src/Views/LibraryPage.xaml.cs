@@ -28,7 +28,7 @@ public sealed partial class LibraryPage : Page, ITrimDraftPage
     private DispatcherQueueTimer? captionSaveTimer;
     private bool captionsDirty;
     private bool retiming;
-    private const int MaximumCreatorPieces = 128;
+    private const int MaximumCreatorPieces = CreatorEditProject.MaximumSegments;
     /// <summary>
     /// History starts from the empty project, so it always has a base state to undo back to, even
     /// before any clip is loaded.
