@@ -176,7 +176,7 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
         PreviewPanel.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
     }
     private void OnRepositoryChanged(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs args)
-        => BaseCommitText.Text = RepositoryBox.SelectedItem is AdminRepository r ? "Exact base: " + r.BaseCommit : "";
+        => BaseCommitText.Text = RepositoryBox.SelectedItem is AdminRepository repository ? "Exact base: " + repository.BaseCommit : "";
     private void OnDiscardPreview(object sender, Microsoft.UI.Xaml.RoutedEventArgs args) => ClearPreview();
     private async void OnSend(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
     {
@@ -212,7 +212,7 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
     private async void OnMoreWork(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
     { if (Allowed) await state.LoadWorkAsync(workTicketId, true); }
     private async void OnJobSelected(object sender, Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs args)
-    { if (!rendering && Allowed && JobList.SelectedItem is JobRow r) await state.SelectJobAsync(r.Id); }
+    { if (!rendering && Allowed && JobList.SelectedItem is JobRow row) await state.SelectJobAsync(row.Id); }
     private async void OnCancel(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
     { if (Allowed && (state.Capabilities?.DispatchWork ?? false)) await state.CancelSelectedJobAsync(); }
     private async void OnAccept(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
@@ -254,7 +254,7 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
     private async void OnPair(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
     { if (Allowed && (state.Capabilities?.ManageDevices ?? false)) await state.CreatePairingAsync(); }
     private async void OnRevoke(object sender, Microsoft.UI.Xaml.RoutedEventArgs args)
-    { if (Allowed && (state.Capabilities?.ManageDevices ?? false) && DeviceList.SelectedItem is DeviceRow r) await state.RevokeDeviceAsync(r.Id); }
+    { if (Allowed && (state.Capabilities?.ManageDevices ?? false) && DeviceList.SelectedItem is DeviceRow row) await state.RevokeDeviceAsync(row.Id); }
 
     private void RefreshView()
     {
@@ -272,7 +272,7 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
         // Set for the whole rebuild so list selection restored from state does not trigger a fresh
         // select call back into the workspace.
         rendering = true;
-        var c = state.Capabilities; bool enabled = !state.Loading;
+        var capabilities = state.Capabilities; bool enabled = !state.Loading;
         AccessNote.Text = "Current app feedback and administrator tickets. Legacy records require a separately approved import.";
         Busy.IsActive = state.Loading;
         NoticeBar.Message = state.Notice ?? "";
@@ -292,30 +292,30 @@ public sealed partial class AdminWorkPage : Microsoft.UI.Xaml.Controls.Page
         TicketList.ItemsSource = tickets;
         TicketList.SelectedItem = tickets.FirstOrDefault(r => r.Id == state.SelectedTicket?.Id);
         CreatePanel.Visibility = TriagePanel.Visibility = NoteBox.Visibility = AddNoteButton.Visibility =
-            c.ManageTickets ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        CreateButton.IsEnabled = SaveTicketButton.IsEnabled = AddNoteButton.IsEnabled = enabled && c.ManageTickets;
-        if (state.SelectedTicket is { } t)
+            capabilities.ManageTickets ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        CreateButton.IsEnabled = SaveTicketButton.IsEnabled = AddNoteButton.IsEnabled = enabled && capabilities.ManageTickets;
+        if (state.SelectedTicket is { } ticket)
         {
             TicketDetail.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-            TicketMetadata.Text = $"{t.Id} · Source: {t.Source} · App {t.AppVersion} · {t.CreatedAt.ToLocalTime():g} · Revision {t.Revision}" + (t.SourceDeleted ? " · Original source deleted" : "");
-            TicketDescription.Text = t.Description;
-            TicketNotes.Text = string.Join("\n\n", t.Notes.Select(n => $"{n.CreatedAt.ToLocalTime():g} · {n.Actor}\n{n.Text}"));
-            Choose(TicketStatus, t.Status); Choose(TicketPriority, t.Priority);
-            AskButton.IsEnabled = enabled && c.DispatchWork && !t.SourceDeleted && c.Repositories.Length != 0;
+            TicketMetadata.Text = $"{ticket.Id} · Source: {ticket.Source} · App {ticket.AppVersion} · {ticket.CreatedAt.ToLocalTime():g} · Revision {ticket.Revision}" + (ticket.SourceDeleted ? " · Original source deleted" : "");
+            TicketDescription.Text = ticket.Description;
+            TicketNotes.Text = string.Join("\n\n", ticket.Notes.Select(n => $"{n.CreatedAt.ToLocalTime():g} · {n.Actor}\n{n.Text}"));
+            Choose(TicketStatus, ticket.Status); Choose(TicketPriority, ticket.Priority);
+            AskButton.IsEnabled = enabled && capabilities.DispatchWork && !ticket.SourceDeleted && capabilities.Repositories.Length != 0;
         }
         else { TicketDetail.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed; TicketMetadata.Text = TicketDescription.Text = TicketNotes.Text = ""; }
-        AskButton.Visibility = c.DispatchWork ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        SendButton.IsEnabled = enabled && c.DispatchWork;
+        AskButton.Visibility = capabilities.DispatchWork ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        SendButton.IsEnabled = enabled && capabilities.DispatchWork;
         // Losing dispatch rights or the ticket's source closes an open preview so it cannot be
         // sent.
-        if (!c.DispatchWork || state.SelectedTicket?.SourceDeleted == true) ClearPreview();
+        if (!capabilities.DispatchWork || state.SelectedTicket?.SourceDeleted == true) ClearPreview();
 
         WorkScope.Text = workTicketId is null ? "Work for all tickets" : "Work linked to ticket " + workTicketId;
         var jobs = state.Jobs.Select(j => new JobRow(j.Id, StatusLabel(j), $"{j.Id} · {j.Snapshot.Repository} · {j.CreatedAt.ToLocalTime():g}")).ToArray();
         JobList.ItemsSource = jobs; JobList.SelectedItem = jobs.FirstOrDefault(r => r.Id == state.SelectedJob?.Id);
-        ShowJob(c, enabled);
-        DevicesPanel.Visibility = c.ManageDevices ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
-        RefreshDevicesButton.IsEnabled = PairButton.IsEnabled = RevokeButton.IsEnabled = enabled && c.ManageDevices;
+        ShowJob(capabilities, enabled);
+        DevicesPanel.Visibility = capabilities.ManageDevices ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        RefreshDevicesButton.IsEnabled = PairButton.IsEnabled = RevokeButton.IsEnabled = enabled && capabilities.ManageDevices;
         // The device selection is read before ItemsSource is replaced, because replacing the items
         // clears it.
         string? selectedDevice = (DeviceList.SelectedItem as DeviceRow)?.Id;
