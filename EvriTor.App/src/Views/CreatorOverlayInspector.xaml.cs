@@ -122,10 +122,10 @@ public sealed partial class CreatorOverlayInspector : UserControl
         bool editable = HasSelection && state.CanEdit;
         foreach (Control control in new Control[] { OverlayStart, OverlayEnd, PlacementX, PlacementY, InputText,
                      TextSize, TextStyleChoice, TextMotionChoice, TextColorChoice, ZoomScale }) control.IsEnabled = editable;
-        bool valid = TryRead(out TextOverlay? t, out ZoomPunch? z, out string error);
+        bool valid = TryRead(out TextOverlay? revisedText, out ZoomPunch? revisedZoom, out string error);
         // Apply is enabled only when the read-back record differs from the current one; Near keeps
         // percent round-trips from counting as edits.
-        bool changed = valid && (text ? t != state.Text : z != state.Zoom);
+        bool changed = valid && (text ? revisedText != state.Text : revisedZoom != state.Zoom);
         ApplyOverlay.IsEnabled = editable && changed;
         // Reset stays available for invalid input even when nothing differs, so the user can
         // restore the stored values.
