@@ -57,7 +57,7 @@ public sealed partial class TutorialCoach : UserControl
             Windows.Foundation.Rect bounds = new(width / 2, 64, 0, 0);
             // TransformToVisual throws ArgumentException when the target is not in this visual
             // tree, so the default box near the top centre stays in use.
-            if (Target is { IsLoaded: true, ActualWidth: > 0, ActualHeight: > 0 } t && t.XamlRoot == XamlRoot) { try { bounds = t.TransformToVisual(this).TransformBounds(new(0, 0, t.ActualWidth, t.ActualHeight)); } catch (ArgumentException) { } }
+            if (Target is { IsLoaded: true, ActualWidth: > 0, ActualHeight: > 0 } target && target.XamlRoot == XamlRoot) { try { bounds = target.TransformToVisual(this).TransformBounds(new(0, 0, target.ActualWidth, target.ActualHeight)); } catch (ArgumentException) { } }
             // The highlight is the target grown by 6 pixels on each side, and right and bottom are
             // clamped to at least left and top so the box never inverts.
             var left = Math.Clamp(bounds.Left - 6, 0, width); var top = Math.Clamp(bounds.Top - 6, 0, height); var right = Math.Clamp(bounds.Right + 6, left, width); var bottom = Math.Clamp(bounds.Bottom + 6, top, height);
@@ -68,13 +68,13 @@ public sealed partial class TutorialCoach : UserControl
             Coach.Measure(new(Coach.Width, height));
             // The card height is capped at the surface height minus 70, and its top may go no
             // lower than 60 pixels down unless the surface is too short for that.
-            var cw = Coach.Width; var ch = Math.Min(Coach.DesiredSize.Height, height - 70); const double d = 18; const double margin = 12; var minTop = Math.Min(60d, Math.Max(12, height - ch - margin));
+            var cardWidth = Coach.Width; var cardHeight = Math.Min(Coach.DesiredSize.Height, height - 70); const double gap = 18; const double margin = 12; var minTop = Math.Min(60d, Math.Max(12, height - cardHeight - margin));
             // A target spanning the whole width must not force the card off-screen.
-            var candidates = new[] { new Windows.Foundation.Point(right + d, top), new Windows.Foundation.Point(left - cw - d, top), new Windows.Foundation.Point((left + right - cw) / 2, bottom + d), new Windows.Foundation.Point((left + right - cw) / 2, top - ch - d) };
+            var candidates = new[] { new Windows.Foundation.Point(right + gap, top), new Windows.Foundation.Point(left - cardWidth - gap, top), new Windows.Foundation.Point((left + right - cardWidth) / 2, bottom + gap), new Windows.Foundation.Point((left + right - cardWidth) / 2, top - cardHeight - gap) };
             // Each candidate is clamped inside the 12-pixel margin, then the one whose card
             // rectangle overlaps the highlight least wins; ties keep array order, so right of the
             // target is preferred.
-            Windows.Foundation.Point point = candidates.Select(point => new Windows.Foundation.Point(Math.Clamp(point.X, margin, Math.Max(margin, width - cw - margin)), Math.Clamp(point.Y, minTop, Math.Max(minTop, height - ch - margin)))).OrderBy(point => Math.Max(0, Math.Min(point.X + cw, right) - Math.Max(point.X, left)) * Math.Max(0, Math.Min(point.Y + ch, bottom) - Math.Max(point.Y, top))).First();
+            Windows.Foundation.Point point = candidates.Select(point => new Windows.Foundation.Point(Math.Clamp(point.X, margin, Math.Max(margin, width - cardWidth - margin)), Math.Clamp(point.Y, minTop, Math.Max(minTop, height - cardHeight - margin)))).OrderBy(point => Math.Max(0, Math.Min(point.X + cardWidth, right) - Math.Max(point.X, left)) * Math.Max(0, Math.Min(point.Y + cardHeight, bottom) - Math.Max(point.Y, top))).First();
             Canvas.SetLeft(Coach, point.X); Canvas.SetTop(Coach, point.Y);
         }
         finally { placing = false; }
