@@ -141,7 +141,7 @@ public sealed partial class RecordingsPage : Page, ITrimDraftPage
         viewer.SetFramingEnabled(!busy);
     }
 
-    private void OnTrimFieldChanged(NumberBox _, NumberBoxValueChangedEventArgs _2)
+    private void OnTrimFieldChanged(NumberBox sender, NumberBoxValueChangedEventArgs args)
     {
         // Ignores programmatic writes and edits made before a suggestion's timeline has loaded.
         if (syncingTrim || !trimLoaded || SelectedSuggestion is null || Timeline is null) return;
