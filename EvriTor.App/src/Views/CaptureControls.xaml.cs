@@ -204,7 +204,7 @@ public sealed partial class CaptureControls : UserControl
             (_, { IsLive: false }) when capture.IsConnected && acknowledged => "Voice commands are optional. Choose a command microphone or restore voice support, or continue with the button and shortcut.",
             (_, { IsLive: false }) when capture.IsConnected => capture.Audio.Detail + " In OBS, add your microphone or computer audio, unmute it, and check the recording tracks. The command microphone alone does not add sound to clips.",
             (_, { IsLive: false }) => "OBS saves the video and audio for your clips. Connect it once, then start capture here.",
-            (_, { Status: var s }) when !s.StartsWith("Capture started", StringComparison.Ordinal) => s,
+            (_, { Status: var status }) when !status.StartsWith("Capture started", StringComparison.Ordinal) => status,
             (_, _) when !window.VoiceListening => "Capture is on. Mark a clip or use the shortcut. Early clips may be shorter.",
             _ => "Listening for ‘evritor’. Early clips may be shorter.",
         };
@@ -426,7 +426,7 @@ public sealed partial class CaptureControls : UserControl
         try
         {
             // A null selection is not saved, so the stored name is kept.
-            if (MicrophonePicker.SelectedItem is string name) await window.UpdateSettingsAsync(CurrentSettings => CurrentSettings with { MicrophoneName = name });
+            if (MicrophonePicker.SelectedItem is string name) await window.UpdateSettingsAsync(current => current with { MicrophoneName = name });
         }
         catch (Exception error) { window.ShowCaptureError(error.Message); }
         RefreshStatus();
