@@ -332,10 +332,10 @@ public sealed partial class AdminInboxPage : Page
                 $"\n\nUpdated {funnel.AsOf.ToLocalTime():g}. Sessions are grouped by the UTC day their first event was received."
             : "No editor events received yet. This starts with updated clients; historical activity is not included.";
     }
-    private static string FunnelLine(string label, EditorStageTotals t) =>
-        $"{label}\nImport: {t.ImportCompleted}/{t.ImportStarted} completed · Opened: {t.Opened} · Trimmed: {t.Trimmed}" +
-        $"\nExport sessions: {t.ExportStarted} started · {t.ExportCompleted} completed · {t.ExportFailed} failed" +
-        $"\nExport attempts: {t.ExportAttempts} started · {t.CompletedExports} completed · {t.FailedExports} failed · {t.CancelledExports} cancelled";
+    private static string FunnelLine(string label, EditorStageTotals totals) =>
+        $"{label}\nImport: {totals.ImportCompleted}/{totals.ImportStarted} completed · Opened: {totals.Opened} · Trimmed: {totals.Trimmed}" +
+        $"\nExport sessions: {totals.ExportStarted} started · {totals.ExportCompleted} completed · {totals.ExportFailed} failed" +
+        $"\nExport attempts: {totals.ExportAttempts} started · {totals.CompletedExports} completed · {totals.FailedExports} failed · {totals.CancelledExports} cancelled";
     private void OnAdvanced(object sender, RoutedEventArgs args) => window.OpenAdminAdvancedTickets();
     private void OnFeedback(object sender, RoutedEventArgs args) => window.OpenFeedback();
     private async void OnTryFailure(object sender, RoutedEventArgs args)
