@@ -197,7 +197,7 @@ public sealed partial class CreatorWorkspace : UserControl
     /// Zoom never drops below 1 and is capped at 24 and at the factor that keeps width within
     /// MaxTimelineWidth. For example, an 800 px viewport allows about 20.48.
     /// </summary>
-    private double MaxZoom=>Math.Max(1,Math.Min(RulerHeight,MaxTimelineWidth/Math.Max(320,TimelineViewport.ActualWidth-1)));
+    private double MaxZoom=>Math.Max(1,Math.Min(24,MaxTimelineWidth/Math.Max(320,TimelineViewport.ActualWidth-1)));
     private void UpdateZoomButtons(){ZoomOutButton.IsEnabled=FitButton.IsEnabled=duration>0&&zoom>1.001;ZoomInButton.IsEnabled=duration>0&&zoom<MaxZoom-.001;}
     private void SetZoom(double value)
     {
