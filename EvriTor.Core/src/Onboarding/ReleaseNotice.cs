@@ -20,7 +20,7 @@ public static class ReleaseNotice
         if (!string.Equals(version, Version, StringComparison.Ordinal)) return false;
         try
         {
-            // The host writes its first launch log before WPF can show this notice.
+            // The host writes its first launch log before WinUI can show this notice.
             // The marker must therefore be recognized even when the directory already
             // contains diagnostic files. Mark only existing installs; never gate a
             // clean install or an unopened file behind the release notice.
