@@ -164,12 +164,8 @@ public sealed partial class LibraryPage
     /// Deletion is best effort; a file still held by the player must not throw out of a release
     /// path.
     /// </summary>
-    private static void DeleteCreatorPreviewDirectory(string directory)
-    {
-        try { if (Directory.Exists(directory)) Directory.Delete(directory, true); }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
-    }
+    private static void DeleteCreatorPreviewDirectory(string directory) =>
+        EvriTor.Core.ScratchCleanup.DeleteDirectory(directory);
     /// <summary>
     /// Self-test: expects a saved two-segment project whose last segment plays at 2× speed, then
     /// checks that preview and export both land within 0.25 s of expectedDuration.

@@ -152,12 +152,7 @@ public sealed class HighlightWorkflow
         }
         finally
         {
-            try
-            {
-                if (Directory.Exists(directory)) Directory.Delete(directory, true);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            ScratchCleanup.DeleteDirectory(directory);
             // Released in finally so a failed or cancelled preparation never leaves the gate held.
             operation.Release();
         }
@@ -292,12 +287,7 @@ public sealed class HighlightWorkflow
         }
         finally
         {
-            try
-            {
-                if (partial is not null && File.Exists(partial)) File.Delete(partial);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            ScratchCleanup.DeleteFile(partial);
             operation.Release();
         }
     }

@@ -69,12 +69,7 @@ public sealed class MediaTools
         }
         finally
         {
-            try
-            {
-                if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            ScratchCleanup.DeleteDirectory(staging);
             install.Release();
         }
     }

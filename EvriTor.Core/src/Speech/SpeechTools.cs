@@ -115,12 +115,7 @@ public sealed class SpeechTools
         }
         finally
         {
-            try
-            {
-                if (staging is not null && Directory.Exists(staging)) Directory.Delete(staging, true);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            ScratchCleanup.DeleteDirectory(staging);
             install.Release();
         }
     }
@@ -263,12 +258,7 @@ public sealed class Transcription
         }
         finally
         {
-            try
-            {
-                if (Directory.Exists(directory)) Directory.Delete(directory, true);
-            }
-            catch (IOException) { }
-            catch (UnauthorizedAccessException) { }
+            ScratchCleanup.DeleteDirectory(directory);
             inference.Release();
         }
     }
