@@ -161,8 +161,20 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
                 JsonElement response = await connection.RequestAsync("GetProfileParameter", new { parameterCategory = category, parameterName = name });
                 return response.GetProperty("parameterValue").GetString() ?? response.GetProperty("defaultParameterValue").GetString()!;
             }
-            async Task set(string section, string name, string value) =>
+            // Each value that changes is first kept in ObsBackups, as a clip-length change keeps
+            // its earlier length, so the user's own setting can be restored.
+            async Task set(string section, string name, string value)
+            {
+                string earlier = await profile(section, name);
+                if (earlier != value)
+                {
+                    string backups = Path.Combine(App.Paths.Root, "ObsBackups");
+                    Directory.CreateDirectory(backups);
+                    await File.WriteAllTextAsync(Path.Combine(backups, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}-profile-parameter.json"),
+                        JsonSerializer.Serialize(new { parameterCategory = section, parameterName = name, parameterValue = earlier }));
+                }
                 await connection.RequestAsync("SetProfileParameter", new { parameterCategory = section, parameterName = name, parameterValue = value });
+            }
             string streamAudioEncoder = (await profile("SimpleOutput", "StreamAudioEncoder")).Trim().ToLowerInvariant();
             // The earlier values are read before any change. OBS builds its replay output when it
             // starts, so a replay buffer that was off in the active output mode, or the audio
