@@ -189,9 +189,8 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
                 await set("SimpleOutput", "StreamAudioEncoder", "aac");
                 await set("AdvOut", "TrackType", "1");
             }
-            // Megabytes to bytes in long, so a large value cannot overflow int; for example 512
-            // gives 536870912.
-            string size = ((long)ObsSetup.ActiveLoopMegabytes * 1024 * 1024).ToString();
+            // OBS reads RecRBSize in megabytes, as the Streamlabs setup also writes it.
+            string size = ObsSetup.ActiveLoopMegabytes.ToString();
             await set("SimpleOutput", "RecRB", "true"); await set("SimpleOutput", "RecRBTime", ObsSetup.ActiveLoopSeconds.ToString());
             await set("AdvOut", "RecRB", "true"); await set("AdvOut", "RecRBTime", ObsSetup.ActiveLoopSeconds.ToString()); await set("AdvOut", "RecRBSize", size);
             // A ready OBS is attached to capture here, as the Streamlabs host does, so setup ends connected.
