@@ -125,13 +125,15 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
         finally { process.Dispose(); }
     }
 
+    private static string BackupDirectory => Path.Combine(App.Paths.Root, "ObsBackups");
+
     public void Open() => ObsSetup.Open(installation);
 
     public void PrepareAndOpen()
     {
         // The backup directory sits under the app root, and the Running check lets PrepareStopped
         // confirm OBS is not running.
-        new ObsSetup(Path.Combine(App.Paths.Root, "ObsBackups"), () => Running).PrepareStopped(installation);
+        new ObsSetup(BackupDirectory, () => Running).PrepareStopped(installation);
         Open();
     }
 
@@ -167,12 +169,7 @@ internal sealed class ObsSetupHost(MainWindow window, ObsInstallation installati
             {
                 string earlier = await profile(section, name);
                 if (earlier != value)
-                {
-                    string backups = Path.Combine(App.Paths.Root, "ObsBackups");
-                    Directory.CreateDirectory(backups);
-                    await File.WriteAllTextAsync(Path.Combine(backups, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}-profile-parameter.json"),
-                        JsonSerializer.Serialize(new { parameterCategory = section, parameterName = name, parameterValue = earlier }));
-                }
+                    await ObsReplayLength.BackupProfileParameterAsync(BackupDirectory, section, name, earlier, "profile-parameter", CancellationToken.None);
                 await connection.RequestAsync("SetProfileParameter", new { parameterCategory = section, parameterName = name, parameterValue = value });
             }
             string streamAudioEncoder = (await profile("SimpleOutput", "StreamAudioEncoder")).Trim().ToLowerInvariant();

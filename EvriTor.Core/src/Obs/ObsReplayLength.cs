@@ -21,13 +21,19 @@ public static class ObsReplayLength
         var value = seconds.ToString(CultureInfo.InvariantCulture);
         // An unchanged length writes neither the setting nor a backup.
         if (current == value) return ReplayLengthSyncResult.Applied;
-        Directory.CreateDirectory(backupDirectory);
-        await File.WriteAllTextAsync(
-            Path.Combine(backupDirectory, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}-replay-length.json"),
-            JsonSerializer.Serialize(new { parameterCategory = category, parameterName = "RecRBTime", parameterValue = current }),
-            cancellationToken);
+        await BackupProfileParameterAsync(backupDirectory, category, "RecRBTime", current, "replay-length", cancellationToken);
         await connection.RequestAsync("SetProfileParameter", new { parameterCategory = category, parameterName = "RecRBTime", parameterValue = value }, cancellationToken);
         return ReplayLengthSyncResult.Applied;
+    }
+
+    /// <summary>Keeps a profile parameter's earlier value in its own JSON file before it is overwritten.</summary>
+    public static async Task BackupProfileParameterAsync(string backupDirectory, string category, string name, string? value, string label, CancellationToken cancellationToken)
+    {
+        Directory.CreateDirectory(backupDirectory);
+        await File.WriteAllTextAsync(
+            Path.Combine(backupDirectory, $"{DateTime.UtcNow:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}-{label}.json"),
+            JsonSerializer.Serialize(new { parameterCategory = category, parameterName = name, parameterValue = value }),
+            cancellationToken);
     }
 
     /// <summary>Any output mode other than Advanced keeps its settings under SimpleOutput.</summary>
